@@ -1,0 +1,106 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using Forms = System.Windows.Forms;
+using Torvero.App.Models;
+using Torvero.App.Services;
+using Torvero.App.Views;
+using System.Text.Json;
+using System.Threading;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Windows.Threading;
+
+namespace Torvero.App;
+
+public partial class MainWindow : Window
+{
+
+    private async Task DisconnectAsync()
+    {
+        // In AnyTLSOnly builds, a disconnect that is already in progress is not started a second
+        // time.
+        if (BuildConfiguration.Current.AnyTLSOnly && state.Current == ConnectionState.Disconnecting)
+        {
+            return;
+        }
+        // Bumping the intent generation and cancelling the token supersedes any connect attempt
+        // still in flight.
+        Interlocked.Increment(ref connectionIntentGeneration);
+        connectionCancellation?.Cancel();
+        reconnectEligible = false;
+        reconnectAttempt = 0;
+        recoveryBegan = null;
+        controlPlane.Recovering = false;
+        if (BuildConfiguration.Current.AnyTLSOnly)
+        {
+            // In AnyTLSOnly builds, auto-connect stays suppressed indefinitely after a disconnect.
+            suppressAutoConnectUntil = DateTimeOffset.MaxValue;
+        }
+        SetState(ConnectionState.Disconnecting, "");
+        timer.Stop();
+        Exception? stopFailure = null;
+        try
+        {
+            // The service is armed before the saved system proxy is restored; without a snapshot
+            // there is nothing to restore.
+            if (BuildConfiguration.Current.AnyTLSOnly && systemProxy.HasSnapshot)
+            {
+                await RequireTunnelServiceAsync(service => service.ArmAsync()).ConfigureAwait(true);
+                systemProxy.Restore();
+            }
+            await RequireTunnelServiceAsync(service => service.DisconnectAsync()).ConfigureAwait(true);
+        }
+        catch (Exception exception)
+        {
+            DiagnosticLog.Write("connection.disconnect", exception);
+            stopFailure = exception;
+        }
+        // Connections are reset only after a clean stop.
+        if (stopFailure is null)
+        {
+            controlPlane.ResetConnections();
+        }
+        viewModel.Home.Duration = "00:00:00";
+        viewModel.Home.Upload = viewModel.Home.Download = "0 B";
+        viewModel.Home.Speed = "—";
+        viewModel.Home.UploadRate = viewModel.Home.DownloadRate = "—";
+        previousStatsAt = null;
+        previousUpload = previousDownload = 0;
+        latencySamples.Clear();
+        probes = lostProbes = 0;
+        connectionStartedAt = null;
+        activeProxyPort = null;
+        activeNodeEndpoint = null;
+        activeLatencyKey = null;
+        profile = profile is null ? null : profile with { ShadowTLS = null };
+        // A failed stop ends in Error, not Disconnected, and the exit path depends on that
+        // difference.
+        SetState(stopFailure is null ? ConnectionState.Disconnected : ConnectionState.Error,
+            stopFailure is null ? "" :
+            BuildConfiguration.Current.AnyTLSOnly ? L("ErrorNetworkRestore", FriendlyError(stopFailure)) : FriendlyError(stopFailure));
+    }
+
+    private async void HomeModeChanged(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: string value } && CanChangeHomeMode)
+        {
+            // tun and systemProxy are connection modes and any other tag is a routing mode;
+            // settings are applied only when the value changes.
+            var tun = value is "tun" or "systemProxy";
+            var before = routingSettings.Read();
+            if (value != (tun ? before.ConnectionMode : before.Mode))
+            {
+                var after = tun
+                    ? before with { ConnectionMode = value }
+                    : before with { Mode = value };
+                await ApplyRoutingSettingsAsync(before, after);
+            }
+        }
+    }
+}

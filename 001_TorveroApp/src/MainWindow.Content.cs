@@ -1,0 +1,46 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using CoreForms = System.Windows.Forms;
+using Torvero.App.Models;
+using Torvero.App.Services;
+using Torvero.App.ViewModels;
+using Color = System.Windows.Media.Color;
+using Path = System.IO.Path;
+
+namespace Torvero.App;
+
+public partial class MainWindow
+{
+    private async Task SaveAccountCardImageAsync(BrandDialog dialog, AuthSession owner, System.Windows.Media.Imaging.BitmapSource bitmap)
+    {
+        // Prevents a second save while the picker or write is in progress. It is re-enabled only
+        // if the dialog is still shown.
+        dialog.ConfirmButton.IsEnabled = false;
+        try
+        {
+            var picker = new Microsoft.Win32.SaveFileDialog { Filter = "PNG|*.png", DefaultExt = ".png", FileName = "alrania-account.png", OverwritePrompt = true };
+            if (!picker.ShowDialog(dialog).GetValueOrDefault()) return;
+            // The dialog may have closed or the account may have changed while the modal picker
+            // was open, so nothing is written in that case.
+            if (!dialog.IsVisible || authSession?.UserId != owner.UserId || authSession?.DeviceId != owner.DeviceId) return;
+            await Task.Run(() => AccountCardImage.Save(bitmap, picker.FileName));
+            if (dialog.IsVisible) dialog.DialogResult = true;
+        }
+        catch (Exception)
+        {
+            // Any failure, including a file write error, shows only a generic localized message.
+            if (dialog.IsVisible) dialog.ShowError(L("AccountCardSaveFailed"));
+        }
+        finally
+        {
+            if (dialog.IsVisible) dialog.ConfirmButton.IsEnabled = true;
+        }
+    }
+}
