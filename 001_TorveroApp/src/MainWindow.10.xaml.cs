@@ -11,6 +11,7 @@ using Torvero.App.Models;
 using Torvero.App.Services;
 using System.Text.Json;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
@@ -57,6 +58,26 @@ public partial class MainWindow : Window
             healthCheckRunning = false;
         }
     }
+
+    /// <summary>
+    /// Raised on a thread-pool thread, so the work moves to the UI thread. A network that comes
+    /// back checks a connected tunnel at once as a path change, or tries auto-connect while idle;
+    /// a lost network is left to the per-second tick.
+    /// </summary>
+    private void NetworkAvailabilityChanged(object? sender, NetworkAvailabilityEventArgs e) =>
+        Dispatcher.InvokeAsync(async () =>
+        {
+            DiagnosticLog.Write(e.IsAvailable ? "network.available" : "network.unavailable");
+            if (!e.IsAvailable || exitRequested) return;
+            try
+            {
+                if (state.Current == ConnectionState.Connected && reconnectEligible && !healthCheckRunning && !connectionRequestRunning)
+                    await CheckConnectionHealthAsync(true);
+                else if (state.Current == ConnectionState.Disconnected)
+                    await TryAutoConnectAsync("network");
+            }
+            catch (Exception error) { DiagnosticLog.Write("network.change", error); }
+        });
 
     /// <summary>
     /// Recovery needs a signed-in session, no exit in progress, auto-reconnect enabled and a mode
@@ -239,7 +260,7 @@ public partial class MainWindow : Window
             EmailBox.Focus();
     }
 
-    private void ShowMessage(string message, bool error, string? accountRefreshKey = null)
+    private void ShowMessage(string message, bool error = false, string? accountRefreshKey = null)
     {
         // The key is kept only in AnyTLSOnly builds, and ShowError relies on it to tell
         // account-refresh banners apart.

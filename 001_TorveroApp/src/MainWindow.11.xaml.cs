@@ -8,6 +8,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using Torvero.App.Models;
 using Torvero.App.Services;
+using Torvero.App.Views;
 using Torvero.App.ViewModels;
 using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
@@ -660,6 +661,49 @@ public partial class MainWindow : Window
         if (BrandDialog.Confirm(this, L("DesktopUpdateSection"), L("UpdateAvailableFormat", release.Version, release.Notes), L("UpdateNow"), L("Cancel"), false))
         {
             await OpenUpdateAsync(release);
+        }
+    }
+
+    /// <summary>
+    /// Fetches the release with onlineUpdater, which verifies the signed manifest and downloads
+    /// from its DownloadUrl only, keeping the file when its SHA-256 matches; UpdateText shows the
+    /// bytes received and Cancel (updateCancellation) stops it. The installer is then started and
+    /// the window closes, so MainWindow_Closing disconnects before the setup replaces the client
+    /// and starts the new one, e.g. Updates\1.4.2-Setup.exe.
+    /// </summary>
+    private async Task OpenUpdateAsync(ReleaseView? release)
+    {
+        if (release is null || updateDownloading || exitRequested) return;
+        updateDownloading = true;
+        using var cancellation = updateCancellation = new System.Threading.CancellationTokenSource();
+        UpdatePanel.Visibility = Visibility.Visible;
+        UpdateText.Text = L("UpdateDownloading", release.Version, FormatBytes(0));
+        try
+        {
+            // Progress posts to the UI thread; a report arriving after the end is dropped.
+            var progress = new Progress<long>(received =>
+            {
+                if (updateDownloading) UpdateText.Text = L("UpdateDownloading", release.Version, FormatBytes(received));
+            });
+            var installer = await onlineUpdater.DownloadAsync(release, progress, cancellation.Token);
+            using (System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer) { UseShellExecute = true })) { }
+            DiagnosticLog.Write("update.installer-started");
+            Close();
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            ShowMessage(L("StatusCancelled"), false);
+        }
+        catch (Exception exception)
+        {
+            DiagnosticLog.Write("update.download", exception);
+            ShowError(exception, false);
+        }
+        finally
+        {
+            updateCancellation = null;
+            updateDownloading = false;
+            UpdateText.Text = L("UpdateAvailableFormat", release.Version, release.Notes);
         }
     }
 

@@ -16,7 +16,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using CoreForms = System.Windows.Forms;
-using Torvero.App.ControlPlane;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.ViewModels;
@@ -82,18 +81,21 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<long?> MeasureNodeLatencyAsync(NodeView node)
+    /// <summary>
+    /// A batch probes the nodes automatic selection ranks by latency: copies ('~' in the id) and
+    /// node-CA hosts are left to their own refresh button, e.g. "hk-1~2" is skipped.
+    /// </summary>
+    private static bool IsLatencyCandidate(NodeView node)
+        => !node.Id.Contains('~') && !MihomoDelay.IsNodeCAHost(node.Probe.ServerName);
+
+    /// <summary>
+    /// The probe behind MeasureNodeLatencyAsync: key is the node's LatencyKey, and intent the
+    /// connection intent generation captured there, so a new connect or select discards the result.
+    /// </summary>
+    private async Task<long?> MeasureRuntimeNodeLatencyAsync(NodeView node, string key, AuthSession session, long intent, CancellationToken token)
     {
         try
         {
-            // The intent generation is captured so that a new connect or select makes this probe
-            // discard its result.
-            var intent = Volatile.Read(ref connectionIntentGeneration);
-            var session = authSession!;
-            // Changing the token, its expiry or any listed node field gives a new key. That
-            // invalidates both the cached bootstrap and the match against the active tunnel.
-            var key = $"{session.AccessToken.Length}:{session.AccessExpiresAt:yyyyMMddTHHmmssfffZ}:{node.Id}:{node.Version}:{node.UpdatedAt:yyyyMMddTHHmmssfffZ}:{node.RecommendedProtocol}:{node.PreferredPort}:{node.DualProtocol}";
-
             // Rechecked after every await, because the account, intent, running request or node
             // list can change while the probe waits.
             bool OwnsCurrentContext()
@@ -215,7 +217,7 @@ public partial class MainWindow : Window
 
                     var route = NetworkIdentity.FindLatencyRoute(candidates, activeEndpoint, activeTun)
                         ?? throw new InvalidOperationException("LatencyUnavailable");
-                    var latency = await renderer.MeasureLatencyAsync(candidate, bootstrap.Credential, route.HostRoute, route.Protocol, token);
+                    var latency = await renderer.MeasureLatencyAsync(candidate, bootstrap.Credential, route.Address, route.Interface, token);
                     if (!OwnsCurrentContext()) return null;
                     DiagnosticLog.Write("nodes.unified-delay.measured");
                     return latency;

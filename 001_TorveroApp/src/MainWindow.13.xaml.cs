@@ -20,6 +20,7 @@ using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
 using Torvero.App.Models;
 using Torvero.App.Services;
+using Torvero.App.Views;
 using Microsoft.Win32;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
@@ -27,10 +28,22 @@ using Drawing = System.Drawing;
 
 namespace Torvero.App;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
+    /// <summary>
+    /// The account-card dialog of ShowAccountCard: arr is the window, arv saves the shown card
+    /// (SaveAccountCardImageAsync), owner is the account the card is issued for.
+    /// </summary>
     private sealed partial class dd
     {
+        public MainWindow arr = null!;
+        public Action<BitmapSource> arv = null!;
+        public BrandDialog dialog = null!;
+        public PasswordBox field = null!;
+        public Button generate = null!;
+        public Image image = null!;
+        public AuthSession owner = null!;
+
         internal bool Confirm()
         {
             // Only a rendered BitmapSource is passed on. Without a card, this does nothing.
@@ -53,7 +66,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             image.Source = null;
             try
             {
-                AccountQrCode qr = await arr.controlPlane.WithAuthenticatedAsync(
+                AccountQrCode qr = await arr.WithAuthenticatedAsync(
                     (AuthSession session) =>
                         arr.controlPlane.IssueAccountQrAsync(session, proof)
                 );
@@ -342,46 +355,38 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         }
     }
 
-    private sealed class EmailChangeScope
+    /// <summary>
+    /// The e-mail change dialog's steps (ChangeEmail_Click builds its controls): send a code to the
+    /// new address, verify it, then save the address the code went to.
+    /// </summary>
+    private sealed partial class EmailChangeFlow
     {
-        public string owner;
-        public MainWindow window;
-        public TextBox email;
-        public TextBox code;
-        public Button resend;
-        public Button edit;
-        public string challengedEmail;
-        public bool busy;
-        public BrandDialog dialog;
-        public string challengeId;
-        public TextBlock hint;
-
-        internal void UpdateState()
+        internal void UpdateControls()
         {
             // An empty challengeId means no code has been sent yet. The email box is editable only
             // in that state.
-            bool challenged = challengeId.Length > 0;
-            email.IsEnabled = !busy && !challenged;
-            code.IsEnabled = resend.IsEnabled = edit.IsEnabled = dialog.ConfirmButton.IsEnabled = !busy;
-            hint.Visibility = code.Visibility = resend.Visibility = edit.Visibility =
+            bool challenged = ChallengeId.Length > 0;
+            Email.IsEnabled = !Busy && !challenged;
+            Code.IsEnabled = Resend.IsEnabled = Edit.IsEnabled = Dialog.ConfirmButton.IsEnabled = !Busy;
+            Hint.Visibility = Code.Visibility = Resend.Visibility = Edit.Visibility =
                 challenged ? Visibility.Visible : Visibility.Collapsed;
-            dialog.ConfirmButton.Content = L(challenged ? "Confirm" : "SendCode");
+            Dialog.ConfirmButton.Content = L(challenged ? "Confirm" : "SendCode");
         }
 
         internal async Task SubmitAsync(bool sendAgain = false)
         {
-            if (busy)
+            if (Busy)
                 return;
-            if (window.authSession == null || window.authSession.UserId != owner)
+            if (Host.authSession == null || Host.authSession.UserId != Owner)
             {
-                dialog.ShowError(L("ErrorAuth"));
+                Dialog.ShowError(L("ErrorAuth"));
                 return;
             }
             // The address is trimmed and lowercased before validation, so the value checked is the
             // value sent.
-            string address = email.Text.Trim().ToLowerInvariant();
-            bool verifying = challengeId.Length > 0 && !sendAgain;
-            string entered = code.Text.Trim();
+            string address = Email.Text.Trim().ToLowerInvariant();
+            bool verifying = ChallengeId.Length > 0 && !sendAgain;
+            string entered = Code.Text.Trim();
             // parsed.Address must equal the input, which rejects forms such as a display name with
             // the address in angle brackets.
             if (
@@ -393,7 +398,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                 )
             )
             {
-                dialog.ShowError(L("EmailInvalid"));
+                Dialog.ShowError(L("EmailInvalid"));
                 return;
             }
             // Development builds take 4 digits, others take 6. Only ASCII 0-9 is accepted, so
@@ -406,48 +411,48 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                 )
             )
             {
-                dialog.ShowError(L("ErrorCode"));
+                Dialog.ShowError(L("ErrorCode"));
                 return;
             }
-            busy = true;
-            UpdateState();
-            dialog.HideError();
+            Busy = true;
+            UpdateControls();
+            Dialog.HideError();
             try
             {
                 if (!verifying)
                 {
-                    var challenge = await window.controlPlane.RequestEmailChangeAsync(window.authSession, address);
+                    var challenge = await Host.controlPlane.RequestEmailChangeAsync(Host.authSession, address);
                     // The signed-in user may change during the await. Throwing here sends the
                     // outcome through the catch block, and the mapping falls through to
                     // FriendlyError.
-                    if (window.authSession == null || window.authSession.UserId != owner)
+                    if (Host.authSession == null || Host.authSession.UserId != Owner)
                         throw new InvalidOperationException("AuthRequired");
-                    challengeId = challenge.Item1;
-                    challengedEmail = address;
-                    email.Text = address;
-                    code.Text = "";
+                    ChallengeId = challenge.Item1;
+                    ChallengedEmail = address;
+                    Email.Text = address;
+                    Code.Text = "";
                 }
                 else
                 {
-                    await window.controlPlane.VerifyEmailChangeAsync(window.authSession, challengeId, entered);
-                    if (window.authSession == null || window.authSession.UserId != owner)
+                    await Host.controlPlane.VerifyEmailChangeAsync(Host.authSession, ChallengeId, entered);
+                    if (Host.authSession == null || Host.authSession.UserId != Owner)
                         throw new InvalidOperationException("AuthRequired");
                     // The email saved is the one the code was sent to, not whatever the text box
                     // now holds.
-                    window.authSession = window.authSession with { Email = challengedEmail };
-                    window.sessions.Save(window.authSession, true);
-                    window.viewModel.Account.Subtitle = window.AccountIdentity(window.authSession);
+                    Host.authSession = Host.authSession with { Email = ChallengedEmail };
+                    Host.sessions.Save(Host.authSession, true);
+                    Host.viewModel.Account.Subtitle = Host.AccountIdentity(Host.authSession);
                     // busy must be cleared before DialogResult is set, because Dialog_Closing
                     // cancels any close while busy.
-                    busy = false;
-                    dialog.DialogResult = true;
+                    Busy = false;
+                    Dialog.DialogResult = true;
                 }
             }
             catch (Exception ex)
             {
                 // Server errors are matched by exact message text. Anything unrecognised falls
                 // through to FriendlyError.
-                dialog.ShowError(
+                Dialog.ShowError(
                     ex.Message switch
                     {
                         "InvalidEmail" => L("EmailInvalid"),
@@ -459,12 +464,12 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             }
             finally
             {
-                busy = false;
-                UpdateState();
+                Busy = false;
+                UpdateControls();
             }
         }
 
-        internal bool Confirm()
+        internal bool ConfirmStep()
         {
             // The call is not awaited. Closing is left to SubmitAsync, which sets DialogResult
             // only after a verified code.
@@ -481,21 +486,21 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 
         internal void Edit_Click(object _, RoutedEventArgs __)
         {
-            if (!busy)
+            if (!Busy)
             {
                 // Clearing the challenge returns the dialog to the email step. This is ignored
                 // while a request is running.
-                challengeId = "";
-                code.Text = "";
-                dialog.HideError();
-                UpdateState();
-                email.Focus();
+                ChallengeId = "";
+                Code.Text = "";
+                Dialog.HideError();
+                UpdateControls();
+                Email.Focus();
             }
         }
 
         internal void Dialog_Closing(object _, CancelEventArgs args)
         {
-            if (busy)
+            if (Busy)
                 args.Cancel = true;
         }
     }

@@ -86,6 +86,37 @@ public partial class MainWindow : Window
             BuildConfiguration.Current.AnyTLSOnly ? L("ErrorNetworkRestore", FriendlyError(stopFailure)) : FriendlyError(stopFailure));
     }
 
+    /// <summary>
+    /// Modes can change once the first load is done, with no connection request or recovery running
+    /// and no exit, while idle, failed or connected; e.g. not while Connecting.
+    /// </summary>
+    private bool CanChangeHomeMode => initialLoadComplete && !exitRequested && !connectionRequestRunning && !handlingUnexpectedExit &&
+        state.Current is ConnectionState.Idle or ConnectionState.Error or ConnectionState.PermissionRequired or ConnectionState.Connected;
+
+    /// <summary>
+    /// Saves the new settings. While connected only a global/exclude switch goes live, through the
+    /// service with the old mode restored if it fails (RoutingSettingsStore.ApplyModeChangeAsync);
+    /// any other change, e.g. tun to systemProxy, waits for a disconnect and is refused.
+    /// </summary>
+    private async Task ApplyRoutingSettingsAsync(RoutingSettings before, RoutingSettings after)
+    {
+        if (state.Current != ConnectionState.Connected)
+        {
+            try { routingSettings.Save(after); }
+            catch (Exception error) { ShowError(error); }
+        }
+        else if (!RoutingSettingsStore.IsModeOnlyChange(before, after))
+            ShowError(new InvalidOperationException("RoutingModeUnavailable"));
+        else
+            await RunConnectionUiOperationAsync(() => RoutingSettingsStore.ApplyModeChangeAsync(before, after,
+                (previous, mode) => RequireTunnelServiceAsync(service => service.ChangeRoutingModeAsync(previous, mode)),
+                () => RequireTunnelServiceAsync(service => service.ReadRoutingModeAsync(before.Mode)),
+                routingSettings.Save));
+        RenderEntitlement();
+        UpdateTray();
+        RefreshDiagnostics();
+    }
+
     private async void HomeModeChanged(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { Tag: string value } && CanChangeHomeMode)

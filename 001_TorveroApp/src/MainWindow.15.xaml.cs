@@ -6,7 +6,7 @@ using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 
 namespace Torvero.App;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Tray items carry the mode name in Tag. Clicks are ignored unless the home mode can currently

@@ -18,10 +18,10 @@ namespace Torvero.App;
 
 public partial class MainWindow : Window
 {
-    private async Task LoadCheckoutOptionsAsync(bool refreshWallet)
+    private async Task LoadCheckoutOptionsAsync(bool refreshWallet = false)
     {
-        // The captured owner and plan let IsCheckoutCurrent discard results once the session or
-        // selected plan has changed during an await.
+        // The captured revision, owner and plan let IsCheckoutCurrent discard results once a newer
+        // load started or the session or selected plan has changed during an await.
         var revision = ++checkoutRevision;
         var owner = authSession;
         var plan = viewModel.Plans.Selected;
@@ -55,20 +55,26 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    var coupons = await WithAuthenticatedAsync(c => c.ListCouponsAsync());
-                    if (IsCheckoutCurrent(owner, plan))
+                    var coupons = await WithAuthenticatedAsync(session =>
                     {
-                        // Sorted by smallest remaining balance, then earliest expiry, then code,
-                        // so Automatic picks the smallest coupon.
+                        // An account switch abandons the call instead of failing it.
+                        if (!OwnsAccount(owner)) throw new OperationCanceledException();
+                        return controlPlane.CheckoutCouponsAsync(session, plan.Id);
+                    });
+                    if (IsCheckoutCurrent(revision, owner, plan))
+                    {
+                        // Only a coupon that leaves 0 up to below the price to pay applies: on a
+                        // 3000 plan, 2999 passes and 3000 fails. Sorted by smallest payable, then
+                        // earliest expiry, then code, so Automatic picks the largest saving.
                         checkoutCoupons = coupons
-                            .Where(coupon => coupon.remainingFen > 0)
-                            .OrderBy(coupon => coupon.remainingFen)
-                            .ThenBy(coupon => coupon.expiresAt)
-                            .ThenBy(coupon => coupon.code, StringComparer.Ordinal)
+                            .Where(coupon => coupon.PayableFen >= 0 && coupon.PayableFen < plan.PriceFen)
+                            .OrderBy(coupon => coupon.PayableFen)
+                            .ThenBy(coupon => coupon.ExpiresAt)
+                            .ThenBy(coupon => coupon.Code, StringComparer.Ordinal)
                             .ToArray();
                     }
                 }
-                catch (Exception exception) when (IsCheckoutCurrent(owner, plan))
+                catch (Exception exception) when (IsCheckoutCurrent(revision, owner, plan))
                 {
                     // Do not invent "no coupons" when only the optional coupon
                     // list cannot be read.
@@ -76,58 +82,70 @@ public partial class MainWindow : Window
                     DiagnosticLog.Write("checkout.wallet", exception);
                 }
             }
-            if (!IsCheckoutCurrent(owner, plan)) return;
+            if (!IsCheckoutCurrent(revision, owner, plan)) return;
             // Coupons which expired while the dialog was open are dropped
             // before a coupon is chosen for the quote.
             var now = DateTimeOffset.UtcNow;
-            checkoutCoupons = checkoutCoupons.Where(coupon => coupon.expiresAt > now).ToArray();
+            checkoutCoupons = checkoutCoupons.Where(coupon => coupon.ExpiresAt > now).ToArray();
             var selectedCoupon = checkoutPromotion switch
             {
                 CheckoutPromotion.Automatic => checkoutCoupons.FirstOrDefault(),
-                CheckoutPromotion.Wallet => checkoutCoupons.FirstOrDefault(c => c.code == checkoutWalletCode),
+                CheckoutPromotion.Wallet => checkoutCoupons.FirstOrDefault(c => c.Code == checkoutCouponCode),
                 _ => default
             };
-            var code = checkoutPromotion == CheckoutPromotion.Code ? checkoutCouponCode : selectedCoupon.code ?? "";
+            var code = checkoutPromotion == CheckoutPromotion.Code ? checkoutCouponCode : selectedCoupon.Code ?? "";
             // An empty code that is not forced skips the server quote and charges the list price.
             var quote = code.Length == 0 && !forceCheckoutQuote
                 ? (string.Empty, plan.PriceFen, 0L, plan.PriceFen)
-                : await WithAuthenticatedAsync(c => c.QuoteOrderAsync(plan.Id, code));
-            if (!IsCheckoutCurrent(owner, plan)) return;
+                : await WithAuthenticatedAsync(session =>
+                {
+                    if (!OwnsAccount(owner)) throw new OperationCanceledException();
+                    return controlPlane.CheckoutQuoteAsync(session, plan.Id, code);
+                });
+            if (!IsCheckoutCurrent(revision, owner, plan)) return;
             // The chosen coupon expired while the quote was awaited, so the load restarts without
             // refetching the wallet.
-            if (selectedCoupon.code is not null && selectedCoupon.expiresAt <= DateTimeOffset.UtcNow)
+            if (selectedCoupon.Code is not null && selectedCoupon.ExpiresAt <= DateTimeOffset.UtcNow)
             {
                 _ = LoadCheckoutOptionsAsync(false);
                 return;
             }
             checkoutQuote = quote;
             quotedPlanId = plan.Id;
-            if (selectedCoupon.code is not null)
+            if (selectedCoupon.Code is not null)
             {
-                checkoutWalletExpiry = selectedCoupon.expiresAt;
+                checkoutWalletExpiry = selectedCoupon.ExpiresAt;
                 // Clamped to between 1 ms and int.MaxValue ms, so an expiry that has already
                 // passed fires almost at once and a distant one stays in range.
                 checkoutExpiryTimer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(
-                    (selectedCoupon.expiresAt - DateTimeOffset.UtcNow).TotalMilliseconds,
+                    (selectedCoupon.ExpiresAt - DateTimeOffset.UtcNow).TotalMilliseconds,
                     1, int.MaxValue));
                 checkoutExpiryTimer.Start();
             }
         }
         catch (Exception exception)
         {
-            if (IsCheckoutCurrent(owner, plan)) CheckoutStatusText.Text = FriendlyError(exception);
+            if (IsCheckoutCurrent(revision, owner, plan)) CheckoutStatusText.Text = FriendlyError(exception);
         }
         finally
         {
             // Only the current load clears the loading flag, so a stale completion cannot end a
             // newer load's busy state.
-            if (IsCheckoutCurrent(owner, plan))
+            if (IsCheckoutCurrent(revision, owner, plan))
             {
                 loadingCheckoutOptions = false;
                 RenderCheckout();
             }
         }
     }
+
+    /// <summary>
+    /// A checkout result is stale once the checkout revision moved on, the account changed or
+    /// another plan is selected: a load of revision 4 that returns after a code was applied
+    /// (revision 5) is dropped.
+    /// </summary>
+    private bool IsCheckoutCurrent(long revision, AuthSession owner, PlanOffer plan)
+        => revision == checkoutRevision && OwnsAccount(owner) && viewModel.Plans.Selected?.Id == plan.Id;
 
     private async void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
@@ -179,6 +197,8 @@ public partial class MainWindow : Window
         if (BuildConfiguration.Current.AnyTLSOnly) Dispatcher.BeginInvoke(Close);
     }
 
+    private void TelemetryAcknowledge_Click(object sender, RoutedEventArgs e) => CompleteTelemetryOnboarding();
+
     private async void CompleteTelemetryOnboarding()
     {
         var owner = authSession;
@@ -191,7 +211,11 @@ public partial class MainWindow : Window
         TelemetryErrorText.Visibility = Visibility.Collapsed;
         try
         {
-            await WithAuthenticatedAsync(api => api.AcknowledgeTelemetryDisclosureAsync(version));
+            await WithAuthenticatedAsync(async session =>
+            {
+                await controlPlane.AcknowledgeTrafficTelemetryAsync(session, version);
+                return version;
+            });
             // Drop the result if the user, device or disclosure changed during the call.
             if (authSession?.UserId != owner.UserId ||
                 authSession?.DeviceId != owner.DeviceId ||

@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
+using Torvero.App.Views;
 using ZXing;
 using MessageBox = System.Windows.MessageBox;
 using Application = System.Windows.Application;
@@ -41,6 +42,8 @@ public partial class MainWindow
     private readonly Queue<object> stateEvents = new();
     private readonly ViewModels.MainViewModel viewModel = new();
     private readonly System.Windows.Forms.NotifyIcon tray = new();
+    /// <summary>The page a clicked tray balloon opens; null opens nothing.</summary>
+    private string? notificationUrl;
     private IReadOnlyList<NodeView> nodes = [];
     private string selectedNodeId = "auto";
     private string referralCode = "";
@@ -48,13 +51,17 @@ public partial class MainWindow
     private string checkoutCouponCode = "";
     private string checkoutMethod = "alipay";
     private readonly DispatcherTimer checkoutExpiryTimer = new();
-    private IReadOnlyList<(string Code, long AmountFen, DateTimeOffset ExpiresAt)> checkoutCoupons = [];
+    /// <summary>
+    /// The wallet coupons of the selected plan as CheckoutCouponsAsync gives them: Amount is what
+    /// remains to pay with the coupon, so on a 3000 plan an Amount of 2000 saves 1000.
+    /// </summary>
+    private IReadOnlyList<(string Code, long Amount, DateTimeOffset ExpiresAt)> checkoutCoupons = [];
     /// <summary>
     /// At most two latency probes run at once.
     /// </summary>
     private readonly SemaphoreSlim latencyProbeGate = new(2, 2);
     private readonly Dictionary<string, Task<long?>> latencyProbeTasks = [];
-    private readonly Dictionary<string, (string Uuid, string Password, long Port, BootstrapProfile Bootstrap)> preparedLatencyBootstraps = [];
+    private readonly Dictionary<string, (string Key, string Token, long PreparedAt, BootstrapProfile Bootstrap)> preparedLatencyBootstraps = [];
     private CancellationTokenSource latencyProbeCancellation = new();
     private readonly SemaphoreSlim sessionRefreshGate = new(1, 1);
     private readonly Services.SystemProxyController systemProxy = new();
@@ -99,7 +106,7 @@ public partial class MainWindow
         checkoutExpiryTimer.Tick += async (_, _) =>
         {
             checkoutExpiryTimer.Stop();
-            if (MainNavigation.SelectedItem == PlansTab) await LoadCheckoutOptionsAsync(force: true);
+            if (MainNavigation.SelectedItem == PlansTab) await LoadCheckoutOptionsAsync(refreshWallet: true);
         };
         MainNavigation.SelectionChanged += async (_, args) =>
         {
@@ -119,8 +126,8 @@ public partial class MainWindow
                     _ = SetSupportVisibilityAsync(false);
                     if (MainNavigation.SelectedItem == PlansTab)
                     {
-                        _ = RefreshPaymentAsync(showCurrent: false);
-                        _ = LoadCheckoutOptionsAsync(force: true);
+                        _ = RefreshPaymentAsync();
+                        _ = LoadCheckoutOptionsAsync(refreshWallet: true);
                     }
                 }
             }
@@ -174,15 +181,15 @@ public partial class MainWindow
         ConnectionGlobe.Data = globe;
         if (!BuildConfiguration.Current.AnyTLSOnly && Environment.GetCommandLineArgs().Contains("--telemetry-preview", StringComparer.OrdinalIgnoreCase))
             this.TelemetryPanel.Visibility = Visibility.Visible;
-        updateCheckTimer.Tick += async (_, _) => await CheckUpdatesAsync(silent: true);
+        updateCheckTimer.Tick += async (_, _) => await CheckUpdatesAsync(quiet: true);
         Activated += async (_, _) => await SetSupportVisibilityAsync(MainNavigation.SelectedItem == OnlineSupportTab);
         Deactivated += async (_, _) => await SetSupportVisibilityAsync(false);
-        timer.Tick += async (_, _) => await UpdateDurationAsync();
+        timer.Tick += async (_, _) => await MonitorConnection();
         homeAnnouncementTimer.Tick += async (_, _) => await RefreshHomeAnnouncementAsync();
         sessionTimer.Tick += async (_, _) =>
         {
             await RefreshSessionIfNeededAsync();
-            if (initialLoadComplete) RefreshNodeLatenciesAsync(forceActive: false);
+            if (initialLoadComplete) RefreshNodeLatenciesAsync();
         };
         Loaded += MainWindow_Loaded;
         SizeChanged += (_, _) => ApplyResponsiveLayout();
@@ -200,7 +207,7 @@ public partial class MainWindow
         ApplyResponsiveLayout();
         if (BuildConfiguration.Current.AnyTLSOnly)
         {
-            _ = CheckUpdatesAsync(silent: true);
+            _ = CheckUpdatesAsync(quiet: true);
             updateCheckTimer.Start();
         }
         sessionTimer.Start();
@@ -279,7 +286,7 @@ public partial class MainWindow
             // action meanwhile, AuthRequired must not clear that newer session, and a cancellation
             // it caused is ignored.
             var accountLoadIntent = Volatile.Read(in connectionIntentGeneration);
-            try { await LoadAccountAsync(initializeGlobalConnection: !BuildConfiguration.Current.AnyTLSOnly); }
+            try { await LoadAccountAsync(includeDetails: !BuildConfiguration.Current.AnyTLSOnly); }
             catch (InvalidOperationException ex) when (ex.Message == "AuthRequired")
             {
                 if (accountLoadIntent == Volatile.Read(in connectionIntentGeneration)) { sessions.Clear(); ResetAccountUI(); }
@@ -368,9 +375,83 @@ public partial class MainWindow
         if (!couponReminderRunning) couponReminderOwner = null;
     }
 
+    /// <summary>
+    /// Runs what waits for an active window: the update prompt kept in updateForPrompt, the welcome
+    /// registration and the coupon reminder. It also reloads the account once nextActivationRefreshAt
+    /// has passed (each load moves it 30 seconds on), so returning after a while shows current data.
+    /// </summary>
+    private async void MainWindow_Activated(object? sender, EventArgs e)
+    {
+        if (!initialLoadComplete || exitRequested) return;
+        await PromptForUpdateAsync();
+        TryShowWelcomeRegistration();
+        _ = RefreshHomeCouponReminderAsync();
+        if (!BuildConfiguration.Current.AnyTLSOnly || authSession is not { } owner || accountDetailsLoading
+            || connectionRequestRunning || DateTimeOffset.UtcNow < nextActivationRefreshAt) return;
+        nextActivationRefreshAt = DateTimeOffset.UtcNow.AddSeconds(30);
+        try { await LoadAccountAsync(false); }
+        catch (InvalidOperationException ex) when (ex.Message == "AuthRequired" && OwnsAccount(owner)) { sessions.Clear(); ResetAccountUI(); }
+        catch (Exception ex)
+        {
+            DiagnosticLog.Write("account.activation-refresh", ex);
+            if (OwnsAccount(owner)) ShowError(ex, true);
+        }
+    }
+
+    /// <summary>
+    /// Shows on the home tab the first announcement live now (Active not false, StartsAt passed,
+    /// EndsAt not reached). The list comes from ClientStatusAsync at most every 5 minutes
+    /// (nextAnnouncementFetch; 1 minute after a failure), and homeAnnouncementTimer comes back at
+    /// the next fetch or when the shown one ends, whichever is first.
+    /// </summary>
+    private async Task RefreshHomeAnnouncementAsync()
+    {
+        if (announcementLoading || exitRequested || authSession is not { } owner) return;
+        if (DateTimeOffset.UtcNow >= nextAnnouncementFetch)
+        {
+            announcementLoading = true;
+            try
+            {
+                var status = await WithAuthenticatedAsync(session => controlPlane.ClientStatusAsync(session));
+                if (!OwnsAccount(owner)) return;
+                homeAnnouncements = status.Announcements;
+                nextAnnouncementFetch = DateTimeOffset.UtcNow.AddMinutes(5);
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog.Write("account.announcements", ex);
+                if (!OwnsAccount(owner)) return;
+                nextAnnouncementFetch = DateTimeOffset.UtcNow.AddMinutes(1);
+            }
+            finally { announcementLoading = false; }
+        }
+        var now = DateTimeOffset.UtcNow;
+        var shown = homeAnnouncements.FirstOrDefault(item => item.Active != false
+            && (item.StartsAt is null || item.StartsAt <= now) && (item.EndsAt is null || item.EndsAt > now));
+        if (shown is null)
+        {
+            HomeAnnouncement.Visibility = Visibility.Collapsed;
+            HomeAnnouncementSummary.Text = HomeAnnouncementBody.Text = "";
+        }
+        else if (shown != displayedHomeAnnouncement)
+        {
+            // A new announcement starts folded and fades in.
+            HomeAnnouncementSummary.Text = shown.Title;
+            HomeAnnouncementBody.Text = shown.Body;
+            HomeAnnouncement.IsExpanded = false;
+            HomeAnnouncement.Visibility = Visibility.Visible;
+            announcementAnimation = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)).CreateClock();
+            HomeAnnouncement.ApplyAnimationClock(OpacityProperty, announcementAnimation);
+        }
+        displayedHomeAnnouncement = shown;
+        var due = shown?.EndsAt is { } ends && ends < nextAnnouncementFetch ? ends : nextAnnouncementFetch;
+        homeAnnouncementTimer.Interval = due - now > TimeSpan.FromSeconds(1) ? due - now : TimeSpan.FromSeconds(1);
+        homeAnnouncementTimer.Start();
+    }
+
     private async Task RefreshHomeCouponReminderAsync()
     {
-        if (!BuildConfiguration.Current.AnyTLSOnly || couponReminderRunning || authSession is not { } owner || !IsCurrentSession(owner)) return;
+        if (!BuildConfiguration.Current.AnyTLSOnly || couponReminderRunning || authSession is not { } owner || !OwnsAccount(owner)) return;
         var key = (owner.UserId, owner.DeviceId);
         // The reminder runs at most once per user and device until the key is cleared.
         if (couponReminderOwner == key) return;
@@ -378,10 +459,10 @@ public partial class MainWindow
         couponReminderRunning = true;
         try
         {
-            var account = await WithAuthenticatedAsync(session => controlPlane.AccountAsync(session));
+            var account = await WithAuthenticatedAsync(session => controlPlane.UsageAsync(session, includeDetails: false));
             // Session and intent are re-checked after every await, so a sign-out or account switch
             // during the request drops the result.
-            if (!IsCurrentSession(owner) || intent != Volatile.Read(in connectionIntentGeneration)) return;
+            if (!OwnsAccount(owner) || intent != Volatile.Read(in connectionIntentGeneration)) return;
             if (!WalletCoupon.ShouldRemind(account.Entitlement, account.Subscription, DateTimeOffset.UtcNow))
             {
                 // The "no reminder needed" result is remembered, so the account is not queried
@@ -389,8 +470,8 @@ public partial class MainWindow
                 couponReminderOwner = key;
                 return;
             }
-            var coupons = await WithAuthenticatedAsync(session => controlPlane.CouponsAsync(session));
-            if (!IsCurrentSession(owner) || intent != Volatile.Read(in connectionIntentGeneration)) return;
+            var coupons = await WithAuthenticatedAsync(session => controlPlane.WalletCouponsAsync(session));
+            if (!OwnsAccount(owner) || intent != Volatile.Read(in connectionIntentGeneration)) return;
             // The key is recorded before the dialog opens, so a declined offer is not shown again.
             couponReminderOwner = key;
             var candidate = WalletCoupon.PickReminder(coupons, viewModel.Plans.Items, DateTimeOffset.UtcNow);

@@ -154,6 +154,69 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Runs on the 30-second timer: tokens expiring within a minute are refreshed, and while
+    /// connected the heartbeat confirms the entitlement, so a refused one blocks the tunnel. An
+    /// expired session signs out after the tunnel stops; other failures are only logged and the
+    /// next tick tries again.
+    /// </summary>
+    private async Task RefreshSessionIfNeededAsync()
+    {
+        if (sessionRefreshRunning || exitRequested || authSession is not { } session)
+        {
+            return;
+        }
+
+        sessionRefreshRunning = true;
+        var intent = Volatile.Read(ref connectionIntentGeneration);
+        try
+        {
+            if (session.AccessExpiresAt <= DateTimeOffset.UtcNow.AddSeconds(60))
+            {
+                await RefreshAuthenticationAsync(session);
+            }
+
+            if (!BuildConfiguration.Current.AnyTLSOnly || state.Current != ConnectionState.Connected || connectionRequestRunning)
+            {
+                return;
+            }
+
+            var verified = await HeartbeatWithTransientRetryAsync(intent);
+            if (intent != Volatile.Read(ref connectionIntentGeneration) || state.Current != ConnectionState.Connected)
+            {
+                return;
+            }
+
+            entitlement = verified;
+            RenderEntitlement();
+        }
+        catch (Exception error) when (intent == Volatile.Read(ref connectionIntentGeneration)
+            && (error is ConnectionEntitlementDeniedException || ConnectionStateMachine.EndsAccess(error.Message)))
+        {
+            await BlockConnectedTunnelAsync(error.Message);
+        }
+        catch (InvalidOperationException error) when (error.Message == "AuthRequired" && intent == Volatile.Read(ref connectionIntentGeneration))
+        {
+            DiagnosticLog.Write("account.session-refresh", error);
+            if (ConnectionStateMachine.RequiresDisconnect(state.Current))
+            {
+                await DisconnectAsync();
+            }
+            sessions.Clear();
+            ResetAccountUI();
+        }
+        catch (Exception error)
+        {
+            DiagnosticLog.Write("account.session-refresh", error);
+        }
+        finally
+        {
+            sessionRefreshRunning = false;
+        }
+    }
+
+    private readonly TunnelAdapter adapter = new();
+
     private async Task VerifyTunnelConnectivityAsync(int? proxyPort = null, bool startup = false, CancellationToken cancellationToken = default)
     {
         var preferred = proxyPort is null ? preferredTunnelVerification : preferredProxyVerification;
@@ -262,10 +325,13 @@ public partial class MainWindow : Window
             var verified = await this.WithAuthenticatedAsync(session =>
                 BuildConfiguration.Current.AnyTLSOnly
                     ? controlPlane.HeartbeatAsync(session)
-                    : controlPlane.RuntimeHeartbeatAsync(session));
-            // The heartbeat is validated against the known entitlement before its result is
-            // returned.
-            controlPlane.ValidateConnectionEffect(entitlement, verified);
+                    : controlPlane.EntitlementAsync(session));
+            // The heartbeat is validated before its result is returned: a refusal throws with the
+            // server's reason.
+            if (!verified.Allowed)
+            {
+                throw new ConnectionEntitlementDeniedException(verified.Reason, true);
+            }
             return verified;
         }
     }

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 subscription = summary.Subscription;
                 ApplyPlanPeriod(selectedPeriod);
                 if (BuildConfiguration.Current.AnyTLSOnly && !entitlement.Allowed && ConnectionStateMachine.RequiresDisconnect(state.Current)) await BlockConnectedTunnelAsync(string.IsNullOrWhiteSpace(entitlement.Reason) ? "SubscriptionRequired" : entitlement.Reason);
-                if (!BuildConfiguration.Current.AnyTLSOnly) RenderUsageDetails(summary.DailyUsage, summary.DeviceUsage);
+                if (!BuildConfiguration.Current.AnyTLSOnly) RenderUsageDetails(summary.Days, summary.Devices);
                 remoteDataState = RemoteDataState.Fresh;
                 if (accountRefreshMessageKey == "AccountRefreshUnavailable") ShowMessage("");
                 AccountLoadingPanel.Visibility = Visibility.Collapsed;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             entitlement = usage.Entitlement;
             subscription = usage.Subscription;
             ApplyPlanPeriod(selectedPeriod);
-            RenderUsageDetails(usage.DailyUsage, usage.DeviceUsage);
+            RenderUsageDetails(usage.Days, usage.Devices);
         }
         if (devicesTask.IsCompletedSuccessfully) viewModel.Account.ReplaceDevices(await devicesTask);
         if (ordersTask.IsCompletedSuccessfully) viewModel.Account.ReplaceOrders(await ordersTask);
@@ -210,6 +210,36 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Takes pendingReferralCode (an invite link). Signed in, it is bound to the account with
+    /// BindReferralAsync and the answer rendered; a refused code shows ErrorInvalidReferral. Signed
+    /// out, it stays pending for registration: the sign-in panel opens on the automatic form, where
+    /// SetAuthFlow prefills AutomaticReferralBox with it and CreateDeviceAccountAsync sends it.
+    /// </summary>
+    private async Task ProcessPendingReferralAsync()
+    {
+        if (pendingReferralCode is not { } code || exitRequested) return;
+        if (authSession is not { } owner)
+        {
+            // The welcome registration, and a registration already running, send the pending code
+            // themselves.
+            if (authenticationRunning || WelcomeRegistrationPanel.Visibility == Visibility.Visible) return;
+            if (LoginPanel.Visibility != Visibility.Visible) RequireLogin();
+            SetAuthFlow(AuthFlow.Automatic);
+            return;
+        }
+        // Cleared before the request, so a second activation cannot bind the same code twice.
+        pendingReferralCode = null;
+        try
+        {
+            var details = await WithAuthenticatedAsync(session => controlPlane.BindReferralAsync(session, code));
+            if (!OwnsAccount(owner)) return;
+            RenderReferral(details, owner);
+            ShowMessage(L("OperationCompleted"), false);
+        }
+        catch (Exception ex) { if (OwnsAccount(owner)) ShowError(ex); }
+    }
+
+    /// <summary>
     /// The loading flags are always reset. A failure is logged and marks the catalog failed, then
     /// rethrown to the caller.
     /// </summary>
@@ -255,7 +285,7 @@ public partial class MainWindow : Window
             // A prepared bootstrap is dropped once the node becomes unavailable or its signature
             // no longer matches.
             if (preparedLatencyBootstraps.TryGetValue(node.Id, out var preparation)
-                && (!node.Available || LatencyKey(node) != preparation.Signature))
+                && (!node.Available || LatencyKey(node) != preparation.Key))
                 preparedLatencyBootstraps.Remove(node.Id);
         }
 
@@ -290,7 +320,7 @@ public partial class MainWindow : Window
         if (!force && DateTimeOffset.UtcNow < nextLatencyRefreshAt) return;
         nextLatencyRefreshAt = DateTimeOffset.UtcNow.AddSeconds(30);
         long batch = ++latencyBatchGeneration;
-        nodeLatencyRefresh = RunNodeLatencyBatchAsync(batch);
+        nodeLatencyRefresh = RefreshLatestNodeLatenciesAsync();
         await nodeLatencyRefresh;
     }
 

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         var attempt = reconnectAttempt;
         if (!manualFastPath)
         {
-            await LoadNodesAsync(showErrors: true);
+            await LoadNodesAsync();
             // Loading the catalog awaited, so a newer connection intent or a different signed-in
             // user or device supersedes this one.
             if (intent != Volatile.Read(ref connectionIntentGeneration) ||
@@ -226,8 +226,30 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowError(ex, showAs401: false);
+            ShowError(ex);
         }
+    }
+
+    /// <summary>
+    /// The picker opens through NodePickerToggle (bound to IsOpen); closing it clears the search,
+    /// so the next opening lists every node again, and gives focus back to the toggle.
+    /// </summary>
+    private void CloseNodePicker()
+    {
+        NodePickerPopup.IsOpen = false;
+        viewModel.Nodes.SearchQuery = "";
+        NodePickerToggle.Focus();
+    }
+
+    /// <summary>
+    /// Without a running tunnel a choice is only saved and shown; the next connect uses it, e.g.
+    /// "auto" lets automatic selection pick again.
+    /// </summary>
+    private void ChangeNodeWhileDisconnected(string nodeId)
+    {
+        routingSettings.Save(routingSettings.Read() with { SelectedNodeId = nodeId });
+        selectedNodeId = nodeId;
+        RenderSelectedNode();
     }
 
     private bool CanSelectNode => initialLoadComplete && !exitRequested &&
@@ -259,10 +281,12 @@ public partial class MainWindow : Window
         {
             await RunConnectionUiOperationAsync(async () =>
             {
-                var generation = BeginConnectionIntent();
-                var stopping = viewModel.Home with { IsProcessing = true, RequestedConnected = false };
-                ApplyViewModel(stopping);
-                await StopActiveConnectionAsync();
+                viewModel.Home.CanConnect = false;
+                // DisconnectAsync begins the new intent before its first await, so the generation
+                // read right after the call is this switch's own.
+                var stopping = DisconnectAsync();
+                var generation = Volatile.Read(ref connectionIntentGeneration);
+                await stopping;
                 // A newer connection intent began during the stop; this switch yields to it.
                 if (generation != Volatile.Read(ref connectionIntentGeneration))
                 {
@@ -271,7 +295,8 @@ public partial class MainWindow : Window
 
                 if (authSession?.UserId != owner?.UserId || authSession?.DeviceId != owner?.DeviceId)
                 {
-                    ClearAfterAuthenticationFailure();
+                    sessions.Clear();
+                    ResetAccountUI();
                     return;
                 }
 
@@ -280,21 +305,15 @@ public partial class MainWindow : Window
                 // start fresh.
                 lastConnectedNodeId = "";
                 reconnectAttempt = 0;
-                state.Disconnect();
                 RenderSelectedNode();
-                ApplyViewModel(viewModel.Home with
-                {
-                    IsConnected = false,
-                    IsProcessing = false,
-                    RequestedConnected = false,
-                    Message = L("Ready")
-                });
+                viewModel.Home.IsConnected = false;
+                viewModel.Home.ConnectionHint = L("Ready");
                 // Reconnects only while the window is shown and not minimized; otherwise the new
                 // node is left selected and disconnected.
                 if (owner is not null && state.Current == ConnectionState.Disconnected && IsVisible &&
                     WindowState != WindowState.Minimized && !exitRequested)
                 {
-                    await StartConnectionAsync(generation);
+                    await ConnectAsync(generation);
                 }
             });
         }
@@ -449,7 +468,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            ShowError(exception, showAs401: false);
+            ShowError(exception);
         }
         finally
         {
@@ -514,7 +533,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            ShowError(exception, showAs401: false);
+            ShowError(exception);
         }
         finally
         {

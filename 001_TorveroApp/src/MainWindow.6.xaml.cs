@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using System.Text.Json.Serialization;
 using Torvero.App.Models;
 using Torvero.App.Services;
+using Torvero.App.Views;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
@@ -166,7 +167,7 @@ public partial class MainWindow
         if (authSession?.UserId != owner.UserId || authSession?.DeviceId != owner.DeviceId)
             return;
         // With a stored or just-typed password, the field and the Generate button stay hidden and
-        // the card renders on load. Otherwise the user types one and presses Generate.
+        // the card is issued on load. Otherwise the user types one and presses Generate.
         var password = knownPassword ?? sessions.GeneratedPassword(owner.UserId);
         var dialog = new BrandDialog(this, L("AccountCardTitle"), L("AccountCardPrivate"),
             L("AccountCardSave"), L("Cancel"), false, 460);
@@ -179,18 +180,13 @@ public partial class MainWindow
         dialog.BodyPanel.Children.Add(generate);
         dialog.BodyPanel.Children.Add(image);
         dialog.ConfirmButton.IsEnabled = false;
-        void Render()
-        {
-            // Each render is stamped with the current Unix time in seconds, so pressing Generate
-            // again produces a new image.
-            image.Source = AccountCardImage.Render(owner, password ?? field.Password,
-                DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            // Confirm stays disabled until a render produces an image.
-            dialog.ConfirmButton.IsEnabled = image.Source is not null;
-        }
-        generate.Click += (_, _) => Render();
-        if (password is not null) dialog.Loaded += (_, _) => Render();
-        dialog.ConfirmValidator = () => AccountCardImage.CanRender(password ?? field.Password);
+        // The password proves the user: the server issues the card's code for it
+        // (IssueAccountQrAsync), and Confirm saves the shown card as a PNG through the picker.
+        var card = new dd { arr = this, dialog = dialog, field = field, generate = generate, image = image, owner = owner,
+            arv = bitmap => _ = SaveAccountCardImageAsync(dialog, owner, bitmap) };
+        generate.Click += async (_, _) => await card.GenerateCardAsync(field.Password);
+        if (password is not null) dialog.Loaded += async (_, _) => await card.GenerateCardAsync(password);
+        dialog.ConfirmValidator = card.Confirm;
         // The image and any typed password are cleared even if the dialog throws.
         try { dialog.ShowDialog(); }
         finally { image.Source = null; field.Clear(); }

@@ -44,12 +44,13 @@ public partial class MainWindow : Window
         RenderEntitlement();
         try
         {
-            // The idempotency key is a SHA-256 hash of user, device, plan and quote code.
-            // Repeating a purchase with the same four values sends the same key. The NUL separator
-            // keeps fields from running together, so "ab","c" and "a","bc" hash differently.
-            var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            // The checkout fingerprint is a SHA-256 hash of user, device, plan and quote code, and
+            // BeginCheckout issues the attempt's idempotency key for it, so repeating a purchase
+            // with the same four values sends the same key. The NUL separator keeps fields from
+            // running together, so "ab","c" and "a","bc" hash differently.
+            var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
                 System.Text.Encoding.UTF8.GetBytes(string.Join("\0", owner.UserId, owner.DeviceId, selected.Id, code))));
-            var attempt = sessions.BeginCheckout(owner, key);
+            var attempt = sessions.BeginCheckout(owner, fingerprint);
             string? pendingId;
             // A saved attempt that already carries an order id is followed up instead of creating
             // a second order.
@@ -59,7 +60,9 @@ public partial class MainWindow : Window
                 if (OwnsAccount(owner)) await UpdatePaymentAsync(owner, pending);
                 return;
             }
-            var order = await WithAuthenticatedAsync(session => controlPlane.PurchasePlanAsync(session, selected.Id, key));
+            // The order carries the quoted coupon code ("" for none) and the attempt's key.
+            var order = await WithAuthenticatedAsync(session =>
+                controlPlane.CreateCheckoutOrderAsync(session, selected.Id, code, attempt.IdempotencyKey));
             if (!OwnsAccount(owner)) return;
             // A different plan, or a pending price other than the quoted amount, is rejected. The
             // saved attempt is dropped, and the catch below reloads the quote with
@@ -279,7 +282,7 @@ public partial class MainWindow : Window
         RenderPayment();
         try
         {
-            var (entitlement, subscription, _, _, _) = await WithAuthenticatedAsync(session => controlPlane.UsageAsync(session, refreshCredential: false));
+            var (entitlement, subscription, _, _, _) = await WithAuthenticatedAsync(session => controlPlane.UsageAsync(session, includeDetails: false));
             if (!OwnsAccount(owner)) return;
             this.entitlement = entitlement;
             this.subscription = subscription;
@@ -396,9 +399,10 @@ public partial class MainWindow : Window
         viewModel.Plans.Selected = next;
         RenderEntitlement();
         RenderPayment();
-        // The quote is reloaded only for a real change while the Plans tab is showing.
+        // The quote is reloaded only for a real change while the Plans tab is showing. Wallet
+        // coupons are priced per plan, so the new plan's coupons are read again.
         if (!Equals(previous, next) && MainNavigation.SelectedItem == PlansTab)
-            _ = LoadCheckoutOptionsAsync();
+            _ = LoadCheckoutOptionsAsync(refreshWallet: true);
     }
 
     private void CheckoutWallet_Click(object sender, RoutedEventArgs e)

@@ -5,9 +5,9 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
-using CoreBootstrap = Torvero.App.Services.Bootstrap;
 using Torvero.App.Models;
 using Torvero.App.Services;
+using Torvero.App.Views;
 using Torvero.App.ViewModels;
 using CoreBuild = Torvero.App.Services.BuildConfiguration;
 using WindowsClipboard = System.Windows.Clipboard;
@@ -99,18 +99,24 @@ public partial class MainWindow
             loadingCheckoutOptions = false; CheckoutStatusText.Text = ""; RenderCheckout(); return;
         }
         // Only the latest request may write the result or clear the loading flag. Older ones check
-        // this revision and return quietly.
+        // this revision and return quietly. A result is written only while the same account, the
+        // same plan and the open code popup are still there.
         var revision = ++checkoutDraftRevision; loadingCheckoutDraft = true;
+        bool IsCurrent() => revision == checkoutDraftRevision && OwnsAccount(owner)
+            && viewModel.Plans.Selected?.Id == plan.Id && CheckoutCodePopup.IsOpen;
         CheckoutDraftStatus.Text = L("CheckoutValidating"); RenderCheckoutDraft();
         try
         {
-            var draft = await WithAuthenticatedAsync(current => controlPlane.DraftOrderAsync(
-                current, plan.Id, draftPaymentMethods!, selectedPeriod, code));
-            if (revision != checkoutDraftRevision) return;
+            var draft = await WithAuthenticatedAsync(session =>
+            {
+                if (!OwnsAccount(owner)) throw new OperationCanceledException();
+                return controlPlane.CheckoutQuoteAsync(session, plan.Id, code);
+            });
+            if (!IsCurrent()) return;
             // Discount is in fen, so 1500 shows as 15.00.
-            checkoutDraft = draft; CheckoutDraftStatus.Text = L("CheckoutDraftSavings", draft.Discount / 100m);
+            checkoutDraft = draft; CheckoutDraftStatus.Text = L("CheckoutDraftSavings", draft.DiscountFen / 100m);
         }
-        catch (Exception ex) { if (revision == checkoutDraftRevision) CheckoutDraftStatus.Text = FriendlyError(ex); }
+        catch (Exception ex) { if (IsCurrent()) CheckoutDraftStatus.Text = FriendlyError(ex); }
         finally { if (revision == checkoutDraftRevision) { loadingCheckoutDraft = false; RenderCheckoutDraft(); } }
     }
 
@@ -141,7 +147,7 @@ public partial class MainWindow
         { checkoutMethod = (string)element.Tag; RenderCheckout(); }
     }
 
-    async void CheckoutRetry_Click(object sender, RoutedEventArgs e) => await LoadCheckoutOptionsAsync(force: true);
+    async void CheckoutRetry_Click(object sender, RoutedEventArgs e) => await LoadCheckoutOptionsAsync(refreshWallet: true);
 
 
     void RenderCheckout()
@@ -311,6 +317,25 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Replays the first start, signed out only: a click puts the automatic account aside
+    /// (SessionStore.ResetFirstUseForTesting), so the automatic start and the welcome registration
+    /// are offered again; the next click, with that backup present, puts it back.
+    /// </summary>
+    void FirstUseDiagnostics_Click(object sender, RoutedEventArgs e)
+    {
+        if (authenticationRunning) return;
+        try
+        {
+            try { sessions.ResetFirstUseForTesting(false); }
+            catch (InvalidOperationException ex) when (ex.Message == "FirstUseTestBackupExists") { sessions.ResetFirstUseForTesting(true); }
+            welcomeRegistrationReady = true;
+            if (LoginPanel.Visibility == Visibility.Visible) SetAuthFlow(currentAuthFlow);
+            ShowMessage(L("OperationCompleted"), false);
+        }
+        catch (Exception ex) { ShowError(ex); }
+    }
+
     async void Logout_Click(object sender, RoutedEventArgs e)
     {
         // Automatic registration is turned off first so that it cannot start again while the
@@ -395,7 +420,7 @@ public partial class MainWindow
         LoginPanel.Visibility = Visibility.Collapsed; MainNavigation.IsEnabled = true;
         RenderUsageDetails([], []); AccountLoadingPanel.Visibility = Visibility.Collapsed;
         EmailBox.IsEnabled = true; EmailBox.Text = "";
-        SetAuthFlow(AuthFlow.Login, focus: true);
+        SetAuthFlow(AuthFlow.Login);
         ShowAccountOverview(); RenderEntitlement();
     }
 
@@ -406,7 +431,7 @@ public partial class MainWindow
         // Navigation stays disabled until the login panel closes. The pending action is kept for
         // after sign-in.
         pendingLoginAction = action; LoginPanel.Visibility = Visibility.Visible; MainNavigation.IsEnabled = false;
-        SetAuthFlow(CoreBuild.Current.AnyTLSOnly ? AuthFlow.OneClick : AuthFlow.Login, focus: true);
+        SetAuthFlow(CoreBuild.Current.AnyTLSOnly ? AuthFlow.Automatic : AuthFlow.Login);
         if (!CoreBuild.Current.AnyTLSOnly) ShowMessage(L("LoginToContinue"));
     }
     void OpenLogin_Click(object sender, RoutedEventArgs e) => RequireLogin();
@@ -419,9 +444,9 @@ public partial class MainWindow
     }
     void AuthBack_Click(object sender, RoutedEventArgs e)
     {
-        // The Login and Qr flows go back to OneClick. Every other flow goes back to Login.
+        // The Login and Qr flows go back to the landing (automatic) form. Every other flow goes back to Login.
         if (!authenticationRunning) SetAuthFlow(
             currentAuthFlow == AuthFlow.Login || currentAuthFlow == AuthFlow.Qr
-                ? AuthFlow.OneClick : AuthFlow.Login, focus: true);
+                ? AuthFlow.Automatic : AuthFlow.Login);
     }
 }

@@ -63,6 +63,34 @@ public partial class MainWindow : Window
         SupportWebHost.Content = null;
     }
 
+    /// <summary>
+    /// A support callback still counts while its lifetime token is live and the account is the one
+    /// it opened for; a chat opened signed out stays current only while nobody is signed in.
+    /// </summary>
+    private bool IsSupportStillCurrent(CancellationToken token, AuthSession? owner)
+        => !token.IsCancellationRequested && (owner is not null ? OwnsAccount(owner) : authSession is null);
+
+    /// <summary>
+    /// The chat is closed before the retry UI shows, so no half-open session stays behind the
+    /// status, e.g. a timed-out start leaves "SupportUnavailable" with the retry button.
+    /// </summary>
+    private void FailSupport()
+    {
+        CloseSupport();
+        SupportStatus.Visibility = SupportRetryButton.Visibility = Visibility.Visible;
+        SupportOfflineBanner.Visibility = Visibility.Collapsed;
+        SupportStatusText.Text = L("SupportUnavailable");
+    }
+
+    /// <summary>
+    /// Only whether anything is unread is kept, not the count: the tab header gets its dot.
+    /// </summary>
+    private void SupportUnreadChanged(bool unread)
+    {
+        supportUnread = unread;
+        RenderSupportBadge();
+    }
+
     private void RenderSupportBadge()
     {
         // The unread header is a literal string built now, while the resource reference keeps the
@@ -117,11 +145,12 @@ public partial class MainWindow : Window
             // old view can't change the badge, banner or host.
             await DesktopWebView.OpenSupportAsync(
                 view, session.Item1, session.Item2, session.Item3, owner is null,
-                () => IsVisible,
-                value => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) SupportUnreadChanged(value); }),
-                _ => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) SupportOfflineBanner.Visibility = Visibility.Visible; }),
-                () => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner) && SupportWebHost.Content is IDisposable disposable) disposable.Dispose(); }),
-                () => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) { SupportUnreadChanged(false); ShowOnlineSupport(); } }), token, startup.Token);
+                () => MainNavigation.SelectedItem == OnlineSupportTab && IsActive,
+                offline => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) SupportOfflineBanner.Visibility = offline ? Visibility.Visible : Visibility.Collapsed; }),
+                unread => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) SupportUnreadChanged(unread > 0); }),
+                // Closing and failing are queued, so they run after the page's message is handled.
+                () => Dispatcher.BeginInvoke(new Action(() => { if (IsSupportStillCurrent(token, owner) && MainNavigation.SelectedItem == OnlineSupportTab) { MainNavigation.SelectedItem = AccountTab; ShowAccountOverview(); } })),
+                () => Dispatcher.BeginInvoke(new Action(() => { if (IsSupportStillCurrent(token, owner)) FailSupport(); })), token, startup.Token);
             if (!IsSupportStillCurrent(token, owner)) return;
             supportReady = true;
             SupportStatus.Visibility = Visibility.Collapsed;

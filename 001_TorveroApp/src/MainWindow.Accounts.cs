@@ -3,7 +3,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Torvero.App.Models;
 using Torvero.App.Services;
@@ -12,6 +14,21 @@ namespace Torvero.App;
 
 public partial class MainWindow
 {
+/// <summary>
+/// Draws a two-segment switch: the indicator slides under the segment whose Tag is the mode and
+/// hides when neither is, e.g. routing mode "direct"; both segments follow editable.
+/// </summary>
+private static void RenderHomeMode(FrameworkElement indicator, ButtonBase primary, ButtonBase alternate, string mode, bool editable)
+{
+    var primarySelected = Equals(primary.Tag, mode);
+    var alternateSelected = Equals(alternate.Tag, mode);
+    indicator.Visibility = primarySelected || alternateSelected ? Visibility.Visible : Visibility.Hidden;
+    indicator.HorizontalAlignment = alternateSelected ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+    AutomationProperties.SetItemStatus(primary, primarySelected ? "Selected" : "");
+    AutomationProperties.SetItemStatus(alternate, alternateSelected ? "Selected" : "");
+    primary.IsEnabled = alternate.IsEnabled = editable;
+}
+
 /// <summary>
 /// Rebuilds every plan, usage and expiry control from the current account fields. It returns early
 /// when there is no entitlement, so the quota and restriction code below runs only with an

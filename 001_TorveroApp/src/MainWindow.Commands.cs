@@ -1,4 +1,3 @@
-using Torvero.App.ControlPlane;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.ViewModels;

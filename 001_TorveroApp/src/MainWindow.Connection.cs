@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -74,6 +75,292 @@ private void ApplyStateLabels(ConnectionState next)
         ConnectionState.Disconnecting => "DisconnectingAction",
         _ => "Connect"
     });
+}
+
+/// <summary>
+/// The Connect button connects while idle and disconnects while the tunnel is connecting,
+/// connected, reconnecting or blocked, e.g. a click during Connecting cancels that attempt.
+/// </summary>
+private async void Connect_Click(object sender, RoutedEventArgs e)
+{
+    try
+    {
+        if (ConnectionStateMachine.RequiresDisconnect(state.Current)) await DisconnectAsync();
+        else await BeginConnectAsync(userInitiated: true);
+    }
+    catch (Exception error) { ShowError(error); }
+}
+
+/// <summary>
+/// Signed out, a user's connect opens sign-in and resumes after it; an automatic one just stops.
+/// An unacknowledged telemetry disclosure stops here too, its panel stays open and its
+/// acknowledgement calls back in.
+/// </summary>
+private async Task BeginConnectAsync(bool userInitiated)
+{
+    if (exitRequested || connectionRequestRunning || ConnectionStateMachine.RequiresDisconnect(state.Current)) return;
+    if (authSession is null)
+    {
+        if (userInitiated) RequireLogin(PendingLoginAction.Connect);
+        return;
+    }
+    try
+    {
+        if (!await EnsureTrafficTelemetryAcknowledgedAsync()) return;
+    }
+    catch (Exception error)
+    {
+        ShowError(error);
+        return;
+    }
+    var generation = BeginConnectionIntent();
+    await RunConnectionUiOperationAsync(() => ConnectAsync(generation, true, false));
+}
+
+/// <summary>
+/// A new intent makes every older one stale: its generation no longer matches and its token is
+/// cancelled, e.g. a node switch during a connect drops that connect's result.
+/// </summary>
+private long BeginConnectionIntent()
+{
+    connectionCancellation?.Cancel();
+    return Interlocked.Increment(ref connectionIntentGeneration);
+}
+
+/// <summary>
+/// Runs one connect, disconnect-and-switch or recovery at a time; a second request while one runs
+/// is dropped. The stored task never faults, so closing the window can wait for it, and failures
+/// are shown instead, e.g. TunnelServiceUnavailable as the tunnel-service error.
+/// </summary>
+private Task RunConnectionUiOperationAsync(Func<Task> operation)
+{
+    if (connectionRequestRunning) return connectionOperation ?? Task.CompletedTask;
+    connectionRequestRunning = true;
+    RenderEntitlement();
+    return connectionOperation = RunAsync();
+
+    async Task RunAsync()
+    {
+        try { await operation(); }
+        catch (OperationCanceledException error) { DiagnosticLog.Write("connection.operation-cancelled", error); }
+        catch (Exception error) { ShowError(error); }
+        finally
+        {
+            connectionRequestRunning = false;
+            RenderEntitlement();
+        }
+    }
+}
+
+/// <summary>
+/// One request to the tunnel service. A pipe that cannot be opened or breaks becomes
+/// TunnelServiceUnavailable and marks the service unavailable; a refusal keeps the service's code,
+/// e.g. RoutingModeUnavailable.
+/// </summary>
+private async Task<T> RequireTunnelServiceAsync<T>(Func<TunnelServiceClient, Task<T>> operation)
+{
+    try
+    {
+        var result = await operation(tunnelService);
+        tunnelServiceAvailable = true;
+        return result;
+    }
+    catch (Exception error) when (error is IOException or TimeoutException)
+    {
+        tunnelServiceAvailable = false;
+        throw new InvalidOperationException("TunnelServiceUnavailable", error);
+    }
+}
+
+private Task RequireTunnelServiceAsync(Func<TunnelServiceClient, Task> operation) =>
+    RequireTunnelServiceAsync(async service =>
+    {
+        await operation(service);
+        return true;
+    });
+
+/// <summary>
+/// The service's status. With waitForService a service that is still starting gets three tries
+/// one second apart; the launch check asks once so the window is never held up by it.
+/// </summary>
+private async Task<TunnelServiceStatus> PrepareTunnelServiceAsync(bool waitForService)
+{
+    for (var attempt = 1; ; attempt++)
+    {
+        try { return await RequireTunnelServiceAsync(service => service.StatusAsync()); }
+        catch (InvalidOperationException error) when (waitForService && attempt < 3 && error.Message == "TunnelServiceUnavailable")
+        {
+            await Task.Delay(1000);
+        }
+    }
+}
+
+/// <summary>
+/// One connection attempt for the given intent. reloadCatalog reads the node catalog again first;
+/// a replacement runs while Reconnecting, moves off the failed line when the last failure allows
+/// switching (CanSwitchLine) and leaves failures to its caller. Direct routing has no tunnel and
+/// is refused before anything is rendered. An entitlement refusal blocks and never connects, e.g.
+/// TrialExpired ends with the renewal message and the Plans tab.
+/// </summary>
+private async Task ConnectAsync(long generation, bool reloadCatalog = true, bool replacement = false)
+{
+    var cancellation = new CancellationTokenSource();
+    connectionCancellation = cancellation;
+    var token = cancellation.Token;
+    void RequireCurrentIntent()
+    {
+        if (generation != Volatile.Read(ref connectionIntentGeneration)) throw new OperationCanceledException();
+        token.ThrowIfCancellationRequested();
+    }
+    var serviceStarted = false;
+    try
+    {
+        if (authSession is null) throw new InvalidOperationException("AuthRequired");
+        var routing = routingSettings.Read();
+        if (routing.Mode == "direct") throw new InvalidOperationException("RoutingModeUnavailable");
+        if (!replacement)
+        {
+            reconnectAttempt = 0;
+            SetState(ConnectionState.Connecting);
+        }
+        await PrepareTunnelServiceAsync(true);
+        RequireCurrentIntent();
+        var failedNodeId = replacement && ConnectionStateMachine.CanSwitchLine(reconnectFailureCode)
+            ? profile?.NodeId ?? (lastConnectedNodeId.Length > 0 ? lastConnectedNodeId : null) : null;
+        await PrepareSubscriptionProfileAsync(RefreshConnectionAccessAsync(RequireCurrentIntent), !reloadCatalog, failedNodeId);
+        RequireCurrentIntent();
+        var current = profile ?? throw new InvalidOperationException("InvalidProfileData");
+        var credential = credentials.Read() ?? throw new InvalidOperationException("InvalidProfileData");
+        var endpoints = await controlPlane.PrepareTransportAsync(current.Server.Address, nodes);
+        RequireCurrentIntent();
+        var envelope = renderer.Render(current, credential, routing);
+        var status = await RequireTunnelServiceAsync(service => service.ConnectAsync(envelope, endpoints,
+            routing.BlockedApplications, endpoints[0], current.Server.Port, token));
+        serviceStarted = true;
+        RequireCurrentIntent();
+        activeConnectionMode = status.ConnectionMode;
+        activeProxyPort = status.ProxyPort;
+        if (activeConnectionMode == "systemProxy")
+            systemProxy.Apply(activeProxyPort ?? throw new InvalidOperationException("SystemProxyUnavailable"), controlPlane.BaseUri.Host);
+        // New control-plane clients use the addresses just prepared, which bypass the tunnel.
+        controlPlane.ResetConnections();
+        await VerifyTunnelConnectivityAsync(activeConnectionMode == "systemProxy" ? activeProxyPort : null, true, token);
+        RequireCurrentIntent();
+        entitlement = await HeartbeatWithTransientRetryAsync(generation, token);
+        RequireCurrentIntent();
+        activeNodeEndpoint = IPAddress.Parse(endpoints[0]);
+        activeLatencyKey = nodes.FirstOrDefault(node => node.Id == current.NodeId) is { } activeNode ? LatencyKey(activeNode) : null;
+        lastConnectedNodeId = current.NodeId ?? "";
+        routingSettings.Save(routingSettings.Read() with { LastConnectedNodeId = lastConnectedNodeId });
+        reconnectEligible = true;
+        reconnectAttempt = 0;
+        reconnectFailureCode = "";
+        recoveryBegan = null;
+        controlPlane.Recovering = false;
+        connectionStartedAt = status.StartedAt ?? DateTimeOffset.UtcNow;
+        previousStatsAt = null;
+        previousUpload = previousDownload = 0;
+        lastConnectionTick = lastHealthCheck = DateTimeOffset.UtcNow;
+        physicalNetwork = NetworkIdentity.CurrentUplink();
+        healthFailureSince = null;
+        SetState(ConnectionState.Connected);
+        timer.Start();
+    }
+    catch (Exception error) when (generation != Volatile.Read(ref connectionIntentGeneration))
+    {
+        // A disconnect or a newer connect owns the state now. A tunnel this attempt started after
+        // that disconnect finished is stopped again.
+        DiagnosticLog.Write("connection.superseded", error);
+        if (serviceStarted && state.Current == ConnectionState.Disconnected) await DisconnectAsync();
+    }
+    catch (Exception error) when (ConnectionStateMachine.EndsAccess(error.Message) || error is ConnectionEntitlementDeniedException)
+    {
+        DiagnosticLog.Write("connection.entitlement", error);
+        await BlockConnectedTunnelAsync(error.Message);
+    }
+    catch (Exception) when (replacement)
+    {
+        // The service keeps traffic blocked until a later attempt succeeds or recovery ends.
+        if (serviceStarted)
+            try { await RequireTunnelServiceAsync(service => service.ArmAsync()); }
+            catch (Exception armError) { DiagnosticLog.Write("connection.recovery-guard", armError); }
+        throw;
+    }
+    catch (Exception error)
+    {
+        DiagnosticLog.Write("connection.connect", error);
+        // A tunnel that came up but failed its checks is stopped first; a failed stop keeps its own
+        // network-restore message.
+        if (serviceStarted || systemProxy.HasSnapshot) await DisconnectAsync();
+        if (state.Current != ConnectionState.Error)
+            SetState(ConnectionState.Error, FriendlyError(new InvalidOperationException(ReconnectErrorCode(error))));
+    }
+}
+
+/// <summary>
+/// One recovery attempt while Reconnecting, on the intent recovery began, so the backoff in
+/// MonitorConnection still applies. Its failure code picks the next line (CanSwitchLine), and a
+/// code recovery cannot fix ends recovery, e.g. InvalidRoutingRules disconnects with its message.
+/// </summary>
+private async Task ConnectReplacementAsync()
+{
+    if (state.Current != ConnectionState.Reconnecting || !CanRecoverConnection()) return;
+    try
+    {
+        await ConnectAsync(Volatile.Read(ref connectionIntentGeneration), false, true);
+    }
+    catch (Exception error)
+    {
+        reconnectFailureCode = ReconnectErrorCode(error);
+        DiagnosticLog.Write("connection.recovery-attempt", error);
+        if (ConnectionStateMachine.CanReconnect(reconnectFailureCode)) return;
+        var message = FriendlyError(new InvalidOperationException(reconnectFailureCode));
+        await DisconnectAsync();
+        ShowMessage(message, true);
+    }
+}
+
+/// <summary>
+/// The entitlement ended while a tunnel was up or starting: no recovery, the tunnel stops and the
+/// reason stays on screen; a reason that ends access opens the Plans tab for renewal, e.g.
+/// SubscriptionRequired, while QuotaExceeded only shows its message.
+/// </summary>
+private async Task BlockConnectedTunnelAsync(string reason)
+{
+    if (!ConnectionStateMachine.RequiresDisconnect(state.Current)) return;
+    reconnectEligible = false;
+    timer.Stop();
+    var message = FriendlyError(new InvalidOperationException(reason));
+    SetState(ConnectionState.Blocked, message);
+    if (BuildConfiguration.Current.AnyTLSOnly)
+    {
+        await DisconnectAsync();
+        ShowMessage(message, true);
+    }
+    if (ConnectionStateMachine.EndsAccess(reason) && !exitRequested) MainNavigation.SelectedItem = PlansTab;
+}
+
+/// <summary>
+/// Auto-connect runs once per launch or network change, signed in, with the service up, while
+/// idle, and not after the user disconnected (suppressAutoConnectUntil). The reason picks the
+/// setting, e.g. "network" needs AutoConnectOnNetwork, and a trusted network is skipped when
+/// SkipTrustedNetworks is on.
+/// </summary>
+private async Task TryAutoConnectAsync(string reason)
+{
+    if (autoConnectRunning || exitRequested || authSession is null || !tunnelServiceAvailable || connectionRequestRunning ||
+        state.Current != ConnectionState.Disconnected || DateTimeOffset.UtcNow < suppressAutoConnectUntil) return;
+    var routing = routingSettings.Read();
+    if (!(reason == "launch" ? routing.AutoConnectOnLaunch : routing.AutoConnectOnNetwork) || routing.Mode == "direct") return;
+    autoConnectRunning = true;
+    try
+    {
+        if (routing.SkipTrustedNetworks && NetworkIdentity.CurrentHash() is { } network && routing.TrustedNetworkHashes.Contains(network)) return;
+        DiagnosticLog.Write("connection.auto-connect." + reason);
+        await BeginConnectAsync(userInitiated: false);
+    }
+    catch (Exception error) { DiagnosticLog.Write("connection.auto-connect", error); }
+    finally { autoConnectRunning = false; }
 }
 
 /// <summary>

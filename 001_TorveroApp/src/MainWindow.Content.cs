@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using CoreForms = System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
+using Torvero.App.Views;
 using Torvero.App.ViewModels;
 using Color = System.Windows.Media.Color;
 using Path = System.IO.Path;

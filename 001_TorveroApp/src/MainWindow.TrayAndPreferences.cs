@@ -24,87 +24,39 @@ public partial class MainWindow
             return item;
         }
 
-        AddItem("ShowTorvero", (_, _) => RestoreWindow());
-        var disconnect = AddItem("DisconnectAction",
-            async (_, _) =>
-            {
-                await DisconnectAsync().ConfigureAwait(true);
-                NotifyStopped();
-            });
+        // The handlers are TrayMenuScope's: it holds the window, the menu and the items that
+        // Menu_Opening refreshes each time the menu opens.
+        var scope = new TrayMenuScope { window = this, menu = menu };
+        AddItem("ShowTorvero", scope.Open_Click);
+        var disconnect = AddItem("DisconnectAction", scope.Disconnect_Click);
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
         var modes = new[]
         {
-            (Item: AddItem("RoutingRuleMode", TrayMode_Click), Mode: "exclude"),
-            (Item: AddItem("RoutingGlobalMode", TrayMode_Click), Mode: "global"),
-            (Item: AddItem("RoutingDirectMode", TrayMode_Click), Mode: "direct"),
-            (Item: AddItem("ConnectionModeTun", TrayMode_Click), Mode: "tun"),
-            (Item: AddItem("ConnectionModeProxy", TrayMode_Click), Mode: "systemProxy")
+            (Item: AddItem("RoutingRuleMode", TrayMenuItem_Click), Mode: "exclude"),
+            (Item: AddItem("RoutingGlobalMode", TrayMenuItem_Click), Mode: "global"),
+            (Item: AddItem("RoutingDirectMode", TrayMenuItem_Click), Mode: "direct"),
+            (Item: AddItem("ConnectionModeTun", TrayMenuItem_Click), Mode: "tun"),
+            (Item: AddItem("ConnectionModeProxy", TrayMenuItem_Click), Mode: "systemProxy")
         };
-        // The Tag string is the value TrayMode_Click passes on and the one Opening compares
-        // against ModeText, so the two must stay spelled alike.
+        // The Tag string is the value TrayMenuItem_Click applies and the one Menu_Opening compares
+        // with the saved RoutingSettings, so the two must stay spelled alike.
         foreach (var mode in modes) mode.Item.Tag = mode.Mode;
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-        var reconnect = AddItem("AutoReconnectPrompt", (_, _) =>
-        {
-            // The new value is flipped from the stored preference, not from the item's Checked
-            // state.
-            var enabled = !UiPreferencesStore.Current.AutoReconnect;
-            SetAutoReconnect(enabled);
-        });
-        var speeds = AddItem("DesktopTrayRates", (_, _) =>
-        {
-            var enabled = !UiPreferencesStore.Current.TrayShowRates;
-            PersistPreferenceFlag(p => p with { TrayShowRates = enabled });
-            ApplyDesktopPreferences();
-        });
-        var startup = AddItem("DesktopTrayStartup", (_, _) => ToggleWindowsStartup());
-        var copyProxy = AddItem("DesktopCopyProxy", (_, _) => CopyCurrentProxyCommand());
-        AddItem("ExportDiagnostics", (_, _) => ExportDiagnosticsSummary());
-        AddItem("DesktopTrayMessages", async (_, _) =>
-        {
-            var items = await NotificationCenter.FetchAsync(
-                viewModel.SubscriptionUrl, CreateHttpClient(), state.CancellationToken).ConfigureAwait(true);
-            ShowNotifications(items);
-        });
-        AddItem("DesktopTrayNetwork", async (_, _) =>
-        {
-            var network = await DesktopInboundProbe.DetectAsync(state.CancellationToken).ConfigureAwait(true);
-            Dispatcher.Invoke(() => ShowNetworkDiagnostic(network, state.Current == ConnectionState.Connected));
-        });
+        var reconnect = AddItem("AutoReconnectPrompt", scope.AutoReconnect_Click);
+        var speeds = AddItem("DesktopTrayRates", scope.ShowRates_Click);
+        var startup = AddItem("DesktopTrayStartup", scope.Startup_Click);
+        var copyProxy = AddItem("DesktopCopyProxy", scope.CopyProxy_Click);
+        AddItem("ExportDiagnostics", scope.ExportDiagnostics_Click);
+        AddItem("DesktopTrayMessages", scope.Support_Click);
+        AddItem("DesktopTrayNetwork", scope.Network_Click);
+        AddItem("AccountAppearance", scope.Appearance_Click);
+        AddItem("Settings", scope.Settings_Click);
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-        AddItem("Exit", async (_, _) => await QuitAsync().ConfigureAwait(true));
+        AddItem("Exit", scope.Exit_Click);
 
-        menu.Opening += async (_, _) =>
-        {
-            DesktopPreferences preferences = UiPreferencesStore.Current;
-            var showRates = preferences.TrayShowRates;
-            speeds.Checked = showRates;
-            startup.Checked = WindowsStartupEnabled();
-            copyProxy.Enabled = state.Current == ConnectionState.Connected;
-
-            // The mode is read fresh each time the menu opens, and the check marks are set only
-            // after this await completes.
-            DesktopConnectionMode? currentMode =
-                await LoadCurrentConnectionModeAsync().ConfigureAwait(true);
-            reconnect.Checked = preferences.AutoReconnect;
-            // Disconnect stays available in every state except Idle, including the transitional
-            // ones.
-            disconnect.Enabled = state.Current is ConnectionState.Connected or ConnectionState.Connecting
-                or ConnectionState.Switching or ConnectionState.Disconnecting or ConnectionState.Reconnecting;
-            Dispatcher.Invoke(() =>
-            {
-                foreach (var mode in modes)
-                    mode.Item.Checked = currentMode.HasValue
-                        && string.Equals(Convert.ToString(mode.Item.Tag),
-                            ModeText(currentMode.Value), StringComparison.Ordinal);
-            });
-            Dispatcher.Invoke(() =>
-            {
-                NodeCombo.IsEnabled = state.Current is ConnectionState.Idle
-                    or ConnectionState.Connected or ConnectionState.Switching;
-                NodeSelectComboBox.IsEnabled = state.Current is ConnectionState.Idle or ConnectionState.Connected;
-            });
-        };
+        (scope.disconnect, scope.reconnect, scope.speeds, scope.startup, scope.copyProxy, scope.modes) =
+            (disconnect, reconnect, speeds, startup, copyProxy, modes);
+        menu.Opening += scope.Menu_Opening;
 
         tray.Icon = TrayIconFactory.Create();
         tray.Text = L("ProductName") + " · " + L("StateIdle");
@@ -124,15 +76,6 @@ public partial class MainWindow
                 browser?.Dispose();
             }
         };
-    }
-
-    private async void TrayMode_Click(object sender, EventArgs e)
-    {
-        // Clicks from items without a string Tag are ignored.
-        if (sender is not System.Windows.Forms.ToolStripMenuItem { Tag: string mode })
-            return;
-        await ApplyConnectionModeAsync(LiveRoutingMode(mode)).ConfigureAwait(true);
-        await LoadCurrentConnectionModeAsync().ConfigureAwait(true);
     }
 
     private void OpenTrayAccountSection(string section)
@@ -198,7 +141,7 @@ public partial class MainWindow
     private void RestoreWindow()
     {
         Show();
-        WindowState = WindowState.Normal;
+        WindowState = System.Windows.WindowState.Normal;
         Activate();
     }
 

@@ -21,7 +21,7 @@ private async Task LoadUsageDetailsAsync()
     try
     {
         var snapshot = await WithAuthenticatedAsync(session => controlPlane.UsageAsync(session, true));
-        if (OwnsAccount(owner)) RenderUsageDetails(snapshot.DailyUsage, snapshot.Devices);
+        if (OwnsAccount(owner)) RenderUsageDetails(snapshot.Days, snapshot.Devices);
     }
     catch (Exception diagnosticError)
     {

@@ -17,7 +17,7 @@ namespace Torvero.App;
 
 public partial class MainWindow : Window
 {
-    private sealed record CheckoutPlanOption(bool IsAttentionPlan, string Name, string Monthly, string Quota, string Detail, Plan Plan);
+    private sealed record CheckoutPlanOption(bool IsAttentionPlan, string Name, string Monthly, string Quota, string Detail, PlanOffer Plan);
     /// <summary>
     /// RemainingFen is the coupon's remaining balance in fen; checkout drops coupons at zero or
     /// below.

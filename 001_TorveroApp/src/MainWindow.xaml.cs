@@ -67,7 +67,7 @@ public partial class MainWindow
     private bool sessionRefreshRunning;
     private bool tunnelServiceAvailable;
     /// <summary>
-    /// Since this field has no initial value, it starts as LoadAccount, the first member of
+    /// Since this field has no initial value, it starts as None, the first member of
     /// PendingLoginAction.
     /// </summary>
     private PendingLoginAction pendingLoginAction;
@@ -98,8 +98,12 @@ public partial class MainWindow
     private CheckoutPromotion checkoutPromotion = CheckoutPromotion.Automatic;
     private DateTimeOffset? checkoutWalletExpiry;
     private string? quotedPlanId;
-    private (string PlanId, long Original, long Payable, long WalletCredit)? checkoutQuote;
-    private (string PlanId, long Original, long Payable, long WalletCredit)? checkoutDraft;
+    /// <summary>
+    /// The shape of CheckoutQuoteAsync: accepted code, list price, discount and payable, all in
+    /// fen, so a 3000 plan with a 500 coupon reads ("SPRING", 3000, 500, 2500).
+    /// </summary>
+    private (string Code, long Amount, long Discount, long Payable)? checkoutQuote;
+    private (string Code, long Amount, long Discount, long Payable)? checkoutDraft;
     private bool checkingPayment;
     private bool paymentSyncPending;
     private OrderView? activePaymentOrder;
@@ -174,11 +178,11 @@ public partial class MainWindow
     private enum PendingLoginAction
     {
         /// <summary>
-        /// Keep LoadAccount first, because an unassigned PendingLoginAction field holds the first
+        /// Keep None first, because an unassigned PendingLoginAction field holds the first
         /// member.
         /// </summary>
-        LoadAccount,
-        OpenCheckout,
-        RequestRefund,
+        None,
+        /// <summary>Connect once signed in.</summary>
+        Connect,
     }
 }

@@ -12,49 +12,12 @@ public sealed record PlanView(string Id, string Name, long PriceFen, decimal Tra
     public string Label => $"{Name} · ¥{PriceFen / 100m:F2}";
 }
 
-public sealed record OrderView(string Id, string PlanId, long AmountFen, string Status, string PaymentUrl)
-{
-    public string Label => $"{Status} · ¥{AmountFen / 100m:F2}";
-}
-
 public enum SubscriptionAction
 {
     Browse,
     Copy,
     ReturnOnly,
     Unknown
-}
-
-public sealed record SubscriptionView(
-    string AccountStatus,
-    bool Unlimited,
-    decimal TrafficGiB,
-    decimal UsedGiB,
-    decimal RemainingGiB,
-    int DeviceLimit,
-    string ExpiresAt,
-    string SubscriptionUrl,
-    SubscriptionAction Action)
-{
-    /// <summary>
-    /// The `is ... or ...` pattern is evaluated before `&amp;&amp;`, so this is true only for
-    /// Browse or Copy with a non-blank URL. ReturnOnly and Unknown are always false.
-    /// </summary>
-    public bool HasSubscriptionUrl => Action is SubscriptionAction.Browse or SubscriptionAction.Copy && !string.IsNullOrWhiteSpace(SubscriptionUrl);
-
-    /// <summary>
-    /// The summary text never contains the subscription URL itself, only a localized pointer to
-    /// where it can be copied.
-    /// </summary>
-    public string PlainSummary =>
-        $"{LocalizedText.Get("Account")}: {LocalizedText.Status(AccountStatus)}\n" +
-        $"{LocalizedText.Get("Traffic")}: {LocalizedText.Get("RemainingToTotal", LocalizedText.Status("Unlimited"), TrafficGiB.ToString("F2"))}\n" +
-        $"{LocalizedText.Get("Used")}: {UsedGiB:F2} GiB\n" +
-        $"{LocalizedText.Get("Remaining")}: {LocalizedText.Status("Unlimited")}\n" +
-        $"{LocalizedText.Get("Devices")}: {DeviceLimit}\n" +
-        $"{LocalizedText.Get("Expires")}: {ExpiresAt}\n" +
-        $"{LocalizedText.Get("Action")}: {LocalizedText.Get("UnlimitedSubscriptionReady")}\n" +
-        $"{LocalizedText.Get("SubscriptionUrl")}: {LocalizedText.Get("OpenTorveroToCopySubscription")}";
 }
 
 public sealed record NotificationView(string Id, string Title, string Body, bool Read)

@@ -81,7 +81,7 @@ public sealed partial class ControlPlaneClient
                 DiagnosticLog.Write(purpose + (accepted ? "accepted" : (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0 ? "name-rejected" : "chain-rejected"));
                 return accepted;
             },
-            resolveEncrypted: ResolveHostAsync))
+            resolve: ResolveHostAsync))
         { BaseAddress = origin, Timeout = TimeSpan.FromSeconds(10), MaxResponseContentBufferSize = 24 * 1024 * 1024 };
     /// <summary>
     /// Resolves both control hosts and the chosen node within one shared 5-second budget. A failure

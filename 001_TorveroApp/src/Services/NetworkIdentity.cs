@@ -26,7 +26,7 @@ public static class NetworkIdentity
             .Select(item =>
             {
                 var properties = item.GetIPProperties();
-                var tun = string.Equals(item.Name, "SellaNex AnyTLS Tunnel", StringComparison.OrdinalIgnoreCase);
+                var tun = string.Equals(item.Name, "TaTa AnyTLS Tunnel", StringComparison.OrdinalIgnoreCase);
                 var physical = !tun &&
                     item.NetworkInterfaceType is NetworkInterfaceType.Ethernet or NetworkInterfaceType.Wireless80211 &&
                     !new[] { "virtual", "vpn", "tun", "tap", "wireguard", "hyper-v" }.Any(name =>
@@ -110,7 +110,7 @@ public static class NetworkIdentity
             {
                 if (adapter.OperationalStatus != OperationalStatus.Up ||
                     adapter.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel ||
-                    adapter.Name.Equals("SellaNex AnyTLS Tunnel", StringComparison.OrdinalIgnoreCase))
+                    adapter.Name.Equals("TaTa AnyTLS Tunnel", StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 var properties = adapter.GetIPProperties();

@@ -16,4 +16,7 @@ public abstract class ObservableViewModel : INotifyPropertyChanged
         if (EqualityComparer<T>.Default.Equals(field, value)) return false;
         field = value; PropertyChanged?.Invoke(this, new(name)); return true;
     }
+
+    /// <summary>Raises PropertyChanged for a setter that must store even a value-equal record (a new instance).</summary>
+    protected void OnPropertyChanged([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new(name));
 }
