@@ -114,6 +114,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The time automatic recovery has from its start, or from the uplink's return, before it gives
+    /// up and disconnects; it also bounds the attempt running at that start. Two minutes cover the
+    /// backoff up to its 30-second step, e.g. attempts near 0, 2, 7, 17, 37, 67 and 97 seconds.
+    /// </summary>
+    private static readonly TimeSpan RecoveryWindow = TimeSpan.FromMinutes(2);
+
+    /// <summary>
     /// While no uplink exists the full window is reported. Without a recovery start it is zero, and
     /// it can go negative once the window has elapsed.
     /// </summary>

@@ -201,6 +201,43 @@ public partial class MainWindow
         StateChanged += (_, _) => { if (WindowState == WindowState.Minimized) Hide(); };
     }
 
+    /// <summary>
+    /// A window larger than the work area shrinks to it, never below its minimum size, and is moved
+    /// back inside it, e.g. the 980×720 window on a 1024×680 work area becomes 980×680 at its top.
+    /// </summary>
+    private void FitWindowToWorkArea()
+    {
+        var area = SystemParameters.WorkArea;
+        Width = Math.Max(MinWidth, Math.Min(Width, area.Width));
+        Height = Math.Max(MinHeight, Math.Min(Height, area.Height));
+        if (WindowState != WindowState.Normal) return;
+        Left = Math.Clamp(Left, area.Left, Math.Max(area.Left, area.Right - Width));
+        Top = Math.Clamp(Top, area.Top, Math.Max(area.Top, area.Bottom - Height));
+    }
+
+    /// <summary>
+    /// Below 640 px of window width the connection globe is drawn at half size, so the state and the
+    /// Connect button keep their room, e.g. in the 420-px minimum window. The tabs' own grids follow
+    /// their own widths (PlanLayout_SizeChanged, UsageColumns_SizeChanged).
+    /// </summary>
+    private void ApplyResponsiveLayout()
+    {
+        var compact = ActualWidth < 640;
+        ConnectionGlobe.LayoutTransform = compact ? new ScaleTransform(.5, .5) : Transform.Identity;
+        ConnectionGlobe.Margin = new Thickness(0, 0, compact ? 10 : 20, 0);
+    }
+
+    /// <summary>
+    /// A changed work area (taskbar moved, display resolution or scaling changed) fits the window
+    /// to it again and re-applies the width-dependent layout.
+    /// </summary>
+    private void SystemParameters_Changed(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(SystemParameters.WorkArea)) return;
+        FitWindowToWorkArea();
+        ApplyResponsiveLayout();
+    }
+
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         FitWindowToWorkArea();

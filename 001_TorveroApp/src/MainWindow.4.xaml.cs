@@ -319,7 +319,7 @@ public partial class MainWindow : Window
         }
         if (!force && DateTimeOffset.UtcNow < nextLatencyRefreshAt) return;
         nextLatencyRefreshAt = DateTimeOffset.UtcNow.AddSeconds(30);
-        long batch = ++latencyBatchGeneration;
+        latencyBatchGeneration++;
         nodeLatencyRefresh = RefreshLatestNodeLatenciesAsync();
         await nodeLatencyRefresh;
     }

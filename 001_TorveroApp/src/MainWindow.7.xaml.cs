@@ -110,6 +110,14 @@ public partial class MainWindow : Window
     private bool OwnsAccount(AuthSession owner)
         => !exitRequested && authSession?.UserId == owner.UserId && authSession?.DeviceId == owner.DeviceId;
 
+    /// <summary>
+    /// An account load is current while its owner is still signed in (no owner: still signed out)
+    /// and no newer connection intent began, e.g. false after a sign-out or an account switch.
+    /// </summary>
+    private bool IsCurrentAccountRequest(AuthSession? owner, long intent)
+        => (owner is null ? !exitRequested && authSession is null : OwnsAccount(owner))
+            && intent == Volatile.Read(ref connectionIntentGeneration);
+
     private async Task PayAndMonitorAsync(AuthSession owner, OrderView order, string method)
     {
         var paymentUri = await WithAuthenticatedAsync(session =>

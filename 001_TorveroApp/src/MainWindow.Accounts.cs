@@ -184,4 +184,14 @@ internal static int CompareVersions(string left, string right)
     for (var index = 0; index < 3; index++) if (a[index] != b[index]) return a[index].CompareTo(b[index]);
     return 0;
 }
+
+/// <summary>
+/// Major, minor and patch as numbers; a pre-release or build suffix is dropped and a missing or
+/// unreadable part counts as 0, e.g. "0.2.0-beta.4" gives [0, 2, 0] and "1.4" gives [1, 4, 0].
+/// </summary>
+private static int[] VersionParts(string version)
+{
+    var parts = version.Split('-', '+')[0].Split('.');
+    return [.. Enumerable.Range(0, 3).Select(index => index < parts.Length && int.TryParse(parts[index], out var value) ? value : 0)];
+}
 }

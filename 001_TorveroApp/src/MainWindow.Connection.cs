@@ -235,7 +235,7 @@ private async Task ConnectAsync(long generation, bool reloadCatalog = true, bool
         RequireCurrentIntent();
         var envelope = renderer.Render(current, credential, routing);
         var status = await RequireTunnelServiceAsync(service => service.ConnectAsync(envelope, endpoints,
-            routing.BlockedApplications, endpoints[0], current.Server.Port, token));
+            routing.BlockedApplications, endpoints[0], current.ShadowTLS?.Port ?? current.Server.Port, token));
         serviceStarted = true;
         RequireCurrentIntent();
         activeConnectionMode = status.ConnectionMode;

@@ -44,6 +44,7 @@ public partial class MainWindow
     private TunnelProfile? profile;
     private AuthSession? authSession;
     private string? accountNumber;
+    private string? publicIp;
     private bool checkingUpdates;
     private string? announcedUpdateVersion;
     private long nextAutomaticUpdateCheck;

@@ -23,8 +23,8 @@ public enum ConnectionState
 /// <summary>
 /// Freshness of the account data shown in the window: Idle before the first load, Loading while
 /// one runs, Fresh after a success, Stale when an older copy is kept after a failed reload,
-/// Failed when nothing could be loaded, Offline without a network and Unavailable when the
-/// control plane cannot be reached.
+/// Failed when a refresh failed while older data is shown, Offline when a load failed and a
+/// cached entitlement is still shown, and Unavailable when no entitlement was ever loaded.
 /// </summary>
 public enum RemoteDataState
 {
