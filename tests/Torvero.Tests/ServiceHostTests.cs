@@ -11,24 +11,8 @@ namespace Torvero.Tests;
 /// <summary>
 /// The service host as Program builds it, on a pipe and data directory of its own.
 /// </summary>
-public sealed class ServiceHostTests : IAsyncLifetime
+public sealed class ServiceHostTests : RunningServiceHost
 {
-    private readonly string pipeName = "Torvero.Tests." + Guid.NewGuid().ToString("N");
-    private readonly string dataDirectory = Path.Combine(Path.GetTempPath(), "torvero-tests-" + Guid.NewGuid().ToString("N"));
-    private IHost host = null!;
-
-    public Task InitializeAsync()
-    {
-        host = Program.CreateHost([], pipeName, dataDirectory);
-        return host.StartAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await host.StopAsync();
-        host.Dispose();
-    }
-
     [Fact]
     public async Task StatusIsAnsweredOverThePipe()
     {

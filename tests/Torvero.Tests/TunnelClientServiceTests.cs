@@ -11,24 +11,8 @@ namespace Torvero.Tests;
 /// The client's TunnelServiceClient against the service host as Program builds it, on a pipe and
 /// data directory of its own; no session can run here, so the runtime stays stopped.
 /// </summary>
-public sealed class TunnelClientServiceTests : IAsyncLifetime
+public sealed class TunnelClientServiceTests : RunningServiceHost
 {
-    private readonly string pipeName = "Torvero.Tests." + Guid.NewGuid().ToString("N");
-    private readonly string dataDirectory = Path.Combine(Path.GetTempPath(), "torvero-tests-" + Guid.NewGuid().ToString("N"));
-    private IHost host = null!;
-
-    public Task InitializeAsync()
-    {
-        host = Program.CreateHost([], pipeName, dataDirectory);
-        return host.StartAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await host.StopAsync();
-        host.Dispose();
-    }
-
     [Fact]
     public async Task IdleServiceReportsItsStatusAndNoLatency()
     {
