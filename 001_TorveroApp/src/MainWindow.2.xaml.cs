@@ -519,11 +519,13 @@ public partial class MainWindow
             var cash = (decimal)(offer.PriceFen - coupon.PayableByPlan[offer.Id]) / 100;
             if (!BrandDialog.ConfirmHomeCoupon(this, offer.DisplayName, cash, coupon.StartsAt, coupon.ExpiresAt) || intent != Volatile.Read(in connectionIntentGeneration)) return;
             // The plan, period, promotion and coupon are set before switching tabs. The tab's
-            // SelectionChanged handler then loads checkout with these preselected.
+            // SelectionChanged handler then loads checkout with these preselected; on the Plans
+            // tab already, no tab switch happens, so the load starts here.
             preferredPlanId = offer.Id;
             ApplyPlanPeriod(offer.DurationMonths);
             checkoutPromotion = CheckoutPromotion.Wallet;
             checkoutCouponCode = coupon.Code;
+            if (MainNavigation.SelectedItem == PlansTab) _ = LoadCheckoutOptionsAsync(refreshWallet: true);
             MainNavigation.SelectedItem = PlansTab;
         }
         catch (Exception ex) { DiagnosticLog.Write("checkout.home-coupon", ex); }

@@ -156,9 +156,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Runs on the 30-second timer: tokens expiring within a minute are refreshed, and while
-    /// connected the heartbeat confirms the entitlement, so a refused one blocks the tunnel. An
-    /// expired session signs out after the tunnel stops; other failures are only logged and the
-    /// next tick tries again.
+    /// connected the heartbeat confirms the entitlement, so a refused one blocks the tunnel and an
+    /// unconfirmed one (ControlPlaneUnavailable) starts recovery. An expired session signs out
+    /// after the tunnel stops; other failures are only logged and the next tick tries again.
     /// </summary>
     private async Task RefreshSessionIfNeededAsync()
     {
@@ -181,7 +181,17 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var verified = await HeartbeatWithTransientRetryAsync(intent);
+            EntitlementView verified;
+            try { verified = await HeartbeatWithTransientRetryAsync(intent); }
+            catch (InvalidOperationException error) when (error.Message == "ControlPlaneUnavailable"
+                && intent == Volatile.Read(ref connectionIntentGeneration) && state.Current == ConnectionState.Connected)
+            {
+                // An entitlement the heartbeat could not confirm in time ends the running session:
+                // recovery blocks traffic until a new connect confirms access, or disconnects.
+                DiagnosticLog.Write("account.session-refresh", error);
+                await RecoverUnexpectedExitAsync("ControlPlaneUnavailable");
+                return;
+            }
             if (intent != Volatile.Read(ref connectionIntentGeneration) || state.Current != ConnectionState.Connected)
             {
                 return;

@@ -300,7 +300,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                selectedNodeId = nodeId;
+                ChangeNodeWhileDisconnected(nodeId);
                 // Clearing the last node and the attempt count makes the next automatic selection
                 // start fresh.
                 lastConnectedNodeId = "";

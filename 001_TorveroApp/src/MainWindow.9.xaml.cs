@@ -291,7 +291,7 @@ public partial class MainWindow : Window
         Dispatcher.Invoke(() =>
         {
             Title = L("ProductName");
-            VersionText.Text = OnlineUpdater.DisplayVersion;
+            VersionText.Text = L("ProductName") + " " + OnlineUpdater.DisplayVersion;
             viewModel.Nodes.Replace(nodes);
             // Refreshing the default views re-runs item templates so list text follows the new
             // language.

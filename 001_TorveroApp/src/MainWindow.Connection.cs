@@ -222,6 +222,8 @@ private async Task ConnectAsync(long generation, bool reloadCatalog = true, bool
         {
             reconnectAttempt = 0;
             SetState(ConnectionState.Connecting);
+            // The running request disabled Connect; in Connecting it turns into the cancel button.
+            RenderEntitlement();
         }
         await PrepareTunnelServiceAsync(true);
         RequireCurrentIntent();

@@ -24,7 +24,7 @@ internal sealed record TunnelSession(
     /// <summary>
     /// Nothing is left to undo, so no record needs to be kept.
     /// </summary>
-    public bool IsEmpty => CorePid is null && Endpoints.Count == 0 && !Armed && BlockedApplications.Count == 0;
+    [JsonIgnore] public bool IsEmpty => CorePid is null && Endpoints.Count == 0 && !Armed && BlockedApplications.Count == 0;
 }
 
 /// <summary>
