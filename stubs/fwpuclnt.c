@@ -37,10 +37,8 @@ typedef struct {                                                             /* 
 _Static_assert(sizeof(fwpm_filter) == 192 && offsetof(fwpm_filter, action) == 128, "FwpmFilter layout");
 _Static_assert(sizeof(fwpm_sublayer) == 72 && sizeof(fwpm_filter_condition) == 40, "FwpmSublayer/condition layout");
 
-typedef struct sublayer { guid_t key; uint16_t weight; struct sublayer *next; } sublayer;
-typedef struct filter {
-    guid_t key, layer, sublayer; uint32_t action, num_conditions; fwp_value weight; uint64_t id; struct filter *next;
-} filter;
+typedef struct sublayer { guid_t key; struct sublayer *next; } sublayer;
+typedef struct filter { guid_t key; uint64_t id; struct filter *next; } filter;
 typedef struct session { struct session *next; } session;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -113,7 +111,6 @@ uint32_t FwpmSubLayerAdd0(void *engine, const fwpm_sublayer *value, void *securi
         if (!s) result = ERROR_NOT_ENOUGH_MEMORY;
         else {
             s->key = value->sublayer_key;
-            s->weight = value->weight;
             s->next = sublayers;
             sublayers = s;
         }
@@ -136,11 +133,6 @@ uint32_t FwpmFilterAdd0(void *engine, const fwpm_filter *value, void *security_d
         if (!f) result = ERROR_NOT_ENOUGH_MEMORY;
         else {
             f->key = value->filter_key;
-            f->layer = value->layer_key;
-            f->sublayer = value->sublayer_key;
-            f->action = value->action.type;
-            f->weight = value->weight;
-            f->num_conditions = value->num_filter_conditions;
             f->id = next_filter_id++;
             f->next = filters;
             filters = f;

@@ -509,20 +509,18 @@ internal sealed class TunnelPipeServer : BackgroundService
     };
 
     /// <summary>
-    /// Start checks the whole envelope before it stops anything. Its refusals keep their code;
-    /// malformed JSON, a missing member or a value of the wrong kind is InvalidProfileData. Anything
-    /// else failed after the previous session was stopped and is CoreStartFailed, for example a route
-    /// script that could not run.
+    /// Start checks the whole envelope before it stops anything. Its refusals keep their code (see
+    /// Code); malformed JSON, a missing member or a value of the wrong kind is InvalidProfileData.
+    /// Anything else failed after the previous session was stopped and is CoreStartFailed, for
+    /// example a route script that could not run.
     /// </summary>
-    private static string StartFailureCode(Exception exception) => exception switch
+    private static string StartFailureCode(Exception exception) => Code(exception, exception switch
     {
-        InvalidDataException or InvalidOperationException when IsCode(exception.Message) => exception.Message,
-        InvalidDataException { Message: "Tunnel endpoints must be IPv4 addresses" } => "InvalidNodeAddress",
         InvalidDataException or JsonException or KeyNotFoundException or FormatException or IndexOutOfRangeException =>
             "InvalidProfileData",
         InvalidOperationException { Source: "System.Text.Json" } => "InvalidProfileData",
         _ => "CoreStartFailed"
-    };
+    });
 
     /// <summary>
     /// Codes are single words such as CoreNotRunning; sentences such as "Found invalid data while

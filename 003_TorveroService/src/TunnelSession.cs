@@ -32,17 +32,9 @@ internal sealed record TunnelSession(
 /// the runtime keeps private (%ProgramData%\TataAnyTLS). A write goes to a temporary file first, so
 /// a crash leaves either the old record or the new one.
 /// </summary>
-internal sealed class TunnelSessionStore
+internal sealed class TunnelSessionStore(string directory)
 {
-    private readonly string path;
-
-    public TunnelSessionStore(string directory)
-    {
-        Directory = directory;
-        path = Path.Combine(directory, "tunnel-session.json");
-    }
-
-    public string Directory { get; }
+    private readonly string path = Path.Combine(directory, "tunnel-session.json");
 
     /// <summary>
     /// The service's data directory, the same one PrivilegedTunnelRuntime uses.
@@ -59,7 +51,7 @@ internal sealed class TunnelSessionStore
 
     public void Save(TunnelSession session)
     {
-        System.IO.Directory.CreateDirectory(Directory);
+        Directory.CreateDirectory(directory);
         var temporary = path + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(session));
         File.Move(temporary, path, true);

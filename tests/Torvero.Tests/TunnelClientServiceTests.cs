@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Torvero.App.Models;
 using Torvero.App.Services;
@@ -9,10 +11,26 @@ namespace Torvero.Tests;
 
 /// <summary>
 /// The client's TunnelServiceClient against the service host as Program builds it, on a pipe and
-/// data directory of its own; no session can run here, so the runtime stays stopped.
+/// data directory of its own for each test; no session can run here, so the runtime stays stopped.
 /// </summary>
-public sealed class TunnelClientServiceTests : RunningServiceHost
+public sealed class TunnelClientServiceTests : IAsyncLifetime
 {
+    private readonly string pipeName = "Torvero.Tests." + Guid.NewGuid().ToString("N");
+    private readonly string dataDirectory = Path.Combine(Path.GetTempPath(), "torvero-tests-" + Guid.NewGuid().ToString("N"));
+    private IHost host = null!;
+
+    public Task InitializeAsync()
+    {
+        host = Program.CreateHost([], pipeName, dataDirectory);
+        return host.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await host.StopAsync();
+        host.Dispose();
+    }
+
     [Fact]
     public async Task IdleServiceReportsItsStatusAndNoLatency()
     {
@@ -27,10 +45,59 @@ public sealed class TunnelClientServiceTests : RunningServiceHost
     }
 
     /// <summary>
-    /// "direct" is a saved routing mode the envelope refuses, so the service answers its code.
+    /// Start refuses each envelope before it stops anything, so the client throws the service's code
+    /// and the runtime keeps its defaults. The hand-made envelopes ask for systemProxy, which Start
+    /// records only after it stops the old session, so a refusal that got that far would show in
+    /// ConnectionMode; "direct" is a saved routing mode the rendered envelope passes on and Start refuses.
     /// </summary>
-    [Fact]
-    public async Task RefusedConnectThrowsTheServiceCode()
+    [Theory]
+    [MemberData(nameof(RefusedEnvelopes))]
+    public async Task RefusedConnectThrowsTheServiceCodeAndLeavesTheRuntime(string envelope, string endpoint, string code)
+    {
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => new TunnelServiceClient(pipeName).ConnectAsync(envelope, [endpoint], []));
+
+        Assert.Equal(code, error.Message);
+        var runtime = host.Services.GetRequiredService<PrivilegedTunnelRuntime>();
+        Assert.False(runtime.IsRunning);
+        Assert.Equal("tun", runtime.ConnectionMode);
+        Assert.Null(runtime.ProxyPort);
+        Assert.False(Directory.Exists(dataDirectory));
+    }
+
+    public static TheoryData<string, string, string> RefusedEnvelopes() => new()
+    {
+        { "{\"connectionMode\":\"systemProxy\"}", "203.0.113.5", "InvalidProfileData" },
+        { SsEnvelope("0.0.0.0"), "203.0.113.5", "InvalidLoopbackSession" },
+        { SsEnvelope("127.0.0.1"), "2001:db8::1", "InvalidNodeAddress" },
+        { DirectEnvelope(), "127.0.0.1", "InvalidRoutingRules" }
+    };
+
+    /// <summary>
+    /// An envelope that passes every check of the ss path, with the given bind address.
+    /// </summary>
+    private static string SsEnvelope(string bindAddress) => new JsonObject
+    {
+        ["protocol"] = "ss", ["schemaVersion"] = 2, ["socksPort"] = 20800, ["connectionMode"] = "systemProxy",
+        ["xrayConfig"] = "{}",
+        ["mihomoConfig"] = new JsonObject
+        {
+            ["bind-address"] = bindAddress, ["allow-lan"] = false, ["mixed-port"] = 20800,
+            ["tun"] = new JsonObject { ["enable"] = false }, ["dns"] = new JsonObject(),
+            ["proxies"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "node", ["type"] = "ss", ["cipher"] = "aes-128-gcm", ["plugin"] = "shadow-tls",
+                ["udp-over-tcp"] = true, ["udp-over-tcp-version"] = 2, ["password"] = new string('p', 32),
+                ["plugin-opts"] = new JsonObject
+                {
+                    ["host"] = "a1.nodes.tunnelhost.example", ["version"] = 3, ["skip-cert-verify"] = false,
+                    ["password"] = new string('q', 32)
+                }
+            })
+        }.ToJsonString()
+    }.ToJsonString();
+
+    private static string DirectEnvelope()
     {
         var profile = new TunnelProfile(4, "node-1", "Node 1", new ServerProfile("127.0.0.1", 8443, "edge.example.net"),
             new TlsProfile("", [], ""), new DnsProfile(["1.1.1.1"]), new RoutingProfile("global"), new TunProfile(1400, true))
@@ -38,12 +105,7 @@ public sealed class TunnelClientServiceTests : RunningServiceHost
             TransportProtocol = "ss",
             ShadowTLS = new ShadowTLSProfile(9443, "cdn.example.org", new string('s', 40))
         };
-        var envelope = new ConfigRenderer().Render(profile, new string('p', 40), RoutingSettings.Default with { Mode = "direct" });
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => new TunnelServiceClient(pipeName).ConnectAsync(envelope, ["127.0.0.1"], []));
-
-        Assert.Equal("InvalidRoutingRules", error.Message);
+        return new ConfigRenderer().Render(profile, new string('p', 40), RoutingSettings.Default with { Mode = "direct" });
     }
 
     [Fact]

@@ -19,7 +19,6 @@ public enum LanguageMode
 /// </summary>
 public static class LocaleManager
 {
-    private static readonly object Gate = new();
     private static ResourceDictionary? strings;
 
     public static LanguageMode Current { get; private set; } = LanguageMode.SimplifiedChinese;
@@ -53,15 +52,8 @@ public static class LocaleManager
         }
         application.Dispatcher.Invoke(() =>
         {
-            lock (Gate)
-            {
-                var next = new ResourceDictionary { Source = new Uri($"/Torvero.AnyTLS.App;component/Resources/Strings.{mode}.xaml", UriKind.Relative) };
-                var merged = application.Resources.MergedDictionaries;
-                if (strings is not null) merged.Remove(strings);
-                merged.Add(next);
-                strings = next;
-                Current = mode;
-            }
+            strings = ThemeManager.Replace(application.Resources, strings, $"Strings.{mode}");
+            Current = mode;
         });
     }
 }
