@@ -60,7 +60,8 @@ internal sealed class TunnelPipeServer : BackgroundService
                 await pipe.DisposeAsync();
                 continue;
             }
-            _ = ServeAsync(pipe, stoppingToken);
+            // Served off the loop, so the next instance listens while a long command runs.
+            _ = Task.Run(() => ServeAsync(pipe, stoppingToken), CancellationToken.None);
         }
     }
 

@@ -1,4 +1,7 @@
 using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -13,6 +16,7 @@ namespace Torvero.Tests;
 /// The client's TunnelServiceClient against the service host as Program builds it, on a pipe and
 /// data directory of its own for each test; no session can run here, so the runtime stays stopped.
 /// </summary>
+[Collection(nameof(TunnelClientServiceTests))]
 public sealed class TunnelClientServiceTests : IAsyncLifetime
 {
     private readonly string pipeName = "Torvero.Tests." + Guid.NewGuid().ToString("N");
@@ -108,6 +112,49 @@ public sealed class TunnelClientServiceTests : IAsyncLifetime
         return new ConfigRenderer().Render(profile, new string('p', 40), RoutingSettings.Default with { Mode = "direct" });
     }
 
+    /// <summary>
+    /// A connect whose route script takes two seconds (a slow powershell.exe first on PATH) holds
+    /// only its own connection: a status sent meanwhile is answered before the connect ends.
+    /// </summary>
+    [Fact]
+    public async Task StatusIsAnsweredWhileAConnectRuns()
+    {
+        var bin = Directory.CreateTempSubdirectory("torvero-ps-").FullName;
+        var script = Path.Combine(bin, "powershell.exe");
+        File.WriteAllText(script, "#!/bin/sh\nsleep 2\nexit 1\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            // A status then a connect, each written as soon as it connects, so the service finds the
+            // line already there and runs the command without yielding.
+            var connect = Task.Run(() =>
+            {
+                using var first = new NamedPipeClientStream(pipeName);
+                using var second = new NamedPipeClientStream(pipeName);
+                first.Connect(5000);
+                first.Write(Encoding.UTF8.GetBytes("{\"version\":1,\"command\":\"status\"}\n"));
+                second.Connect(5000);
+                second.Write(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(
+                    new PipeRequest(PipeProtocol.Version, "connect", SsEnvelope("127.0.0.1"), ["127.0.0.1"])) + "\n"));
+                return new StreamReader(second).ReadLine();
+            });
+            await Task.Delay(500);
+
+            var status = await new TunnelServiceClient(pipeName).StatusAsync();
+
+            Assert.False(connect.IsCompleted);
+            Assert.Equal("disconnected", status.State);
+            Assert.Contains("CoreStartFailed", await connect);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(bin, true);
+        }
+    }
+
     [Fact]
     public async Task NoServiceListeningThrowsIOException()
         => await Assert.ThrowsAsync<IOException>(() => new TunnelServiceClient(pipeName + ".none").StatusAsync());
@@ -133,3 +180,9 @@ public sealed class TunnelClientServiceTests : IAsyncLifetime
         Assert.Null(saved);
     }
 }
+
+/// <summary>
+/// Runs alone: one test puts a slow powershell.exe on the process's PATH.
+/// </summary>
+[CollectionDefinition(nameof(TunnelClientServiceTests), DisableParallelization = true)]
+public sealed class TunnelClientServiceCollection;

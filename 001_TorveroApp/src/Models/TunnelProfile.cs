@@ -100,10 +100,10 @@ public sealed record TunnelProfile(
         }
         if (ShadowTLS != null)
         {
-            // For anytls, ShadowTLS must share the server's port and name and have one or two SPKI
-            // pins. For ss, it must use a different port, and its name must be neither the server
-            // name nor a subdomain of it.
-            if ((EffectiveTransportProtocol is not ("anytls" or "ss")) || (EffectiveTransportProtocol == "anytls" && Tls.Pins.Count is < 1 or > 2) || (!UsesNodeCA && !string.IsNullOrWhiteSpace(Tls.TrustCertificate)) || ShadowTLS.Port is < 1024 or > 65535 || (EffectiveTransportProtocol == "anytls" ? ShadowTLS.Port != Server.Port : ShadowTLS.Port == Server.Port) || !IsHost(ShadowTLS.ServerName) || IPAddress.TryParse(ShadowTLS.ServerName, out _) || (EffectiveTransportProtocol == "anytls" ? !ShadowTLS.ServerName.Equals(Server.ServerName, StringComparison.OrdinalIgnoreCase) : ShadowTLS.ServerName.Equals(Server.ServerName, StringComparison.OrdinalIgnoreCase) || ShadowTLS.ServerName.EndsWith("." + Server.ServerName, StringComparison.OrdinalIgnoreCase)) || string.IsNullOrWhiteSpace(ShadowTLS.Credential) || System.Text.Encoding.UTF8.GetByteCount(ShadowTLS.Credential) is < 32 or > 4096)
+            // ShadowTLS must use a different port and a different name from the server. For anytls
+            // it needs one or two SPKI pins; for ss, its name must not be a subdomain of the server
+            // name either.
+            if ((EffectiveTransportProtocol is not ("anytls" or "ss")) || (EffectiveTransportProtocol == "anytls" && Tls.Pins.Count is < 1 or > 2) || (!UsesNodeCA && !string.IsNullOrWhiteSpace(Tls.TrustCertificate)) || ShadowTLS.Port is < 1024 or > 65535 || ShadowTLS.Port == Server.Port || !IsHost(ShadowTLS.ServerName) || IPAddress.TryParse(ShadowTLS.ServerName, out _) || ShadowTLS.ServerName.Equals(Server.ServerName, StringComparison.OrdinalIgnoreCase) || (EffectiveTransportProtocol == "ss" && ShadowTLS.ServerName.EndsWith("." + Server.ServerName, StringComparison.OrdinalIgnoreCase)) || string.IsNullOrWhiteSpace(ShadowTLS.Credential) || System.Text.Encoding.UTF8.GetByteCount(ShadowTLS.Credential) is < 32 or > 4096)
             {
                 throw new InvalidDataException("AnyTLSShadowTLSUnavailable");
             }
