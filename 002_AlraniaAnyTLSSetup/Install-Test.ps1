@@ -19,6 +19,8 @@ $ErrorActionPreference = 'Stop'
 $ServiceName = 'TorveroAnyTLS'
 $ClientProcess = 'Torvero.AnyTLS.App'
 $UninstallKey = 'HKLM:\Software\Microsoft\Windows\CurrentVersion\Uninstall\SellanexAnyTLS'
+# Invite links (tata-anytls://invite?code=…) open the installed client with the link as its one argument.
+$ProtocolKey = 'HKLM:\Software\Classes\tata-anytls'
 $Staging = $PSScriptRoot
 $ShortcutName = 'kiki加速器.lnk'
 
@@ -58,14 +60,17 @@ function New-Shortcut([string]$Path, [string]$Target) {
     $shortcut.Save()
 }
 
-# wintun.dll is not packed: with -ZipClientVersion it is taken from the previous install or from beside the portable
-# client, and must match the hash that manifest.json lists for App/Runtime/wintun.dll.
+# wintun.dll is not packed: with -ZipClientVersion it is taken from the previous install, from beside the portable
+# client or from the download's Runtime\wintun.dll beside the setup (the process that started this script), and must
+# match the hash that manifest.json lists for App/Runtime/wintun.dll.
 function Copy-Wintun([string]$Root, [string]$Backup) {
     $manifest = Get-Content -LiteralPath (Join-Path $Staging 'manifest.json') -Raw -Encoding UTF8 | ConvertFrom-Json
     $expected = $manifest.files.'App/Runtime/wintun.dll'
     $candidates = @()
     if ($Backup) { $candidates += Join-Path $Backup 'App\Runtime\wintun.dll' }
     if ($PortableClientPath) { $candidates += Join-Path (Split-Path -Parent $PortableClientPath) 'Runtime\wintun.dll' }
+    $setup = (Get-Process -Id (Get-CimInstance Win32_Process -Filter "ProcessId=$PID").ParentProcessId -ErrorAction SilentlyContinue).Path
+    if ($setup) { $candidates += Join-Path (Split-Path -Parent $setup) 'Runtime\wintun.dll' }
     foreach ($candidate in $candidates) {
         if ((Test-Path -LiteralPath $candidate) -and (Get-Sha256 $candidate) -eq $expected) {
             $runtime = Join-Path $Root 'App\Runtime'
@@ -125,6 +130,9 @@ function Install {
         foreach ($name in $values.Keys) { Set-ItemProperty -Path $UninstallKey -Name $name -Value $values[$name] -Type String }
         Set-ItemProperty -Path $UninstallKey -Name NoModify -Value 1 -Type DWord
         Set-ItemProperty -Path $UninstallKey -Name NoRepair -Value 1 -Type DWord
+        New-Item -Path $ProtocolKey -Value 'URL:kiki加速器' -Force | Out-Null
+        Set-ItemProperty -Path $ProtocolKey -Name 'URL Protocol' -Value '' -Type String
+        New-Item -Path "$ProtocolKey\shell\open\command" -Value "`"$($values.DisplayIcon)`" `"%1`"" -Force | Out-Null
         $shortcuts = Get-Shortcuts
         $client = Join-Path $root 'App\Torvero.AnyTLS.App.exe'
         New-Shortcut $shortcuts[0] $client
@@ -167,6 +175,7 @@ function Uninstall {
     Remove-ItemProperty -Path 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Run' -Name $ClientProcess -ErrorAction SilentlyContinue
     if (Test-Path -LiteralPath $root) { Remove-Item -LiteralPath $root -Recurse -Force }
     if (Test-Path -LiteralPath $UninstallKey) { Remove-Item -LiteralPath $UninstallKey -Recurse -Force }
+    if (Test-Path -LiteralPath $ProtocolKey) { Remove-Item -LiteralPath $ProtocolKey -Recurse -Force }
     Report 100 '卸载完成'
 }
 
