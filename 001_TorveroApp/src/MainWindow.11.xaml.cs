@@ -239,8 +239,9 @@ public partial class MainWindow : Window
         {
             var account = viewModel.Account;
             var messages = await controlPlane.TicketMessagesAsync(authSession, ticket.Id);
-            // The title, button label and panel are updated only after the messages load. On
-            // failure the panel keeps its previous state.
+            // The title, button label and panel are updated only after the messages load, and only
+            // while that ticket is still selected. On failure the panel keeps its previous state.
+            if ((TicketList.SelectedItem as TicketView)?.Id != ticket.Id) return;
             account.ReplaceTicketMessages(messages);
             TicketConversationTitle.Text = ticket.Subject;
             TicketStatusButton.Content = L(ticket.Status == "closed" ? "ReopenTicket" : "CloseTicket");

@@ -127,7 +127,8 @@ public partial class MainWindow : Window
                 await owner.RecoverUnexpectedExitAsync("CoreNotRunning");
                 return;
             }
-            owner.viewModel.Home.Duration = (DateTimeOffset.UtcNow - owner.connectionStartedAt!.Value).ToString("hh\\:mm\\:ss");
+            var elapsed = DateTimeOffset.UtcNow - owner.connectionStartedAt!.Value;
+            owner.viewModel.Home.Duration = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
             // AnyTLSOnly builds need both counters from the status. Other builds read totals from
             // statsReader.
             var totals = BuildConfiguration.Current.AnyTLSOnly
@@ -158,6 +159,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
+                    owner.viewModel.Home.Speed = "—";
                     owner.viewModel.Home.UploadRate = owner.viewModel.Home.DownloadRate = "—";
                 }
                 // The baseline moves even when the rate was skipped, so the next tick measures

@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         // Computed before the staleness check so it reflects this request's own tasks.
         bool detailsComplete = detailTasks.All(item => item.Task.IsCompletedSuccessfully);
         if (!IsCurrentAccountRequest(accountOwner, accountIntent)) return;
-        restriction = await restrictionTask;
+        if (restrictionTask.IsCompletedSuccessfully) restriction = await restrictionTask;
         if (usageTask is not null)
         {
             var usage = await usageTask;

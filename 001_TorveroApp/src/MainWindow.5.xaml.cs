@@ -196,9 +196,10 @@ public partial class MainWindow : Window
             credentialRef = $"device:{owner.DeviceId}"
         });
         // The profile is parsed and validated before anything is stored, so a profile that fails
-        // validation is never written and its credential is never saved.
-        profile = TunnelProfile.Parse(json) with { ShadowTLS = bootstrap.ShadowTLS };
-        profile.Validate();
+        // validation is never kept, never written and its credential is never saved.
+        var prepared = TunnelProfile.Parse(json) with { ShadowTLS = bootstrap.ShadowTLS };
+        prepared.Validate();
+        profile = prepared;
         File.WriteAllText(AppPaths.ProfilePath, json);
         credentials.Save(bootstrap.Credential);
         RenderProfile();
@@ -335,7 +336,7 @@ public partial class MainWindow : Window
         var activeNode = transportActive && profile is not null
             ? nodes.FirstOrDefault(item => item.Id == profile.NodeId)
             : selectedNodeId == "auto"
-                ? nodes.Where(item => item.Available).OrderBy(item => item.LatencyMs).FirstOrDefault()
+                ? nodes.Where(item => item.Available).OrderBy(item => item.LatencyMs ?? long.MaxValue).FirstOrDefault()
                     ?? nodes.FirstOrDefault(item => item.Available)
                 : nodes.FirstOrDefault(item => item.Id == selectedNodeId);
         viewModel.Nodes.Selected = selectedNodeId == "auto" ? null : nodes.FirstOrDefault(item => item.Id == selectedNodeId);

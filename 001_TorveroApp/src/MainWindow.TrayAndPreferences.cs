@@ -148,8 +148,8 @@ public partial class MainWindow
     private void UpdateTray()
     {
         var node = viewModel.NodeName;
-        var duration = connectionStartedAt is { } starts
-            ? $" · {DateTimeOffset.UtcNow - starts:hh\\:mm\\:ss}" : "";
+        var duration = connectionStartedAt is { } starts && DateTimeOffset.UtcNow - starts is var elapsed
+            ? $" · {(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}" : "";
         var text = UiPreferencesStore.Current.TrayShowRates && state.Current == ConnectionState.Connected
             ? viewModel.Home.Speed + " · " + node
             : $"{L("ProductName")} · {viewModel.State} · {node}{duration}";

@@ -657,7 +657,7 @@ internal sealed class PrivilegedTunnelRuntime
             catch (ArgumentException)
             {
             }
-            catch (InvalidOperationException)
+            catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
             {
             }
         }
@@ -678,7 +678,7 @@ internal sealed class PrivilegedTunnelRuntime
                     process.Kill(true);
                     process.WaitForExit(CoreExitTimeoutMilliseconds);
                 }
-                catch (InvalidOperationException)
+                catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
                 {
                 }
             }

@@ -83,9 +83,10 @@ internal sealed class WfpFilterManager : IDisposable
         foreach (var path in next)
         {
             var key = AppFilterKey(path);
-            AddApplicationBlockFilter(key, path);
-            // The key is tracked only after both layer filters have been added.
+            // The key is tracked before its layer filters are added, so a filter left by an add that
+            // failed halfway is removed by a later apply.
             applicationFilterKeys.Add(key);
+            AddApplicationBlockFilter(key, path);
         }
     }
 
@@ -108,6 +109,7 @@ internal sealed class WfpFilterManager : IDisposable
 
     public void ClearRecoveryAccess()
     {
+        EnsureEngine();
         foreach (var relative in new[] { "Torvero.AnyTLS.App.exe", Path.Combine("Runtime", "mihomo-anytls.exe") })
         {
             // These keys are rebuilt from the same full paths and "recovery:" prefix that

@@ -66,6 +66,8 @@ public sealed class WfpFilterManagerTests
         Assert.Equal([0u, FilterNotFound], Remove(Key(client, V6), Key(core, V4)));
         Assert.Throws<InvalidDataException>(() => wfp.SetRecoveryAccess("::1", 1080));
         wfp.SetRecoveryAccess("127.0.0.1", 1080);
+        // Clearing with no engine open (after Dispose, as before any other call) opens it first.
+        wfp.Dispose();
         wfp.ClearRecoveryAccess();
         Assert.Equal([FilterNotFound, FilterNotFound, FilterNotFound], Remove(Key(client, V4), Key(client, V6), Key(core, V4)));
     }

@@ -65,9 +65,9 @@ public sealed record TunnelProfile(
             throw new InvalidDataException("Exclude routing requires schemaVersion 3");
         if (SchemaVersion < 3 && (Routing.ExcludedDomains.Count > 0 || Routing.ExcludedCidrs.Count > 0 || Routing.WindowsBlockedApps.Count > 0))
             throw new InvalidDataException("Routing exclusions require schemaVersion 3");
-        if (Routing.ExcludedDomains.Any(value => !IsDomain(value)))
+        if (Routing.ExcludedDomains.Any(value => value == null || !IsDomain(value)))
             throw new InvalidDataException("Excluded domains must be normalized host names");
-        if (Routing.ExcludedCidrs.Any(value => !IsCidr(value)))
+        if (Routing.ExcludedCidrs.Any(value => value == null || !IsCidr(value)))
             throw new InvalidDataException("Excluded CIDRs are invalid");
         if (Routing.WindowsBlockedApps.Any(string.IsNullOrWhiteSpace))
             throw new InvalidDataException("Blocked applications are invalid");

@@ -183,7 +183,7 @@ internal static class DesktopWebView
             if (e.Source != page.AbsoluteUri || token.IsCancellationRequested) return;
             try
             {
-                var document = JsonDocument.Parse(e.TryGetWebMessageAsString());
+                using var document = JsonDocument.Parse(e.TryGetWebMessageAsString());
                 if (document.RootElement.ValueKind != JsonValueKind.Object) return;
                 // Only the first ready message settles startup and reveals the view.
                 if (document.RootElement.TryGetProperty("state", out var state)
