@@ -7,7 +7,7 @@ namespace Torvero.Service;
 /// <summary>
 /// Runs as the Windows service TorveroAnyTLS, the name the setup installs. Elsewhere
 /// UseWindowsService does nothing and the host runs as a console program, for example
-/// `dotnet run --project 003_TorveroService`.
+/// `dotnet run --project Torvero.Service`.
 /// </summary>
 internal static class Program
 {
