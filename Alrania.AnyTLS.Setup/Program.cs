@@ -12,6 +12,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -101,15 +102,15 @@ namespace Alrania.AnyTLS.Setup
                     key.GetValue("InstallLocation") is string installLocation &&
                     Path.IsPathRooted(installLocation))) return null;
                 var directory = Path.Combine(installLocation, "App");
-                var serviceLibrary = Path.Combine(directory, "Torvero.AnyTLS.App.dll");
+                var clientLibrary = Path.Combine(directory, "Torvero.AnyTLS.App.dll");
                 var gui = Path.Combine(directory, "Torvero.AnyTLS.App.exe");
-                if (!File.Exists(gui) || !File.Exists(serviceLibrary)) return null;
-                var serviceVersionInfo = FileVersionInfo.GetVersionInfo(serviceLibrary);
+                if (!File.Exists(gui) || !File.Exists(clientLibrary)) return null;
+                var clientVersionInfo = FileVersionInfo.GetVersionInfo(clientLibrary);
                 var installedVersion = new Version(
-                    serviceVersionInfo.FileMajorPart,
-                    serviceVersionInfo.FileMinorPart,
-                    serviceVersionInfo.FileBuildPart,
-                    serviceVersionInfo.FilePrivatePart);
+                    clientVersionInfo.FileMajorPart,
+                    clientVersionInfo.FileMinorPart,
+                    clientVersionInfo.FileBuildPart,
+                    clientVersionInfo.FilePrivatePart);
                 // An older installed file version counts as not installed, so setup runs again.
                 if (installedVersion < ZipClientVersion) return null;
                 try
@@ -130,7 +131,7 @@ namespace Alrania.AnyTLS.Setup
             }
         }
 
-        internal static async System.Threading.Tasks.Task InstallAsync(
+        internal static async Task InstallAsync(
             bool uninstall,
             bool desktopShortcut,
             IProgress<Tuple<int, string>> progress,
@@ -152,12 +153,12 @@ namespace Alrania.AnyTLS.Setup
                 RejectReparsePoint(staging);
                 var assembly = typeof(Program).Assembly;
                 progress.Report(Tuple.Create(2, "正在校验安装包……"));
-                var payload = await System.Threading.Tasks.Task.Run(() => OpenPayload(assembly, staging));
+                var payload = await Task.Run(() => OpenPayload(assembly, staging));
                 try
                 {
                     var digest = assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                         .Single(item => item.Key == "PayloadSha256").Value ?? "";
-                    await System.Threading.Tasks.Task.Run(() => VerifyAndExtract(
+                    await Task.Run(() => VerifyAndExtract(
                         payload,
                         staging,
                         digest,
@@ -213,7 +214,7 @@ namespace Alrania.AnyTLS.Setup
                         }
                         // Runs the blocking wait on a pool thread so the awaiting caller's thread
                         // is not held.
-                        await System.Threading.Tasks.Task.Run(() => installer.WaitForExit());
+                        await Task.Run(() => installer.WaitForExit());
                         await errors;
                         if (installer.ExitCode != 0)
                             throw new InvalidOperationException(failure ?? (uninstall ? "卸载未完成。请记录本窗口的提示，修复安装后重试。" : "安装未完成。请退出旧客户端后重试；如果仍失败，请记录本窗口的提示。"));
@@ -471,8 +472,8 @@ namespace Alrania.AnyTLS.Setup
 
         static int[] ReadExternalAttributes(Stream payload, int entryCount)
         {
-            const int CentralDirectorySignature = 33639248;
-            const int EndOfCentralDirectorySignature = 101010256;
+            const int CentralDirectorySignature = 0x02014B50;
+            const int EndOfCentralDirectorySignature = 0x06054B50;
             long originalPosition = payload.Position;
             try
             {
