@@ -1,19 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.IO.Pipes;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.ViewModels;
-using Ctl = Torvero.App.Services.ControlPlaneClient;
-using WinForms = System.Windows.Forms;
 
 namespace Torvero.App;
 
@@ -358,7 +346,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<long?> MeasureNodeLatencyAsync(NodeView node)
     {
-        if (!BuildConfiguration.Current.AnyTLSOnly) return await Ctl.MeasureLatencyAsync(node);
+        if (!BuildConfiguration.Current.AnyTLSOnly) return await ControlPlaneClient.MeasureLatencyAsync(node);
         if (authSession is null || !node.Available || !tunnelServiceAvailable
             || connectionRequestRunning || exitRequested
             || state.Current is not (ConnectionState.Idle or ConnectionState.Connected)) return null;

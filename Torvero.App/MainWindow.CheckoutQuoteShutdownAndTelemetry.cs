@@ -1,18 +1,9 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
-using Forms = System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.Views;
-using System.Text.Json;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Net.NetworkInformation;
 using System.Windows.Threading;
-using System.Windows.Media.Effects;
 
 namespace Torvero.App;
 

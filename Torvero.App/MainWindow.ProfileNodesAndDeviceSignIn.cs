@@ -1,19 +1,10 @@
 using System.IO;
-using System.Net.Http;
-using System.Net.Mime;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using ZXing;
-using ZXing.Common;
-using UserControl = System.Windows.Controls.UserControl;
-using System.Windows.Threading;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.ViewModels;
 
 namespace Torvero.App;
 

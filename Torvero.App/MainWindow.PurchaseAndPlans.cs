@@ -1,20 +1,9 @@
 using System.Diagnostics;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Shell;
-using System.Windows.Threading;
-using ZXing;
-using ZXing.Common;
-using ZXing.QrCode;
 
 namespace Torvero.App;
 

@@ -1,20 +1,11 @@
 using System.IO;
-using System.Net.Http;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using System.Text.Json.Serialization;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
 namespace Torvero.App;

@@ -1,35 +1,15 @@
 using System.Net.NetworkInformation;
-using System.Runtime;
-using System.Drawing;
 using System.ComponentModel;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
-using ZXing;
-using MessageBox = System.Windows.MessageBox;
-using Application = System.Windows.Application;
-using Brush = System.Windows.Media.Brush;
-using Brushes = System.Windows.Media.Brushes;
-using Clipboard = System.Windows.Clipboard;
-using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using Control = System.Windows.Controls.Control;
-using CheckBox = System.Windows.Controls.CheckBox;
-using DataFormats = System.Windows.DataFormats;
-using Point = System.Windows.Point;
-using Size = System.Windows.Size;
-using TextBox = System.Windows.Controls.TextBox;
-using Cursors = System.Windows.Input.Cursors;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 namespace Torvero.App;
 

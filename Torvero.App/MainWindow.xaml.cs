@@ -1,22 +1,7 @@
-using System.Text.Json;
-using System.IO;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Security.AccessControl;
-using System.Windows;
-using System.Windows.Forms;
-using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Media.Animation;
-using DrawingColor = System.Drawing.Color;
-using DrawingIcon = System.Drawing.Icon;
-using Microsoft.Win32;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Torvero.App;
 
