@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         var routing = routingSettings.Read();
         // The control-plane pin falls back to the node's certificate pin when the control plane
         // has none configured.
-        var json = System.Text.Json.JsonSerializer.Serialize(new
+        var json = JsonSerializer.Serialize(new
         {
             schemaVersion = 4,
             transportProtocol = bootstrap.Protocol,

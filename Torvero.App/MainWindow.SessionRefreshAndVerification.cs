@@ -328,7 +328,7 @@ public partial class MainWindow : Window
 
         async Task<EntitlementView> ConfirmedHeartbeatAsync()
         {
-            var verified = await this.WithAuthenticatedAsync(session =>
+            var verified = await WithAuthenticatedAsync(session =>
                 BuildConfiguration.Current.AnyTLSOnly
                     ? controlPlane.HeartbeatAsync(session)
                     : controlPlane.EntitlementAsync(session));

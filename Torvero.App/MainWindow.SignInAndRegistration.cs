@@ -409,7 +409,7 @@ public partial class MainWindow
     {
         try
         {
-            await WithAuthenticatedAsync<AuthSession>(async session =>
+            await WithAuthenticatedAsync(async session =>
             {
                 // A session for a different user or device abandons enrollment. The cancellation
                 // is caught and logged below like any other failure.

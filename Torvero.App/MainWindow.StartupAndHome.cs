@@ -15,7 +15,7 @@ namespace Torvero.App;
 
 public partial class MainWindow
 {
-    private readonly Services.OnlineUpdater onlineUpdater = new();
+    private readonly OnlineUpdater onlineUpdater = new();
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer sessionTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private readonly DispatcherTimer updateCheckTimer = new() { Interval = TimeSpan.FromHours(1) };
@@ -44,7 +44,7 @@ public partial class MainWindow
     private readonly Dictionary<string, (string Key, string Token, long PreparedAt, BootstrapProfile Bootstrap)> preparedLatencyBootstraps = [];
     private CancellationTokenSource latencyProbeCancellation = new();
     private readonly SemaphoreSlim sessionRefreshGate = new(1, 1);
-    private readonly Services.SystemProxyController systemProxy = new();
+    private readonly SystemProxyController systemProxy = new();
     private string activeConnectionMode = "tun";
     private readonly Queue<long> latencySamples = new();
     private string lastConnectedNodeId = "";
@@ -55,7 +55,7 @@ public partial class MainWindow
     private IReadOnlyList<DailyUsageView> dailyUsage = [];
     private int usageDays = 7;
     private string reconnectFailureCode = "";
-    public MainWindow(Services.AppServices services)
+    public MainWindow(AppServices services)
     {
         credentials = services.Credentials;
         sessions = services.Sessions;
@@ -160,7 +160,7 @@ public partial class MainWindow
         globe.Freeze();
         ConnectionGlobe.Data = globe;
         if (!BuildConfiguration.Current.AnyTLSOnly && Environment.GetCommandLineArgs().Contains("--telemetry-preview", StringComparer.OrdinalIgnoreCase))
-            this.TelemetryPanel.Visibility = Visibility.Visible;
+            TelemetryPanel.Visibility = Visibility.Visible;
         updateCheckTimer.Tick += async (_, _) => await CheckUpdatesAsync(quiet: true);
         Activated += async (_, _) => await SetSupportVisibilityAsync(MainNavigation.SelectedItem == OnlineSupportTab);
         Deactivated += async (_, _) => await SetSupportVisibilityAsync(false);
@@ -358,7 +358,7 @@ public partial class MainWindow
             WelcomeRegistrationPanel.Visibility = Visibility.Visible;
             // Focus is deferred until the panel has been laid out. Visibility is checked again
             // because it may have closed in the meantime.
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
             {
                 if (WelcomeRegistrationPanel.Visibility == Visibility.Visible) WelcomeRegistrationSubmitButton.Focus();
             });
