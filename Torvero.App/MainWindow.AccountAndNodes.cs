@@ -107,8 +107,8 @@ public partial class MainWindow : Window
         }
         catch when (BuildConfiguration.Current.AnyTLSOnly)
         {
-            foreach (var (Name, Task) in detailTasks.Where(item => !item.Task.IsCompletedSuccessfully))
-                DiagnosticLog.Write($"account.refresh.{Name}", Task.Exception?.GetBaseException() ?? new TaskCanceledException());
+            foreach (var (name, task) in detailTasks.Where(item => !item.Task.IsCompletedSuccessfully))
+                DiagnosticLog.Write($"account.refresh.{name}", task.Exception?.GetBaseException() ?? new TaskCanceledException());
             var expiredSession = detailTasks.Where(item => item.Task.IsFaulted)
                 .SelectMany(item => item.Task.Exception!.Flatten().InnerExceptions)
                 .FirstOrDefault(error => error.Message == "AuthRequired");

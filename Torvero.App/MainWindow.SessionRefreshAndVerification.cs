@@ -242,8 +242,8 @@ public partial class MainWindow : Window
         // The preferred host gets a 150 ms head start at startup and 500 ms otherwise. A pass
         // within that window skips the alternate; a fast failure falls through to it.
         var primary = ProbeAsync(preferred);
-        var caliGraceTask = Task.Delay(startup ? 150 : 500, cancel.Token);
-        if (ReferenceEquals(await Task.WhenAny(primary, caliGraceTask), primary) && await primary)
+        var headStart = Task.Delay(startup ? 150 : 500, cancel.Token);
+        if (ReferenceEquals(await Task.WhenAny(primary, headStart), primary) && await primary)
         {
             cancel.Cancel();
             DiagnosticLog.Write("connection.tunnel-health-passed");

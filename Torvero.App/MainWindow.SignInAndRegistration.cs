@@ -280,11 +280,11 @@ public partial class MainWindow
             var password = RegisterPasswordBox.Password;
             var publicKey = sessions.DevicePublicKey(EmailBox.Text.Trim());
             var registrationReferral = ReferralBox.Text.Trim();
-            var (promotion, verticalCaptcha) = RegistrationPromotion(registrationReferral);
+            var (code, promotion) = RegistrationPromotion(registrationReferral);
             var session = await controlPlane.RegisterAsync(challengeId,
                 RegistrationCodeBox.Text.Trim(), password, EmailBox.Text.Trim(), publicKey,
-                promotion.Length == 0 ? registrationReferral : "",
-                promotion, verticalCaptcha);
+                code.Length == 0 ? registrationReferral : "",
+                code, promotion);
             sessions.RememberDeviceKey(session, publicKey);
             await CompleteAuthenticationAsync(session, password, showAccountCard: true,
                 registrationReferral: registrationReferral);
