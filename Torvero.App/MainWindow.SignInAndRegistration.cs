@@ -19,16 +19,14 @@ public partial class MainWindow
         // This token source has two jobs. It cancels the scan, and it marks which scan owns
         // qrCapture. ResetQrScan or a newer scan replaces it, and the ReferenceEquals checks below
         // then leave the newer state alone.
-        var scanCancellation = new CancellationTokenSource();
-        using var host = scanCancellation;
+        using var scanCancellation = new CancellationTokenSource();
         qrCapture = scanCancellation;
         HideAuthMessage();
         QrCameraButton.IsEnabled = false;
         QrCameraStatus.Text = L("QrCameraStarting");
-        var view = new Microsoft.Web.WebView2.Wpf.WebView2();
         // Disposal runs at the end of the method, after the finally block has detached the view
         // from QrCameraHost.
-        using var _ = view;
+        using var view = new Microsoft.Web.WebView2.Wpf.WebView2();
         QrCameraHost.Content = view;
         QrCameraHost.Visibility = Visibility.Visible;
         try
