@@ -106,7 +106,7 @@ internal sealed class PrivilegedTunnelRuntime
         {
             throw new InvalidDataException("InvalidRoutingRules");
         }
-        int? httpPort = null;
+        int? dnsPort = null;
         var mihomoConfigText = root.GetProperty("mihomoConfig").GetString() ??
                                throw new InvalidDataException();
         using (var mihomo = JsonDocument.Parse(mihomoConfigText))
@@ -223,9 +223,9 @@ internal sealed class PrivilegedTunnelRuntime
                 {
                     throw new InvalidDataException("InvalidLoopbackSession");
                 }
-                httpPort = dnsEndpoint.Port;
+                dnsPort = dnsEndpoint.Port;
             }
-            if (connectionMode == "tun" && httpPort is null)
+            if (connectionMode == "tun" && dnsPort is null)
             {
                 throw new InvalidDataException("InvalidLoopbackSession");
             }
@@ -308,9 +308,9 @@ internal sealed class PrivilegedTunnelRuntime
             mihomo.StandardInput.Write(mihomoConfigText);
             mihomo.StandardInput.Close();
             WaitForLoopback(socksPort, mihomo);
-            if (httpPort is int checkedHttpPort)
+            if (dnsPort is int checkedDnsPort)
             {
-                WaitForLoopback(checkedHttpPort, mihomo);
+                WaitForLoopback(checkedDnsPort, mihomo);
             }
             // Statistics uses a 1 s timeout; the latency client uses 7 s, inside the 8 s
             // measurement deadline.
