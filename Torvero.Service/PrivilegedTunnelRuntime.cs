@@ -109,9 +109,9 @@ internal sealed class PrivilegedTunnelRuntime
         int? dnsPort = null;
         var mihomoConfigText = root.GetProperty("mihomoConfig").GetString() ??
                                throw new InvalidDataException();
-        using (var mihomo = JsonDocument.Parse(mihomoConfigText))
+        using (var mihomoDocument = JsonDocument.Parse(mihomoConfigText))
         {
-            var config = mihomo.RootElement;
+            var config = mihomoDocument.RootElement;
             if (config.GetProperty("bind-address").GetString() != "127.0.0.1" ||
                 config.GetProperty("allow-lan").GetBoolean() ||
                 config.GetProperty("mixed-port").GetInt32() != socksPort ||
@@ -192,8 +192,8 @@ internal sealed class PrivilegedTunnelRuntime
                         outerSni,
                         proxy.GetProperty("sni").GetString(),
                         StringComparison.OrdinalIgnoreCase) ||
-                    proxy.GetProperty("password").GetString() is not { Length: > 0 } methodPassword ||
-                    string.Equals(methodPassword, outerShadowTlsPassword, StringComparison.Ordinal) ||
+                    proxy.GetProperty("password").GetString() is not { Length: > 0 } anytlsPassword ||
+                    string.Equals(anytlsPassword, outerShadowTlsPassword, StringComparison.Ordinal) ||
                     proxy.GetProperty("spki-pins").GetArrayLength() is < 1 or > 2 ||
                     proxy.TryGetProperty("fingerprint", out _) ||
                     proxy.TryGetProperty("shadow-tls-opts", out _) ||
