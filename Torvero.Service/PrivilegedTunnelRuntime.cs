@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.AccessControl;
@@ -21,8 +19,8 @@ internal sealed class PrivilegedTunnelRuntime
     private readonly string runtimeDirectory;
     private Process? core;
     private Process? mihomo;
-    private System.Net.Http.HttpClient? statistics;
-    private System.Net.Http.HttpClient? latencyController;
+    private HttpClient? statistics;
+    private HttpClient? latencyController;
     private Task<long?>? activeLatency;
 
     public PrivilegedTunnelRuntime(ILogger<PrivilegedTunnelRuntime> logger)
@@ -260,9 +258,9 @@ internal sealed class PrivilegedTunnelRuntime
         var secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         // The proxy is bypassed so controller calls go straight to loopback. Redirects are off and
         // responses are capped at 2*1024*1024 = 2,097,152 bytes.
-        System.Net.Http.HttpClient CreateController(TimeSpan timeout)
+        HttpClient CreateController(TimeSpan timeout)
         {
-            return new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseProxy = false,
+            return new HttpClient(new HttpClientHandler { UseProxy = false,
                     AllowAutoRedirect = false })
                 { BaseAddress = new Uri($"http://127.0.0.1:{controllerEndpoint.Port}"),
                 Timeout = timeout,
@@ -399,7 +397,7 @@ internal sealed class PrivilegedTunnelRuntime
     }
 
     internal static async Task UpdateRoutingModeAsync(
-        System.Net.Http.HttpClient client,
+        HttpClient client,
         string previousMode,
         string mode,
         CancellationToken cancellationToken
@@ -855,7 +853,7 @@ internal sealed class PrivilegedTunnelRuntime
     }
 
     private static async Task<string> GetProxyValueAsync(
-        System.Net.Http.HttpClient client,
+        HttpClient client,
         string group,
         CancellationToken token
     )
@@ -871,13 +869,13 @@ internal sealed class PrivilegedTunnelRuntime
     /// Success needs a 204 and a read-back showing the new value.
     /// </summary>
     private static async Task SelectProxyValueAsync(
-        System.Net.Http.HttpClient client,
+        HttpClient client,
         string group,
         string value,
         CancellationToken token
     )
     {
-        using var content = new System.Net.Http.StringContent(
+        using var content = new StringContent(
             JsonSerializer.Serialize(new { name = value }),
             Encoding.UTF8,
             "application/json");
@@ -896,7 +894,7 @@ internal sealed class PrivilegedTunnelRuntime
     /// 512 matches also throws.
     /// </summary>
     private static async Task<List<string>> ClaimConnectionsAsync(
-        System.Net.Http.HttpClient client,
+        HttpClient client,
         IReadOnlyDictionary<string, string> routes,
         CancellationToken token
     )
