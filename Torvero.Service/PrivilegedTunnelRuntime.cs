@@ -180,9 +180,7 @@ internal sealed class PrivilegedTunnelRuntime
                     Uri.CheckHostName(outerSni) != UriHostNameType.Dns ||
                     outerPassword.GetString() is not { } outerShadowTlsPassword ||
                     string.IsNullOrWhiteSpace(outerShadowTlsPassword) ||
-                    Encoding.UTF8.GetByteCount(outerShadowTlsPassword) is <
-                        32 or
-                        > 4096 ||
+                    Encoding.UTF8.GetByteCount(outerShadowTlsPassword) is < 32 or > 4096 ||
                     proxy.GetProperty("type").GetString() != "anytls" ||
                     proxy.GetProperty("skip-cert-verify").ValueKind != JsonValueKind.False ||
                     string.IsNullOrWhiteSpace(proxy.GetProperty("sni").GetString()) ||
@@ -264,10 +262,8 @@ internal sealed class PrivilegedTunnelRuntime
                     AllowAutoRedirect = false })
                 { BaseAddress = new Uri($"http://127.0.0.1:{controllerEndpoint.Port}"),
                 Timeout = timeout,
-                MaxResponseContentBufferSize =
-                    2L*
-                    1024*
-                    1024, DefaultRequestHeaders =
+                MaxResponseContentBufferSize = 2L * 1024 * 1024,
+                DefaultRequestHeaders =
                     { Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", secret) }
                 };
         }
@@ -407,10 +403,8 @@ internal sealed class PrivilegedTunnelRuntime
         // characters.
         if (mode is not ("global" or "exclude") ||
             previousMode is not ("global" or "exclude") ||
-            client.BaseAddress is not { IsLoopback: true, Scheme: "http"
-            } || client.DefaultRequestHeaders.Authorization is not
-            { Scheme: "Bearer", Parameter.Length: >= 32
-            })
+            client.BaseAddress is not { IsLoopback: true, Scheme: "http" } ||
+            client.DefaultRequestHeaders.Authorization is not { Scheme: "Bearer", Parameter.Length: >= 32 })
         {
             throw new InvalidDataException("InvalidRoutingRules");
         }
