@@ -16,7 +16,8 @@ internal sealed class WfpFilterManager : IDisposable
 {
     internal const uint EngineAuthenticationService = 10;
     /// <summary>
-    /// These strings must stay equal to the AleConnectV4 and AleConnectV6 Guids below.
+    /// The ALE connect layer ids for IPv4 and IPv6; the AleConnectV4 and AleConnectV6 Guids
+    /// below are built from them.
     /// </summary>
     internal const string AleConnectV4Id = "c38d57d1-05a7-4c33-904f-7fbceee60e82";
     internal const string AleConnectV6Id = "4a72393b-319f-44bc-84c3-ba54dcb3b6b4";
@@ -275,8 +276,8 @@ internal sealed class WfpFilterManager : IDisposable
     private static Guid DeriveLayerKey(Guid app, Guid layer) => new(SHA256.HashData(app.ToByteArray().Concat(layer.ToByteArray()).ToArray())[..16]);
     private readonly HashSet<Guid> applicationFilterKeys = [];
 
-    private static readonly Guid AleConnectV4 = new("c38d57d1-05a7-4c33-904f-7fbceee60e82");
-    private static readonly Guid AleConnectV6 = new("4a72393b-319f-44bc-84c3-ba54dcb3b6b4");
+    private static readonly Guid AleConnectV4 = new(AleConnectV4Id);
+    private static readonly Guid AleConnectV6 = new(AleConnectV6Id);
     private static readonly Guid UniversalSublayer = new("40835c9c-68de-48b2-b11b-d6b113c444d6");
     private static readonly Guid V4FilterKey = new("93ca92fc-45c7-4418-a909-f771cc9cb63b");
     private static readonly Guid V6FilterKey = new("187df567-a09e-4ec9-a296-c983ca6e33b2");
