@@ -154,7 +154,7 @@ internal sealed class WfpFilterManager : IDisposable
                 DeleteIfPresent(key);
                 // Weight 14 places these permits below the user application blocks, which use 15,
                 // within the shared sublayer.
-                FwpmFilter filter = new() { FilterKey = key, LayerKey = layerKey, SubLayerKey = UniversalSublayer, Flags = 1,
+                FwpmFilter filter = new() { FilterKey = key, LayerKey = layerKey, SubLayerKey = ProductSublayer, Flags = 1,
                     DisplayData = new FwpmDisplayData { Name = "SellaNex AnyTLS recovery", Description = "Installed client control TCP or exact node transport" },
                     Weight = new() { Type = 1, Value = 14 }, NumFilterConditions = (uint)conditions.Count, FilterCondition = memory,
                     Action = new FwpmAction { Type = 0x1002 } };
@@ -183,13 +183,13 @@ internal sealed class WfpFilterManager : IDisposable
         // resets the flag so a reopened engine registers again.
         if (!sublayerReady)
         {
-            FwpmSublayer publicSublayer = new()
+            FwpmSublayer sublayer = new()
             {
-                SubLayerKey = UniversalSublayer,
+                SubLayerKey = ProductSublayer,
                 DisplayData = new FwpmDisplayData { Name = "SellaNex AnyTLS", Description = "AnyTLS v2 fail-closed and application filters" },
                 Flags = 1, Weight = 0xffff
             };
-            var result = FwpmSubLayerAdd0(engine, ref publicSublayer, IntPtr.Zero);
+            var result = FwpmSubLayerAdd0(engine, ref sublayer, IntPtr.Zero);
             if (result != 0 && result != 0x80320009) throw new Win32Exception((int)result, "Unable to register AnyTLS WFP sublayer");
             sublayerReady = true;
         }
@@ -215,7 +215,7 @@ internal sealed class WfpFilterManager : IDisposable
                 DisplayData = new FwpmDisplayData { Name = name, Description = "Blocks outbound traffic while the tunnel is unavailable" },
                 Flags = 1,
                 LayerKey = layer,
-                SubLayerKey = UniversalSublayer,
+                SubLayerKey = ProductSublayer,
                 Weight = new FwpValue { Type = FwpEmpty },
                 NumFilterConditions = 1,
                 FilterCondition = condition,
@@ -248,7 +248,7 @@ internal sealed class WfpFilterManager : IDisposable
                 {
                     FilterKey = layerKey,
                     DisplayData = new FwpmDisplayData { Name = "sellanex VPN blocked application", Description = "User-configured application network block" },
-                    Flags = 1, LayerKey = layer, SubLayerKey = UniversalSublayer,
+                    Flags = 1, LayerKey = layer, SubLayerKey = ProductSublayer,
                     Weight = new FwpValue { Type = 1, Value = 15 },
                     NumFilterConditions = 1, FilterCondition = condition,
                     Action = new FwpmAction { Type = 0x1001 }
@@ -278,7 +278,7 @@ internal sealed class WfpFilterManager : IDisposable
 
     private static readonly Guid AleConnectV4 = new(AleConnectV4Id);
     private static readonly Guid AleConnectV6 = new(AleConnectV6Id);
-    private static readonly Guid UniversalSublayer = new("40835c9c-68de-48b2-b11b-d6b113c444d6");
+    private static readonly Guid ProductSublayer = new("40835c9c-68de-48b2-b11b-d6b113c444d6");
     private static readonly Guid V4FilterKey = new("93ca92fc-45c7-4418-a909-f771cc9cb63b");
     private static readonly Guid V6FilterKey = new("187df567-a09e-4ec9-a296-c983ca6e33b2");
 
