@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using Torvero.App.Services;
 
 namespace Torvero.App.Models;

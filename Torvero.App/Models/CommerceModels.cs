@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Torvero.App.Services;
 
 namespace Torvero.App.Models;

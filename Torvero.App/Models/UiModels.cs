@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Text.Json.Serialization;
-using System.Linq;
 using Torvero.App.Services;
 
 namespace Torvero.App.Models;

@@ -1,8 +1,6 @@
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-
 using Torvero.App.Models;
 
 namespace Torvero.App.Services;

@@ -2,7 +2,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text;
-using System.Threading;
 
 namespace Torvero.App.Services;
 
