@@ -19,7 +19,7 @@ public sealed record PlanOffer(string Id, string DisplayName, long? QuotaBytes, 
     /// Uses decimal gigabytes (10^9 bytes), so 5_368_709_120 bytes shows as "5.37 GB"; a null quota
     /// shows as unlimited.
     /// </summary>
-    public string QuotaLabel => QuotaBytes is { } b ? $"{(decimal?)(b / 1_000_000_000m):0.##} GB" : LocalizedText.Get("Unlimited");
+    public string QuotaLabel => QuotaBytes is { } b ? $"{b / 1_000_000_000m:0.##} GB" : LocalizedText.Get("Unlimited");
     public string PeriodLabel => FormatPeriod(DurationMonths);
     public string CompactLabel => $"{QuotaLabel} · {PeriodLabel}";
 

@@ -1,3 +1,5 @@
+using Torvero.App.Services;
+
 namespace Torvero.App.Models;
 // Read-only views over the /me/wallet/{coupons,orders,referral}
 // endpoints. Client-side projection only.
@@ -77,7 +79,7 @@ public sealed record OrderView(
     /// </summary>
     public string PriceLabel => $"¥{PriceFen / 100m:F2}";
 
-    public string StatusLabel => Torvero.App.Services.LocalizedText.Status(Status);
+    public string StatusLabel => LocalizedText.Status(Status);
 
     public string FriendlyPlanName
     {
@@ -85,16 +87,16 @@ public sealed record OrderView(
         {
             // Prefixes match case-insensitively, and an unrecognised plan id is shown as is.
             var data = PlanId.StartsWith("unlimited-", StringComparison.OrdinalIgnoreCase)
-                ? Torvero.App.Services.LocalizedText.Get("Unlimited")
+                ? LocalizedText.Get("Unlimited")
                 : PlanId.StartsWith("100g-", StringComparison.OrdinalIgnoreCase)
                     ? "100 GB"
                     : PlanId;
             var cycle = PlanId.EndsWith("-monthly", StringComparison.OrdinalIgnoreCase)
-                ? Torvero.App.Services.LocalizedText.Get("BillingMonthly")
+                ? LocalizedText.Get("BillingMonthly")
                 : PlanId.EndsWith("-quarterly", StringComparison.OrdinalIgnoreCase)
-                    ? Torvero.App.Services.LocalizedText.Get("BillingQuarterly")
+                    ? LocalizedText.Get("BillingQuarterly")
                     : PlanId.EndsWith("-yearly", StringComparison.OrdinalIgnoreCase)
-                        ? Torvero.App.Services.LocalizedText.Get("BillingYearly")
+                        ? LocalizedText.Get("BillingYearly")
                         : "";
             // With no known billing suffix the cycle is empty, so the separator is left out rather
             // than trailing.

@@ -15,7 +15,7 @@ public sealed record BuildConfiguration(bool AnyTLSOnly, bool DevelopmentFeature
         // makes ToDictionary throw.
         var values = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().Where(value => value.Value is not null).ToDictionary(value => value.Key, value => value.Value!, StringComparer.Ordinal);
         var development = string.Equals(Required(values, "TorveroEnvironment"), "Development", StringComparison.Ordinal);
-        var control = TrustedWebUrl.Resolve(Required(values, "TorveroControlUrl"), null!) ?? throw new InvalidOperationException("TorveroControlUrl must be a trusted HTTPS URL without credentials");
+        var control = TrustedWebUrl.Resolve(Required(values, "TorveroControlUrl")) ?? throw new InvalidOperationException("TorveroControlUrl must be a trusted HTTPS URL without credentials");
         // A missing key gives no pins. For example, " a, ,b" yields ["a","b"].
         var pins = values.GetValueOrDefault("TorveroControlPins", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var anyTLSOnly = string.Equals(values.GetValueOrDefault("AnyTLSOnly"), "true", StringComparison.OrdinalIgnoreCase);
@@ -33,5 +33,5 @@ public sealed record BuildConfiguration(bool AnyTLSOnly, bool DevelopmentFeature
         => values.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value) ? value : throw new InvalidOperationException($"Missing compile-time setting: {key}");
 
     private static Uri? Optional(IReadOnlyDictionary<string, string> values, string key)
-        => values.TryGetValue(key, out var value) ? TrustedWebUrl.Resolve(value, null!) : null;
+        => values.TryGetValue(key, out var value) ? TrustedWebUrl.Resolve(value) : null;
 }

@@ -99,11 +99,11 @@ public sealed partial class ControlPlaneClient
             {
                 // Only IPv4 is used. A literal IPv6 address yields no addresses here, and in
                 // ResolveFatalAsync it fails with the failure code.
-                if (IPAddress.TryParse(host, out var parsed)) return parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? [parsed] : [];
+                if (IPAddress.TryParse(host, out var parsed)) return parsed.AddressFamily == AddressFamily.InterNetwork ? [parsed] : [];
                 // During recovery no new lookup is made: the cached result from an earlier pass is
                 // used, or an empty array.
                 if (Recovering) return probeAddresses.GetValueOrDefault(host) ?? [];
-                var addresses = (await ResolveHostAsync(host, timeout.Token)).Where(address => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Distinct().ToArray();
+                var addresses = (await ResolveHostAsync(host, timeout.Token)).Where(address => address.AddressFamily == AddressFamily.InterNetwork).Distinct().ToArray();
                 // An empty result is cached as well. MeasureLatencyAsync then treats it as known
                 // and does not resolve the host again.
                 probeAddresses[host] = addresses;
@@ -121,7 +121,7 @@ public sealed partial class ControlPlaneClient
                 var addresses = IPAddress.TryParse(host, out var parsed)
                     ? [parsed]
                     : await ResolveHostAsync(host, timeout.Token);
-                var filtered = addresses.Where(address => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Distinct().ToArray();
+                var filtered = addresses.Where(address => address.AddressFamily == AddressFamily.InterNetwork).Distinct().ToArray();
                 if (filtered.Length == 0) throw new InvalidOperationException(failureCode);
                 return filtered;
             }
@@ -509,14 +509,14 @@ public sealed partial class ControlPlaneClient
     {
         try
         {
-            var started = System.Diagnostics.Stopwatch.StartNew();
-            using var tcp = BuildConfiguration.Current.AnyTLSOnly ? new TcpClient(System.Net.Sockets.AddressFamily.InterNetwork) : new TcpClient();
+            var started = Stopwatch.StartNew();
+            using var tcp = BuildConfiguration.Current.AnyTLSOnly ? new TcpClient(AddressFamily.InterNetwork) : new TcpClient();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
             if (BuildConfiguration.Current.AnyTLSOnly)
             {
                 var addresses = probeAddresses.GetValueOrDefault(node.Probe.Address)
-                    ?? (await System.Net.Dns.GetHostAddressesAsync(node.Probe.Address, timeout.Token))
-                    .Where(address => address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToArray();
+                    ?? (await Dns.GetHostAddressesAsync(node.Probe.Address, timeout.Token))
+                    .Where(address => address.AddressFamily == AddressFamily.InterNetwork).ToArray();
                 probeAddresses[node.Probe.Address] = addresses;
                 await tcp.ConnectAsync(addresses, node.Probe.Port, timeout.Token);
             }
@@ -1154,7 +1154,7 @@ public sealed partial class ControlPlaneClient
         if (rsa is not null) return rsa.ExportSubjectPublicKeyInfo();
         using var ecdsa = certificate.GetECDsaPublicKey();
         if (ecdsa is not null) return ecdsa.ExportSubjectPublicKeyInfo();
-        throw new System.Security.Cryptography.CryptographicException("Unsupported control-plane certificate key");
+        throw new CryptographicException("Unsupported control-plane certificate key");
     }
 
     /// <summary>

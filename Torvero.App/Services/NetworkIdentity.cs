@@ -89,7 +89,7 @@ public static class NetworkIdentity
         // The fallback is paired with the physical adapter that carries traffic to the connected
         // endpoint.
         var active = connectedEndpoint is null
-            ? (int?)null
+            ? null
             : findInterface(connectedEndpoint);
         var route = physical.FirstOrDefault(item => item.Index == active);
         if (route.Name is not null)

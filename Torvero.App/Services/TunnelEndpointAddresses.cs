@@ -184,8 +184,7 @@ public static class TunnelEndpointAddresses
                         if (localAddress != null) socket.Bind(new IPEndPoint(localAddress, 0));
                         await socket.ConnectAsync(new IPEndPoint(target, origin.Port), cancellationToken);
                         // The stream owns the socket, so disposing the connection closes it.
-                        var stream = new NetworkStream(socket, ownsSocket: true);
-                        return stream;
+                        return new NetworkStream(socket, ownsSocket: true);
                     }
                     catch (SocketException error)
                     {
