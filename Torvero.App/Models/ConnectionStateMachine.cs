@@ -52,8 +52,8 @@ public sealed class ConnectionStateMachine
     /// </summary>
     public static int ReconnectDelay(int attempt)
     {
-        int[] only = [2, 5, 10, 20, 30];
-        return only[Math.Clamp(attempt - 1, 0, only.Length - 1)];
+        int[] delays = [2, 5, 10, 20, 30];
+        return delays[Math.Clamp(attempt - 1, 0, delays.Length - 1)];
     }
     internal async Task RecoverForProtocolChangeAsync(string? running, string? active, Func<bool> isCurrent, Func<Task> recover)
     {

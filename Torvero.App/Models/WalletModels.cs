@@ -1,7 +1,7 @@
 using Torvero.App.Services;
 
 namespace Torvero.App.Models;
-// Read-only views over the /me/wallet/{coupons,orders,referral}
+// Read-only views over the /v1/me/{coupons,orders,referrals}
 // endpoints. Client-side projection only.
 
 internal sealed record WalletCoupon(

@@ -715,11 +715,11 @@ public sealed partial class ControlPlaneClient
         // developmentFeatures is set.
         if (protocol != "anytls" && (!developmentFeatures || protocol != "ss") ||
             value.GetProperty("protocolVersion").GetInt32() != (protocol == "ss" ? 1 : 2)) throw new InvalidOperationException("UnsupportedProtocol");
-        var productionNodeId = value.GetProperty("nodeId").GetString();
+        var returnedNodeId = value.GetProperty("nodeId").GetString();
         // An empty or "auto" request accepts whatever node the server picks. A specific request
         // must be answered with that node, or in development builds the server may substitute a
         // node if it echoes the request in requestedNodeId.
-        if (string.IsNullOrWhiteSpace(productionNodeId) || !string.IsNullOrEmpty(nodeId) && nodeId != "auto" && productionNodeId != nodeId &&
+        if (string.IsNullOrWhiteSpace(returnedNodeId) || !string.IsNullOrEmpty(nodeId) && nodeId != "auto" && returnedNodeId != nodeId &&
             (!developmentFeatures || !value.TryGetProperty("requestedNodeId", out var requestedNode) || requestedNode.GetString() != nodeId)) throw new InvalidDataException("NodeUnavailable");
         var endpoint = value.GetProperty("endpoint");
         if (endpoint.GetProperty("protocol").GetString() != protocol || !endpoint.GetProperty("enabled").GetBoolean()) throw new InvalidOperationException("UnsupportedProtocol");
@@ -745,7 +745,7 @@ public sealed partial class ControlPlaneClient
         // The exact requested node was returned. The endpoint address equals its SNI. ShadowTLS
         // uses a different port and server name from the endpoint.
         if (protocol == "anytls" && (minVersion > 0 || (developmentFeatures && trustCertificate.Length > 0)) &&
-            !(developmentFeatures && minVersion != 0 && nodeCAVersion >= minVersion && shadowTLS is not null && !string.IsNullOrWhiteSpace(trustCertificate) && productionNodeId == nodeId &&
+            !(developmentFeatures && minVersion != 0 && nodeCAVersion >= minVersion && shadowTLS is not null && !string.IsNullOrWhiteSpace(trustCertificate) && returnedNodeId == nodeId &&
               endpoint.GetProperty("address").GetString() == sni && shadowTLS.Port != port && !shadowTLS.ServerName.Equals(sni, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("AnyTLSShadowTLSUnavailable");
         var entitlement = ParseEntitlement(value.GetProperty("entitlement"));
         // The server's denial reason becomes the exception message, falling back to
@@ -756,7 +756,7 @@ public sealed partial class ControlPlaneClient
         // main credential also fails here.
         if (shadowTLS?.Credential == credential) throw new InvalidOperationException("AnyTLSShadowTLSUnavailable");
         return new(
-            productionNodeId,
+            returnedNodeId,
             protocol,
             endpoint.GetProperty("address").GetString()!,
             port,
@@ -1112,8 +1112,8 @@ public sealed partial class ControlPlaneClient
     /// <summary>
     /// Accepts only when platform validation reports no policy errors.
     /// </summary>
-    private bool ValidateCertificate(HttpRequestMessage? _,
-        X509Certificate2? certificate, X509Chain? __, SslPolicyErrors errors)
+    private bool ValidateCertificate(HttpRequestMessage? request,
+        X509Certificate2? certificate, X509Chain? chain, SslPolicyErrors errors)
         => certificate is not null && errors == SslPolicyErrors.None;
 
     private static IReadOnlyList<string> ReadPins(JsonElement value)
@@ -1133,12 +1133,12 @@ public sealed partial class ControlPlaneClient
         // matches "abcd…". After that the SPKI pins in "sha256/<base64>" form are checked.
         if (Convert.ToHexString(SHA256.HashData(anchored.RawData)).Equals(probe.CertificatePin.Replace(":", ""), StringComparison.OrdinalIgnoreCase)) return true;
         var spki = "sha256/" + Convert.ToBase64String(SHA256.HashData(ExportSubjectPublicKeyInfo(anchored)));
-        return (probe.TlsPins ?? []).Any(pin => FixedPin(spki, pin));
+        return (probe.TlsPins ?? []).Any(pin => PinEquals(spki, pin));
     }
     /// <summary>
     /// Constant-time comparison. Only a difference in length returns early.
     /// </summary>
-    private static bool FixedPin(string actual, string expected)
+    private static bool PinEquals(string actual, string expected)
     {
         var a = Encoding.ASCII.GetBytes(actual);
         var b = Encoding.ASCII.GetBytes(expected);

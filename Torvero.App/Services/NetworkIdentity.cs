@@ -45,8 +45,8 @@ public static class NetworkIdentity
         {
             // On little-endian Windows the unchanged bytes keep network order, as GetBestInterface
             // expects. Any nonzero return counts as no route.
-            var index = GetBestInterface(BitConverter.ToUInt32(address.GetAddressBytes(), 0), out var value);
-            return index == 0 ? (int?)value : null;
+            var error = GetBestInterface(BitConverter.ToUInt32(address.GetAddressBytes(), 0), out var index);
+            return error == 0 ? (int?)index : null;
         });
     }
 

@@ -260,8 +260,8 @@ public sealed class SessionStore
         // Only 6 to 19 ASCII digits are accepted; anything else is silently ignored.
         if (accountNumber.Length is < 6 or > 19 || accountNumber.Any(c => !char.IsAsciiDigit(c)))
             return;
-        if (new CredentialStore(DeviceCredentialTarget.ForAccount(account.UserId)).Read() is { } d)
-            new CredentialStore(DeviceCredentialTarget.ForAccount(accountNumber)).Save(d);
+        if (new CredentialStore(DeviceCredentialTarget.ForAccount(account.UserId)).Read() is { } publicKey)
+            new CredentialStore(DeviceCredentialTarget.ForAccount(accountNumber)).Save(publicKey);
     }
 
     public string? AutomaticLoginAccount()
@@ -294,8 +294,8 @@ public sealed class SessionStore
     {
         var state = ReadAutomatic();
         if (state.GetValueOrDefault("userId") == accountIdentity.Trim() ||
-            (state.GetValueOrDefault("email") is { Length: > 0 } e &&
-             string.Equals(e, accountIdentity.Trim(), StringComparison.OrdinalIgnoreCase)))
+            (state.GetValueOrDefault("email") is { Length: > 0 } email &&
+             string.Equals(email, accountIdentity.Trim(), StringComparison.OrdinalIgnoreCase)))
             return AutomaticMaterial().PublicKey;
         var store = new CredentialStore(DeviceCredentialTarget.ForAccount(accountIdentity));
         var publicKey = store.Read();
