@@ -8,8 +8,8 @@ public sealed partial class ControlPlaneClient
 {
     internal sealed partial class ResponseEncryption
     {
-        /// <summary>The server's one-time P-256 public key (base64 SPKI), sent back per response.</summary>
-        internal const string ServerKeyHeader = "X-Torvero-Response-Key";
+        /// <summary>A one-time P-256 public key (base64 SPKI): the client's on the request, the server's on its response.</summary>
+        internal const string KeyHeader = "X-Torvero-Response-Key";
         internal const string VersionHeader = "X-Torvero-Response-Encryption";
         private const int NonceSize = 12;
         private const int TagSize = 16;
@@ -34,7 +34,7 @@ public sealed partial class ControlPlaneClient
             byte[]? key = null;
             try
             {
-                if (!response.Headers.TryGetValues(ServerKeyHeader, out var keys) || keys.SingleOrDefault() is not { } serverKey) throw Refused();
+                if (!response.Headers.TryGetValues(KeyHeader, out var keys) || keys.SingleOrDefault() is not { } serverKey) throw Refused();
                 var sealedBody = Convert.FromBase64String(body.Trim());
                 if (sealedBody.Length < NonceSize + TagSize || sealedBody.Length - NonceSize - TagSize > MaxPlaintext) throw Refused();
                 using var peer = ECDiffieHellman.Create();

@@ -824,8 +824,8 @@ public sealed partial class ControlPlaneClient
         {
             publicKey = Convert.ToBase64String(pair.ExportSubjectPublicKeyInfo());
             nonce = Convert.ToBase64String(salt);
-            request.Headers.Add("X-Torvero-Response-Encryption", Version);
-            request.Headers.Add("X-Torvero-Response-Key", publicKey);
+            request.Headers.Add(VersionHeader, Version);
+            request.Headers.Add(KeyHeader, publicKey);
             request.Headers.Add("X-Torvero-Response-Nonce", nonce);
         }
         public void Dispose() { pair.Dispose(); CryptographicOperations.ZeroMemory(salt); }
