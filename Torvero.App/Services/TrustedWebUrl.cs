@@ -13,11 +13,8 @@ static class TrustedWebUrl
         Uri? url;
         // Paths starting with "/" are checked before Uri.TryCreate, which parses "/x"
         // as an absolute file path on Windows.
-        if (!value.StartsWith("/", StringComparison.Ordinal) &&
-            Uri.TryCreate(value, UriKind.Absolute, out url))
-        {
-        }
-        else
+        if (value.StartsWith("/", StringComparison.Ordinal) ||
+            !Uri.TryCreate(value, UriKind.Absolute, out url))
         {
             // A protocol-relative "//host" would name another host, so it is rejected outright.
             if (relativeTo == null || value.StartsWith("//", StringComparison.Ordinal) ||
