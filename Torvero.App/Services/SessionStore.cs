@@ -6,7 +6,7 @@ using Torvero.App.Models;
 namespace Torvero.App.Services;
 
 /// <summary>
-/// Сессия, ключи устройства и попытки оформления заказа хранятся в
+/// The session, the device keys and the checkout attempts are kept in
 /// Windows Credential Manager.
 /// </summary>
 public sealed class SessionStore
