@@ -5,9 +5,9 @@ using Torvero.App.Services;
 namespace Torvero.App.Models;
 
 /// <summary>
-/// 节点展示数据。探测器会独立写回 `LatencyMs` / `IsProbing`，因此这里
-/// 通过 `INotifyPropertyChanged` 通知前端只刷新对应区域，而不是塞进一个
-/// 巨大的非观察集合。
+/// A node as the window shows it. The prober writes `LatencyMs` / `IsProbing` back on its own, so
+/// the node raises `INotifyPropertyChanged` and the view refreshes only that part, instead of
+/// everything sitting in one large non-observable collection.
 /// </summary>
 public sealed record NodeView : INotifyPropertyChanged
 {
@@ -53,17 +53,17 @@ public sealed record NodeView : INotifyPropertyChanged
     public bool Recommended { get; init; }
 
     /// <summary>
-    /// 节点的探测配置。
+    /// The node's probe settings.
     /// </summary>
     public NodeProbe Probe { get; init; }
 
     /// <summary>
-    /// 节点支持的协议标识列表，可为空。
+    /// The protocol ids the node supports; may be null.
     /// </summary>
     public IReadOnlyList<string>? Protocols { get; init; }
-    /// <summary>推荐的启动协议。</summary>
+    /// <summary>The protocol to start with.</summary>
     public string RecommendedProtocol { get; init; }
-    /// <summary>用户可连接的客户端端点。</summary>
+    /// <summary>The client endpoints the user can connect to.</summary>
     public IReadOnlyList<ProtocolEndpoint>? Endpoints { get; init; }
     /// <summary>
     /// This is not part of the constructor or Deconstruct and can only be set through an object
@@ -194,7 +194,7 @@ public sealed record NodeView : INotifyPropertyChanged
     }
 }
 
-/// <summary>账号设备展示摘要。</summary>
+/// <summary>A device of the account, as the account page lists it.</summary>
 public sealed record DeviceView(string Id, string Name, string Platform, bool Current, DateTimeOffset? CreatedAt = null)
 {
     /// <summary>
@@ -204,7 +204,7 @@ public sealed record DeviceView(string Id, string Name, string Platform, bool Cu
     public string Label => $"{Name} · {Platform}{(Current ? " · " + LocalizedText.Get("ThisDevice") : "")}{(CreatedAt is null ? "" : $" · {CreatedAt:yyyy-MM-dd}")}";
 }
 
-/// <summary>账号登录会话摘要。</summary>
+/// <summary>A signed-in session of the account, as the account page lists it.</summary>
 public sealed record SessionView(string Id, string DeviceName, string Platform, bool Current, DateTimeOffset? ExpiresAt)
 {
     /// <summary>
