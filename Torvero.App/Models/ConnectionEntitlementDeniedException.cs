@@ -2,7 +2,7 @@ namespace Torvero.App.Models;
 
 sealed class ConnectionEntitlementDeniedException : InvalidOperationException
 {
-    string reason = "";
+    string _code = "";
     /// <summary>
     /// The message is the server's denial reason, or SubscriptionRequired when it gave none (as in
     /// ParseAnyTLSBootstrap), so FriendlyError and EndsAccess read it like any other code.
@@ -10,7 +10,7 @@ sealed class ConnectionEntitlementDeniedException : InvalidOperationException
     public ConnectionEntitlementDeniedException(string code, bool fromHeartbeat)
         : base(string.IsNullOrWhiteSpace(code) ? "SubscriptionRequired" : code)
     {
-        reason = Message;
+        _code = Message;
         FromHeartbeat = fromHeartbeat;
     }
     /// <summary>True when the bootstrap-time heartbeat refused, false for the usage check.</summary>
@@ -18,5 +18,5 @@ sealed class ConnectionEntitlementDeniedException : InvalidOperationException
     /// <summary>
     /// Only these two codes need renewal; QuotaExceeded and any other reason never do.
     /// </summary>
-    public bool RequiresRenewal => reason is "TrialExpired" or "SubscriptionRequired";
+    public bool RequiresRenewal => _code is "TrialExpired" or "SubscriptionRequired";
 }
