@@ -31,13 +31,13 @@ namespace Torvero.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// The account-card dialog of ShowAccountCard: arr is the window, arv saves the shown card
+    /// The account-card dialog of ShowAccountCard: saveCard saves the shown card
     /// (SaveAccountCardImageAsync), owner is the account the card is issued for.
     /// </summary>
-    private sealed partial class dd
+    private sealed class AccountCardDialog
     {
-        public MainWindow arr = null!;
-        public Action<BitmapSource> arv = null!;
+        public MainWindow window = null!;
+        public Action<BitmapSource> saveCard = null!;
         public BrandDialog dialog = null!;
         public PasswordBox field = null!;
         public Button generate = null!;
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         {
             // Only a rendered BitmapSource is passed on. Without a card, this does nothing.
             if (image.Source is BitmapSource source)
-                arv(source);
+                saveCard(source);
             return false;
         }
 
@@ -66,20 +66,20 @@ public partial class MainWindow : Window
             image.Source = null;
             try
             {
-                AccountQrCode qr = await arr.WithAuthenticatedAsync(
+                AccountQrCode qr = await window.WithAuthenticatedAsync(
                     (AuthSession session) =>
-                        arr.controlPlane.IssueAccountQrAsync(session, proof)
+                        window.controlPlane.IssueAccountQrAsync(session, proof)
                 );
                 // After the await, the dialog may have closed or the session may belong to another
                 // user or device. The result is shown and remembered only if both ids still match
                 // owner. Otherwise it is dropped and confirm stays disabled.
                 if (
                     dialog.IsVisible
-                    && arr.authSession?.UserId == owner.UserId
-                    && arr.authSession?.DeviceId == owner.DeviceId
+                    && window.authSession?.UserId == owner.UserId
+                    && window.authSession?.DeviceId == owner.DeviceId
                 )
                 {
-                    arr.sessions.RememberAccountNumber(owner, qr.AccountNumber);
+                    window.sessions.RememberAccountNumber(owner, qr.AccountNumber);
                     image.Source = AccountCardImage.Render(
                         qr,
                         proof,

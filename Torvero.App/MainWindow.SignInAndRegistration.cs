@@ -171,8 +171,8 @@ public partial class MainWindow
         dialog.ConfirmButton.IsEnabled = false;
         // The password proves the user: the server issues the card's code for it
         // (IssueAccountQrAsync), and Confirm saves the shown card as a PNG through the picker.
-        var card = new dd { arr = this, dialog = dialog, field = field, generate = generate, image = image, owner = owner,
-            arv = bitmap => _ = SaveAccountCardImageAsync(dialog, owner, bitmap) };
+        var card = new AccountCardDialog { window = this, dialog = dialog, field = field, generate = generate, image = image, owner = owner,
+            saveCard = bitmap => _ = SaveAccountCardImageAsync(dialog, owner, bitmap) };
         generate.Click += async (_, _) => await card.GenerateCardAsync(field.Password);
         if (password is not null) dialog.Loaded += async (_, _) => await card.GenerateCardAsync(password);
         dialog.ConfirmValidator = card.Confirm;
