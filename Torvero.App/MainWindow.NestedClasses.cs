@@ -66,10 +66,7 @@ public partial class MainWindow : Window
             image.Source = null;
             try
             {
-                AccountQrCode qr = await window.WithAuthenticatedAsync(
-                    (AuthSession session) =>
-                        window.controlPlane.IssueAccountQrAsync(session, proof)
-                );
+                var qr = await window.WithAuthenticatedAsync(session => window.controlPlane.IssueAccountQrAsync(session, proof));
                 // After the await, the dialog may have closed or the session may belong to another
                 // user or device. The result is shown and remembered only if both ids still match
                 // owner. Otherwise it is dropped and confirm stays disabled.
@@ -90,7 +87,7 @@ public partial class MainWindow : Window
                     // The proof is cleared from the text box once it is drawn into the card.
                     // Hiding the input and button keeps the shown card from being regenerated.
                     field.Clear();
-                    generate.Visibility = (field.Visibility = Visibility.Collapsed);
+                    generate.Visibility = field.Visibility = Visibility.Collapsed;
                     dialog.ConfirmButton.IsEnabled = true;
                 }
             }
@@ -101,7 +98,7 @@ public partial class MainWindow : Window
                 if (dialog.IsVisible)
                 {
                     field.Clear();
-                    generate.Visibility = (field.Visibility = Visibility.Visible);
+                    generate.Visibility = field.Visibility = Visibility.Visible;
                     dialog.ShowError(FriendlyError(ex));
                 }
             }
@@ -363,9 +360,9 @@ public partial class MainWindow : Window
     {
         internal void UpdateControls()
         {
-            // An empty challengeId means no code has been sent yet. The email box is editable only
+            // An empty ChallengeId means no code has been sent yet. The email box is editable only
             // in that state.
-            bool challenged = ChallengeId.Length > 0;
+            var challenged = ChallengeId.Length > 0;
             Email.IsEnabled = !Busy && !challenged;
             Code.IsEnabled = Resend.IsEnabled = Edit.IsEnabled = Dialog.ConfirmButton.IsEnabled = !Busy;
             Hint.Visibility = Code.Visibility = Resend.Visibility = Edit.Visibility =
@@ -384,15 +381,15 @@ public partial class MainWindow : Window
             }
             // The address is trimmed and lowercased before validation, so the value checked is the
             // value sent.
-            string address = Email.Text.Trim().ToLowerInvariant();
-            bool verifying = ChallengeId.Length > 0 && !sendAgain;
-            string entered = Code.Text.Trim();
+            var address = Email.Text.Trim().ToLowerInvariant();
+            var verifying = ChallengeId.Length > 0 && !sendAgain;
+            var entered = Code.Text.Trim();
             // parsed.Address must equal the input, which rejects forms such as a display name with
             // the address in angle brackets.
             if (
                 !verifying
                 && (
-                    !MailAddress.TryCreate(address, out MailAddress parsed)
+                    !MailAddress.TryCreate(address, out var parsed)
                     || parsed.Address != address
                     || !address.Contains('@')
                 )
@@ -407,7 +404,7 @@ public partial class MainWindow : Window
                 verifying
                 && (
                     entered.Length != (BuildConfiguration.Current.DevelopmentFeatures ? 4 : 6)
-                    || entered.Any((char c) => c < '0' || c > '9')
+                    || entered.Any(c => c < '0' || c > '9')
                 )
             )
             {
@@ -427,7 +424,7 @@ public partial class MainWindow : Window
                     // FriendlyError.
                     if (Host.authSession == null || Host.authSession.UserId != Owner)
                         throw new InvalidOperationException("AuthRequired");
-                    ChallengeId = challenge.Item1;
+                    ChallengeId = challenge.Challenge;
                     ChallengedEmail = address;
                     Email.Text = address;
                     Code.Text = "";
@@ -442,7 +439,7 @@ public partial class MainWindow : Window
                     Host.authSession = Host.authSession with { Email = ChallengedEmail };
                     Host.sessions.Save(Host.authSession, true);
                     Host.viewModel.Account.Subtitle = Host.AccountIdentity(Host.authSession);
-                    // busy must be cleared before DialogResult is set, because Dialog_Closing
+                    // Busy must be cleared before DialogResult is set, because Dialog_Closing
                     // cancels any close while busy.
                     Busy = false;
                     Dialog.DialogResult = true;
@@ -520,13 +517,12 @@ public partial class MainWindow : Window
         {
             // Name is set to the key, so items can be found by key independent of the localized
             // text.
-            Forms.ToolStripMenuItem toolStripMenuItem = new Forms.ToolStripMenuItem(L(key), null, handler)
+            var item = new Forms.ToolStripMenuItem(L(key), null, handler)
             {
                 Name = key
             };
-            Forms.ToolStripMenuItem toolStripMenuItem2 = toolStripMenuItem;
-            menu.Items.Add(toolStripMenuItem2);
-            return toolStripMenuItem2;
+            menu.Items.Add(item);
+            return item;
         }
 
         internal void Open_Click(object _, EventArgs __)
@@ -544,13 +540,13 @@ public partial class MainWindow : Window
         {
             try
             {
-                RoutingSettings routingSettings = window.routingSettings.Read();
+                var settings = window.routingSettings.Read();
                 // This reads the stored settings, flips the one flag and saves the whole record
                 // back.
                 window.routingSettings.Save(
-                    routingSettings with
+                    settings with
                     {
-                        AutoReconnect = !routingSettings.AutoReconnect
+                        AutoReconnect = !settings.AutoReconnect
                     }
                 );
             }
@@ -563,7 +559,7 @@ public partial class MainWindow : Window
         internal void ShowRates_Click(object _, EventArgs __)
         {
             UiPreferencesStore.Update(
-                (UiPreferences value) =>
+                value =>
                     value with
                     {
                         TrayShowRates = !value.TrayShowRates
@@ -583,16 +579,12 @@ public partial class MainWindow : Window
             // opening the menu and clicking.
             if (window.activeConnectionMode != "systemProxy" || window.state.Current != ConnectionState.Connected)
                 return;
-            int? num = window.activeProxyPort;
-            if (!num.HasValue)
-                return;
-            int valueOrDefault = num.GetValueOrDefault();
-            if (valueOrDefault < 1 || valueOrDefault > 65535)
+            if (window.activeProxyPort is not (>= 1 and <= 65535))
                 return;
             try
             {
-                string text = $"http://127.0.0.1:{window.activeProxyPort}";
-                System.Windows.Clipboard.SetText($"$env:HTTP_PROXY = '{text}'\r\n$env:HTTPS_PROXY = '{text}'");
+                var proxy = $"http://127.0.0.1:{window.activeProxyPort}";
+                System.Windows.Clipboard.SetText($"$env:HTTP_PROXY = '{proxy}'\r\n$env:HTTPS_PROXY = '{proxy}'");
             }
             catch (Exception ex)
             {
@@ -627,19 +619,19 @@ public partial class MainWindow : Window
         {
             // Checked and enabled states are rebuilt every time the menu opens, so they reflect
             // current settings.
-            RoutingSettings routingSettings = window.routingSettings.Read();
+            var settings = window.routingSettings.Read();
             disconnect.Enabled = ConnectionStateMachine.RequiresDisconnect(window.state.Current);
-            foreach ((Forms.ToolStripMenuItem item, string mode) in modes)
+            foreach (var (item, mode) in modes)
             {
                 // tun and systemProxy are compared with ConnectionMode. Every other entry is
                 // compared with Mode.
-                bool connectionMode = mode == "tun" || mode == "systemProxy";
-                item.Checked = mode == (connectionMode ? routingSettings.ConnectionMode : routingSettings.Mode);
+                var connectionMode = mode == "tun" || mode == "systemProxy";
+                item.Checked = mode == (connectionMode ? settings.ConnectionMode : settings.Mode);
                 // Connection-mode items can change only while idle. Other modes follow
                 // CanChangeHomeMode alone.
                 item.Enabled = window.CanChangeHomeMode && (!connectionMode || window.state.Current == ConnectionState.Idle);
             }
-            reconnect.Checked = routingSettings.AutoReconnect;
+            reconnect.Checked = settings.AutoReconnect;
             speeds.Checked = UiPreferencesStore.Current.TrayShowRates;
             startup.Checked = WindowsStartupEnabled();
             copyProxy.Enabled =
