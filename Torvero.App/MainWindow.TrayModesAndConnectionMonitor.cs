@@ -34,7 +34,6 @@ public partial class MainWindow : Window
     }
     private async Task MonitorConnection()
     {
-        var owner = this;
         if (state.Current == ConnectionState.Reconnecting)
         {
             if (!handlingUnexpectedExit)
@@ -63,10 +62,10 @@ public partial class MainWindow : Window
                             reconnectAttempt++;
                             // The intent generation is captured so that backoff is only scheduled
                             // if no newer connect or disconnect happened during the attempt.
-                            var recoveryGeneration = Volatile.Read(in owner.connectionIntentGeneration);
-                            await owner.RunConnectionUiOperationAsync(async () =>
-                                await owner.ConnectReplacementAsync());
-                            if (recoveryGeneration == Volatile.Read(in owner.connectionIntentGeneration) &&
+                            var recoveryGeneration = Volatile.Read(ref connectionIntentGeneration);
+                            await RunConnectionUiOperationAsync(async () =>
+                                await ConnectReplacementAsync());
+                            if (recoveryGeneration == Volatile.Read(ref connectionIntentGeneration) &&
                                 state.Current == ConnectionState.Reconnecting &&
                                 reconnectAttempt > 0)
                                 nextRecoveryAttempt = DateTimeOffset.UtcNow
@@ -109,132 +108,132 @@ public partial class MainWindow : Window
                 _ = CheckConnectionHealthAsync();
         }
         // The flag is set before the first await and cleared in finally, even on failure.
-        owner.statsRefreshRunning = true;
-        var generation = Volatile.Read(in owner.connectionIntentGeneration);
-        var startedAt = owner.connectionStartedAt;
+        statsRefreshRunning = true;
+        var generation = Volatile.Read(ref connectionIntentGeneration);
+        var startedAt = connectionStartedAt;
         try
         {
-            var status = await owner.tunnelService.StatusAsync();
+            var status = await tunnelService.StatusAsync();
             // Discard the status if the connection was replaced or restarted while awaiting.
             if (BuildConfiguration.Current.AnyTLSOnly &&
-                (generation != Volatile.Read(in owner.connectionIntentGeneration) ||
-                 startedAt != owner.connectionStartedAt)) return;
-            owner.tunnelServiceAvailable = true;
+                (generation != Volatile.Read(ref connectionIntentGeneration) ||
+                 startedAt != connectionStartedAt)) return;
+            tunnelServiceAvailable = true;
             if (status.State != "connected")
             {
                 // The timer is stopped first so that ticks do not run during exit recovery.
-                owner.timer.Stop();
-                await owner.RecoverUnexpectedExitAsync("CoreNotRunning");
+                timer.Stop();
+                await RecoverUnexpectedExitAsync("CoreNotRunning");
                 return;
             }
-            var elapsed = DateTimeOffset.UtcNow - owner.connectionStartedAt!.Value;
-            owner.viewModel.Home.Duration = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
+            var elapsed = DateTimeOffset.UtcNow - connectionStartedAt!.Value;
+            viewModel.Home.Duration = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
             // AnyTLSOnly builds need both counters from the status. Other builds read totals from
             // statsReader.
             var totals = BuildConfiguration.Current.AnyTLSOnly
                 ? status.UploadBytes is { } upload && status.DownloadBytes is { } download
                     ? ((long, long)?)(upload, download) : null
-                : await owner.statsReader.ReadAsync();
+                : await statsReader.ReadAsync();
             if (totals is { } current)
             {
-                owner.viewModel.Home.Upload = FormatBytes(current.Item1);
-                owner.viewModel.Home.Download = FormatBytes(current.Item2);
+                viewModel.Home.Upload = FormatBytes(current.Item1);
+                viewModel.Home.Download = FormatBytes(current.Item2);
                 var now = DateTimeOffset.UtcNow;
                 // In AnyTLSOnly builds, a counter that went backwards shows "—" instead of a rate.
-                if (owner.previousStatsAt is { } previous &&
+                if (previousStatsAt is { } previous &&
                     (!BuildConfiguration.Current.AnyTLSOnly ||
-                     current.Item1 >= owner.previousUpload &&
-                     current.Item2 >= owner.previousDownload))
+                     current.Item1 >= previousUpload &&
+                     current.Item2 >= previousDownload))
                 {
                     // The elapsed time is floored at 0.1 s to avoid dividing by zero. Example:
                     // 3,000,000 more bytes over 2 s gives 1,500,000 B/s.
                     var seconds = Math.Max(.1,
-                        (now - owner.previousStatsAt.Value).TotalSeconds);
-                    owner.viewModel.Home.UploadRate = FormatBytes((long)Math.Max(0,
-                        (current.Item1 - owner.previousUpload) / seconds)) + "/s";
-                    owner.viewModel.Home.DownloadRate = FormatBytes((long)Math.Max(0,
-                        (current.Item2 - owner.previousDownload) / seconds)) + "/s";
-                    owner.viewModel.Home.Speed =
-                        $"↑ {owner.viewModel.Home.UploadRate} · ↓ {owner.viewModel.Home.DownloadRate}";
+                        (now - previousStatsAt.Value).TotalSeconds);
+                    viewModel.Home.UploadRate = FormatBytes((long)Math.Max(0,
+                        (current.Item1 - previousUpload) / seconds)) + "/s";
+                    viewModel.Home.DownloadRate = FormatBytes((long)Math.Max(0,
+                        (current.Item2 - previousDownload) / seconds)) + "/s";
+                    viewModel.Home.Speed =
+                        $"↑ {viewModel.Home.UploadRate} · ↓ {viewModel.Home.DownloadRate}";
                 }
                 else
                 {
-                    owner.viewModel.Home.Speed = "—";
-                    owner.viewModel.Home.UploadRate = owner.viewModel.Home.DownloadRate = "—";
+                    viewModel.Home.Speed = "—";
+                    viewModel.Home.UploadRate = viewModel.Home.DownloadRate = "—";
                 }
                 // The baseline moves even when the rate was skipped, so the next tick measures
                 // from the new values.
-                owner.previousUpload = current.Item1;
-                owner.previousDownload = current.Item2;
-                owner.previousStatsAt = now;
+                previousUpload = current.Item1;
+                previousDownload = current.Item2;
+                previousStatsAt = now;
             }
             else
             {
-                owner.viewModel.Home.Speed = "—";
-                owner.viewModel.Home.UploadRate = owner.viewModel.Home.DownloadRate = "—";
+                viewModel.Home.Speed = "—";
+                viewModel.Home.UploadRate = viewModel.Home.DownloadRate = "—";
                 // With no baseline, the next sample shows "—" rather than a rate across the gap.
-                owner.previousStatsAt = null;
+                previousStatsAt = null;
             }
             // This runs while the counter is a multiple of 5. Because the counter is incremented
             // later, the first tick with a counter of 0 probes.
-            if (owner.usageRefreshTicks % 5 == 0)
+            if (usageRefreshTicks % 5 == 0)
             {
                 // The profile's node is preferred, with the selected node as fallback.
-                var node = owner.nodes.FirstOrDefault(node => node.Id == owner.profile?.NodeId)
-                    ?? owner.nodes.FirstOrDefault(node => node.Id == owner.selectedNodeId);
+                var node = nodes.FirstOrDefault(node => node.Id == profile?.NodeId)
+                    ?? nodes.FirstOrDefault(node => node.Id == selectedNodeId);
                 if (node != null)
                 {
                     if (BuildConfiguration.Current.AnyTLSOnly)
-                        owner.RefreshNodeLatenciesAsync(false);
+                        RefreshNodeLatenciesAsync(false);
                     else
                     {
-                        var home = owner.viewModel.Home;
-                        owner.probes++;
+                        var home = viewModel.Home;
+                        probes++;
                         var latency = await ControlPlaneClient.MeasureLatencyAsync(node);
                         node.LatencyMs = latency;
-                        owner.viewModel.NodeLatency = latency is { } measured ? $"{measured} ms" : "— ms";
+                        viewModel.NodeLatency = latency is { } measured ? $"{measured} ms" : "— ms";
                         // Only successful probes enter the 10-sample window. Loss is counted
                         // against all probes. Example: samples 40 and 60 give a mean of 50 and a
                         // jitter of 10. One loss in 4 probes gives 25%.
-                        if (latency is { } lost) owner.latencySamples.Enqueue(lost);
-                        else owner.lostProbes++;
-                        while (owner.latencySamples.Count > 10) owner.latencySamples.Dequeue();
-                        var average = owner.latencySamples.Count == 0 ? 0.0 :
-                            owner.latencySamples.Average();
-                        var jitter = owner.latencySamples.Count < 2 ? 0.0 :
-                            owner.latencySamples.Average(value => Math.Abs(value - average));
+                        if (latency is { } sample) latencySamples.Enqueue(sample);
+                        else lostProbes++;
+                        while (latencySamples.Count > 10) latencySamples.Dequeue();
+                        var average = latencySamples.Count == 0 ? 0.0 :
+                            latencySamples.Average();
+                        var jitter = latencySamples.Count < 2 ? 0.0 :
+                            latencySamples.Average(value => Math.Abs(value - average));
                         home.Quality = latency is { } value
                             ? $"{value} ms / {jitter:F0} ms" : "— ms";
-                        home.PacketLoss = $"{(owner.probes == 0 ? 0 : owner.lostProbes * 100.0 / owner.probes):F0}%";
+                        home.PacketLoss = $"{(probes == 0 ? 0 : lostProbes * 100.0 / probes):F0}%";
                     }
                 }
             }
             // Usage refreshes every 10th tick. The counter resets only when a session exists.
-            if (++owner.usageRefreshTicks >= 10 && owner.authSession != null)
+            if (++usageRefreshTicks >= 10 && authSession != null)
             {
-                owner.usageRefreshTicks = 0;
+                usageRefreshTicks = 0;
                 if (BuildConfiguration.Current.AnyTLSOnly)
                 {
                     // Skipped while a usage refresh is already running. The captured generation is
                     // passed along.
-                    if (!owner.usageRefreshRunning)
-                        _ = owner.RefreshConnectedUsageAsync(
-                            owner.authSession, generation);
+                    if (!usageRefreshRunning)
+                        _ = RefreshConnectedUsageAsync(
+                            authSession, generation);
                 }
                 else
                 {
                     var (entitlement, subscription, days, devices, _) =
-                        await owner.controlPlane.UsageAsync(owner.authSession, true);
-                    owner.entitlement = entitlement;
-                    owner.subscription = subscription;
-                    owner.RenderUsageDetails(days, devices);
-                    owner.RenderEntitlement();
+                        await controlPlane.UsageAsync(authSession, true);
+                    this.entitlement = entitlement;
+                    this.subscription = subscription;
+                    RenderUsageDetails(days, devices);
+                    RenderEntitlement();
                 }
             }
             // Early returns above skip the tray update.
-            owner.UpdateTray();
+            UpdateTray();
         }
         catch (Exception exception) { DiagnosticLog.Write("connection.stats-refresh", exception); }
-        finally { owner.statsRefreshRunning = false; }
+        finally { statsRefreshRunning = false; }
     }
 }
