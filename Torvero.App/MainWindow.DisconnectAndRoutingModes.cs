@@ -123,11 +123,11 @@ public partial class MainWindow : Window
         {
             // tun and systemProxy are connection modes and any other tag is a routing mode;
             // settings are applied only when the value changes.
-            var tun = value is "tun" or "systemProxy";
+            var connectionMode = value is "tun" or "systemProxy";
             var before = routingSettings.Read();
-            if (value != (tun ? before.ConnectionMode : before.Mode))
+            if (value != (connectionMode ? before.ConnectionMode : before.Mode))
             {
-                var after = tun
+                var after = connectionMode
                     ? before with { ConnectionMode = value }
                     : before with { Mode = value };
                 await ApplyRoutingSettingsAsync(before, after);

@@ -202,10 +202,10 @@ public partial class MainWindow : Window
         }
 
         internal Task<(
-            string Token,
-            long FinalFen,
-            long BalanceUsedFen,
-            long ButtonIndex
+            string CouponCode,
+            long OriginalFen,
+            long DiscountFen,
+            long PayableFen
         )> LoadQuote(AuthSession session)
         {
             if (!coupons.window.OwnsAccount(coupons.owner))
@@ -235,10 +235,10 @@ public partial class MainWindow : Window
         }
 
         internal Task<(
-            string Token,
-            long FinalFen,
-            long BalanceUsedFen,
-            long ButtonIndex
+            string CouponCode,
+            long OriginalFen,
+            long DiscountFen,
+            long PayableFen
         )> LoadQuote(AuthSession session)
         {
             if (!window.OwnsAccount(owner))
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
         }
 
         internal Task<
-            (Uri Chat, Uri Token, Dictionary<string, string> Headers)
+            (Uri Page, Uri BaseUri, Dictionary<string, string> Values)
         > OpenSession(AuthSession current)
         {
             if (!window.OwnsAccount(owner))

@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             // Callbacks from the view are marshalled to the UI thread and re-check currency, so an
             // old view can't change the badge, banner or host.
             await DesktopWebView.OpenSupportAsync(
-                view, session.Item1, session.Item2, session.Item3, owner is null,
+                view, session.Page, session.BaseUri, session.Values, owner is null,
                 () => MainNavigation.SelectedItem == OnlineSupportTab && IsActive,
                 offline => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) SupportOfflineBanner.Visibility = offline ? Visibility.Visible : Visibility.Collapsed; }),
                 unread => Dispatcher.Invoke(() => { if (IsSupportStillCurrent(token, owner)) SupportUnreadChanged(unread > 0); }),
