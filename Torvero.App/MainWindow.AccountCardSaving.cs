@@ -19,7 +19,7 @@ namespace Torvero.App;
 
 public partial class MainWindow
 {
-    private async Task SaveAccountCardImageAsync(BrandDialog dialog, AuthSession owner, System.Windows.Media.Imaging.BitmapSource bitmap)
+    private async Task SaveAccountCardImageAsync(BrandDialog dialog, AuthSession owner, BitmapSource bitmap)
     {
         // Prevents a second save while the picker or write is in progress. It is re-enabled only
         // if the dialog is still shown.
@@ -27,7 +27,7 @@ public partial class MainWindow
         try
         {
             var picker = new Microsoft.Win32.SaveFileDialog { Filter = "PNG|*.png", DefaultExt = ".png", FileName = "alrania-account.png", OverwritePrompt = true };
-            if (!picker.ShowDialog(dialog).GetValueOrDefault()) return;
+            if (picker.ShowDialog(dialog) != true) return;
             // The dialog may have closed or the account may have changed while the modal picker
             // was open, so nothing is written in that case.
             if (!dialog.IsVisible || authSession?.UserId != owner.UserId || authSession?.DeviceId != owner.DeviceId) return;

@@ -676,7 +676,7 @@ public partial class MainWindow : Window
     {
         if (release is null || updateDownloading || exitRequested) return;
         updateDownloading = true;
-        using var cancellation = updateCancellation = new System.Threading.CancellationTokenSource();
+        using var cancellation = updateCancellation = new CancellationTokenSource();
         UpdatePanel.Visibility = Visibility.Visible;
         UpdateText.Text = L("UpdateDownloading", release.Version, FormatBytes(0));
         try

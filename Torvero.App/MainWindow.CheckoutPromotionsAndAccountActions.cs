@@ -9,7 +9,6 @@ using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
 using Torvero.App.ViewModels;
-using CoreBuild = Torvero.App.Services.BuildConfiguration;
 using WindowsClipboard = System.Windows.Clipboard;
 using WindowsUserControl = System.Windows.Controls.UserControl;
 
@@ -355,7 +354,7 @@ public partial class MainWindow
         publicIp = accountNumber = null;
         SecurityPublicIP.Text = SecurityAccountNumber.Text = SecurityEmail.Text =
             AccountAvatar.Text = AccountDisplayName.Text = "";
-        if (CoreBuild.Current.AnyTLSOnly)
+        if (BuildConfiguration.Current.AnyTLSOnly)
         {
             reconnectEligible = false;
             // Bumping the generation makes connection intents that are already in flight see that
@@ -415,7 +414,7 @@ public partial class MainWindow
         TicketConversationPanel.Visibility = Visibility.Collapsed;
         UpdateAccountEmptyStates();
         AccountRefreshPanel.Visibility = Visibility.Collapsed;
-        if (!CoreBuild.Current.AnyTLSOnly) UpdatePanel.Visibility = Visibility.Collapsed;
+        if (!BuildConfiguration.Current.AnyTLSOnly) UpdatePanel.Visibility = Visibility.Collapsed;
         ReferralPanel.Visibility = DevicePanel.Visibility = LogoutButton.Visibility = Visibility.Collapsed;
         LoginPanel.Visibility = Visibility.Collapsed; MainNavigation.IsEnabled = true;
         RenderUsageDetails([], []); AccountLoadingPanel.Visibility = Visibility.Collapsed;
@@ -431,8 +430,8 @@ public partial class MainWindow
         // Navigation stays disabled until the login panel closes. The pending action is kept for
         // after sign-in.
         pendingLoginAction = action; LoginPanel.Visibility = Visibility.Visible; MainNavigation.IsEnabled = false;
-        SetAuthFlow(CoreBuild.Current.AnyTLSOnly ? AuthFlow.Automatic : AuthFlow.Login);
-        if (!CoreBuild.Current.AnyTLSOnly) ShowMessage(L("LoginToContinue"));
+        SetAuthFlow(BuildConfiguration.Current.AnyTLSOnly ? AuthFlow.Automatic : AuthFlow.Login);
+        if (!BuildConfiguration.Current.AnyTLSOnly) ShowMessage(L("LoginToContinue"));
     }
     void OpenLogin_Click(object sender, RoutedEventArgs e) => RequireLogin();
     void CloseLogin_Click(object sender, RoutedEventArgs e)

@@ -51,10 +51,10 @@ public partial class MainWindow : Window
             // there is nothing to restore.
             if (BuildConfiguration.Current.AnyTLSOnly && systemProxy.HasSnapshot)
             {
-                await RequireTunnelServiceAsync(service => service.ArmAsync()).ConfigureAwait(true);
+                await RequireTunnelServiceAsync(service => service.ArmAsync());
                 systemProxy.Restore();
             }
-            await RequireTunnelServiceAsync(service => service.DisconnectAsync()).ConfigureAwait(true);
+            await RequireTunnelServiceAsync(service => service.DisconnectAsync());
         }
         catch (Exception exception)
         {
