@@ -1,19 +1,7 @@
-using System.IO;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using CoreForms = System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
-using Torvero.App.ViewModels;
-using Color = System.Windows.Media.Color;
-using Path = System.IO.Path;
 
 namespace Torvero.App;
 

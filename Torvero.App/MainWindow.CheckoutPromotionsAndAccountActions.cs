@@ -10,7 +10,6 @@ using Torvero.App.Services;
 using Torvero.App.Views;
 using Torvero.App.ViewModels;
 using WindowsClipboard = System.Windows.Clipboard;
-using WindowsUserControl = System.Windows.Controls.UserControl;
 
 namespace Torvero.App;
 

@@ -1,20 +1,6 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using Forms = System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.Views;
-using System.Text.Json;
-using System.Threading;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Windows.Threading;
 
 namespace Torvero.App;
 

@@ -1,30 +1,12 @@
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Interop;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Shell;
-using System.Windows.Markup;
 using System.Windows.Media.Imaging;
-using System.Net.Http;
 using System.Net.Mail;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.ComponentModel;
-using System.Runtime;
-using System.Runtime.Versioning;
-using Microsoft.Web.WebView2.Core;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
-using Microsoft.Win32;
-using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using Drawing = System.Drawing;
 
 namespace Torvero.App;
 

@@ -1,27 +1,9 @@
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Shell;
-using System.Windows.Threading;
-using CoreForms = System.Windows.Forms;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.ViewModels;
-using Microsoft.Web.WebView2.Core;
-using Path = System.IO.Path;
-using Color = System.Windows.Media.Color;
 
 namespace Torvero.App;
 

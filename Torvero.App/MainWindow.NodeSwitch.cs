@@ -1,6 +1,4 @@
 using Torvero.App.Models;
-using Torvero.App.Services;
-using Torvero.App.ViewModels;
 
 namespace Torvero.App;
 

@@ -17,7 +17,6 @@ using ZXing.Common;
 using ZXing.QrCode;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using WinForms = System.Windows.Forms;
 
 namespace Torvero.App;
 

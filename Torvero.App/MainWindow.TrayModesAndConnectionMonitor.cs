@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Markup;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
