@@ -1,15 +1,10 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
-using Torvero.App.ViewModels;
 using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;

@@ -1,14 +1,10 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using Torvero.App.Models;
 using Torvero.App.Services;
 using Torvero.App.Views;
-using Torvero.App.ViewModels;
 using WindowsClipboard = System.Windows.Clipboard;
 
 namespace Torvero.App;

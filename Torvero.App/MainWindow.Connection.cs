@@ -1,10 +1,5 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;

@@ -1,22 +1,12 @@
-using System.Security.Cryptography;
 using System.Globalization;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using System.Text.Json;
-using System.Net.Http;
 using System.Net.NetworkInformation;
-using ZXing;
-using ZXing.Common;
-using ZXing.QrCode;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
 
 namespace Torvero.App;
 

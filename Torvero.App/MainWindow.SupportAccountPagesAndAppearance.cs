@@ -1,19 +1,11 @@
-using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security;
-using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Threading;
 using Torvero.App.Models;
 using Torvero.App.Services;
-using Torvero.App.ViewModels;
 
 namespace Torvero.App;
 

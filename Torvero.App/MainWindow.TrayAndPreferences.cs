@@ -1,8 +1,4 @@
-using System;
 using System.Diagnostics;
-using System.Drawing;
-using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using Torvero.App.Models;
 using Torvero.App.Services;

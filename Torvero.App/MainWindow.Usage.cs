@@ -1,10 +1,3 @@
-using System;
-using System.Net.Http;
-using System.Threading.Tasks;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using Torvero.App.Models;
 using Torvero.App.Services;
 
 namespace Torvero.App;
