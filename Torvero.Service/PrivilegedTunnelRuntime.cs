@@ -685,7 +685,7 @@ internal sealed class PrivilegedTunnelRuntime
     {
         RunPowerShell(
             "$deadline=[DateTime]::UtcNow.AddSeconds(8);" +
-            "do{$a=Get-NetAdapter -Name 'TaTa AnyTLS Tunnel' -ErrorAction SilentlyContinue;" +
+            "do{$a=Get-NetAdapter -Name '" + TunnelInterfaceName + "' -ErrorAction SilentlyContinue;" +
             "if($a -and $a.Status -eq 'Up'){$prefixes=@(Get-NetRoute -InterfaceIndex $a.ifIndex -ErrorAction SilentlyContinue | Select-Object -ExpandProperty DestinationPrefix);" +
             "$v4='0.0.0.0/0' -in $prefixes -or ('0.0.0.0/1' -in $prefixes -and '128.0.0.0/1' -in $prefixes);" +
             "$v6='::/0' -in $prefixes -or ('::/1' -in $prefixes -and '8000::/1' -in $prefixes);" +
